@@ -1290,7 +1290,7 @@ private Sprite LoadDecorSetTwoIcon(
     string pluginDir,
     string fileName,
     string iconName,
-    Sprite cached)
+    Sprite cached = null)
 {
     if (cached != null)
         return cached;

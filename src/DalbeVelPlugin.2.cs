@@ -187,6 +187,41 @@ namespace DalbeVel
                 _newPieces0201Bundle.Unload(false);
             }
 
+            if (_jungleFoliageBundle != null)
+            {
+                _jungleFoliageBundle.Unload(false);
+            }
+
+            if (_newTreesBundle != null)
+            {
+                _newTreesBundle.Unload(false);
+            }
+
+            if (_palmTreesBundle != null)
+            {
+                _palmTreesBundle.Unload(false);
+            }
+
+            if (_potsBundle != null)
+            {
+                _potsBundle.Unload(false);
+            }
+
+            if (_ropes26Bundle != null)
+            {
+                _ropes26Bundle.Unload(false);
+            }
+
+            if (_rugsBundle != null)
+            {
+                _rugsBundle.Unload(false);
+            }
+
+            if (_ventanasBundle != null)
+            {
+                _ventanasBundle.Unload(false);
+            }
+
             // Release is found through reflection, so the type of the held reference is never
             // bound at compile time. Any failure is swallowed, and the field is cleared either
             // way, so it is never released twice.

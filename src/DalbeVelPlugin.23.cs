@@ -6,7 +6,6 @@ using UnityEngine;
 
 namespace DalbeVel
 {
-    [BepInPlugin("dalbevel", "MeltaNex", "0.1.823")]
     public partial class DalbeVelPlugin : BaseUnityPlugin
     {
         /// <summary>

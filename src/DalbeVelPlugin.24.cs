@@ -55,7 +55,8 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 	/// The four pillar entries use the same name members as the requirement, display-name and order
 	/// tables. Membership here does not imply a _customOrderHeavy entry: the stalagmite, crosses,
 	/// graves, statues other than the guardian, and the stone arch, floor, wall and wall head are
-	/// not in it. _customOrderHeavy also adds Mivorio_Iron_Bell, which is not in this set.
+	/// not in it. _customOrderHeavy also adds Mivorio_Iron_Bell and the two iron cages, which are not
+	/// in this set.
 	/// </summary>
 	private static readonly HashSet<string> HeavyBuildPrefabNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 	{
@@ -107,8 +108,8 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 	};
 
 	/// <summary>
-	/// Both chandeliers are also in FurniturePrefabNames and RecuperacionPrefabNames, and neither
-	/// is in any _customOrder array.
+	/// Both chandeliers are also in FurniturePrefabNames and RecuperacionPrefabNames, and both
+	/// are ordered in _customOrderFurniture.
 	/// </summary>
 	private static readonly HashSet<string> MivorioCatLighting = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 	{
@@ -131,9 +132,8 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 	};
 
 	/// <summary>
-	/// Holds 26 names. All are in _customOrderFurniture except Mivorio_Wooden_BookShelf,
-	/// Mivorio_Wooden_Shelf and Mivorio_Wooden_Ornate_BookCase, which are in none of the
-	/// _customOrder arrays.
+	/// Holds 26 names. All are in _customOrderFurniture except Mivorio_Wooden_BookShelf, which is
+	/// in none of the _customOrder arrays.
 	/// </summary>
 	private static readonly HashSet<string> MivorioCatFurniture = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 	{
@@ -144,9 +144,9 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 
 	/// <summary>
 	/// Holds 21 names. The prisoner skeletons, broken coffin, webs and cannon are ordered in
-	/// _customOrderMisc, and the altar and guardian in _customOrderHeavy. The crosses, graves,
-	/// death statue, cages, plain skeletons and coffins 1 and 2 are in none of the _customOrder
-	/// arrays.
+	/// _customOrderMisc, the altar, guardian and cages in _customOrderHeavy, and coffins 1 and 2
+	/// in _customOrderBuilding. The crosses, graves, death statue and plain skeletons are in none
+	/// of the _customOrder arrays.
 	/// </summary>
 	private static readonly HashSet<string> MivorioCatDungeon = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 	{
@@ -572,14 +572,6 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 	};
 
 	/// <summary>
-	/// C# runs static field initializers in textual order within one declaration, so
-	/// CreateRequestedEffectProfiles sees every table above it in this file but null for any field
-	/// declared below it. Between partial declarations of the same class the language leaves that
-	/// order unspecified.
-	/// </summary>
-	private static readonly Dictionary<string, DalbeVelPlugin.PieceEffectProfile> RequestedEffectProfilesByPrefab = DalbeVelPlugin.CreateRequestedEffectProfiles();
-
-	/// <summary>
 	/// Both pieces cost only items listed in MetalConstructionMaterials: Iron:3 and Bronze:4.
 	/// </summary>
 	private static readonly HashSet<string> AdditionalMetalBlockedDestroySoundPrefabs = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -745,7 +737,7 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 	/// </summary>
 	private static readonly HashSet<string> NoAutoFragmentPrefabNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 	{
-		"skeleton_puppet3_mivorio", "Mivorio_Skeleton_Prisoner_1", "Mivorio_Skeleton_Prisoner_2", "Mivorio_Skeleton_Prisoner_3", "Mivorio_Stone_Tombs_1", "Mivorio_Stone_Tombs_2", "Mivorio_CrystalUnorevia"
+		"skeleton_puppet3_mivorio", "Mivorio_Skeleton_Prisoner_1", "Mivorio_Skeleton_Prisoner_2", "Mivorio_Skeleton_Prisoner_3", "Mivorio_Stone_Tombs_1", "Mivorio_Stone_Tombs_2", "Mivorio_CrystalUnorevia", "Mivorio_Tethered_Chain"
 	};
 
 	/// <summary>
@@ -878,7 +870,25 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 		["Mivorio_Stone_Arch_1"] = "Stone Arch 1",
 		["Mivorio_Stone_Floor"] = "Stone Floor 4x4",
 		["Mivorio_Stone_Wall"] = "Stone Wall 4x4",
-		["Mivorio_Stone_Wall_Head"] = "Stone Wall Head"
+		["Mivorio_Stone_Wall_Head"] = "Stone Wall Head",
+		["Mivorio_Tethered_Chain"] = "Tethered Chain",
+		["Mivorio_Tethered_Rope_1"] = "Tethered Rope 1",
+		["Mivorio_Tethered_Rope_2"] = "Tethered Rope 2",
+		["Mivorio_Painting_Meadows"] = "Painting: Meadows",
+		["Mivorio_Painting_BlackForest"] = "Painting: Black Forest",
+		["Mivorio_Painting_Swamp"] = "Painting: Swamp",
+		["Mivorio_Painting_Mountain"] = "Painting: Mountain",
+		["Mivorio_Painting_Plains"] = "Painting: Plains",
+		["Mivorio_Painting_Mistland"] = "Painting: Mistlands",
+		["Mivorio_Painting_Ashland"] = "Painting: Ashlands",
+		["Mivorio_Painting_Ocean"] = "Painting: Deep North",
+		["Mivorio_DragonHead"] = "Dragon Head",
+		["Mivorio_Timber_Knee"] = "Timber Knee",
+		["Mivorio_Vase"] = "Vase",
+		["Mivorio_Iron_Bell"] = "Iron Bell",
+		["Mivorio_Alcohol_BoxSet"] = "Alcohol Crate Set",
+		["Mivorio_Fishing_Tramp"] = "Fishing Trap",
+		["Mivorio_Hanging_FishingNet"] = "Hanging Fishing Net"
 	};
 
 	/// <summary>
@@ -893,31 +903,32 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 	};
 
 	/// <summary>
-	/// Identical in content and order to the first 37 entries of MivorioCatBuilding.
+	/// The first 37 entries are identical in content and order to the first 37 of
+	/// MivorioCatBuilding; coffins 1 and 2 follow.
 	/// </summary>
-	private static readonly string[] _customOrderBuilding = new string[37]
+	private static readonly string[] _customOrderBuilding = new string[39]
 	{
 		"Mivorio_Rope_1", "Mivorio_Rope_2", "Mivorio_Rope_3", "Mivorio_Rope_4", "Mivorio_Rope_Short_v1", "Mivorio_Rope_Short_v2", "Mivorio_WoodPole_WhitRope", "Mivorio_Rope_26_v1", "Mivorio_Rope_26_v2", "Mivorio_Rope_Short_26_v1",
 		"Mivorio_Rope_Short_26_v2", "Mivorio_Hanging_Float", "Mivorio_Hanging_FishingNet", "Mivorio_Rope_Horizontal", "Mivorio_Rope_Vertical", "Mivorio_Tethered_Chain", "Mivorio_Tethered_Rope_1", "Mivorio_Tethered_Rope_2", "Mivorio_Timber_Knee", "Mivorio_DragonHead",
 		"Mivorio_Net_Fence_1", "Mivorio_Net_Fence_2", "Mivorio_Window_2x1", "Mivorio_Window_2x2_v1", "Mivorio_Window_2x2_v2", "Mivorio_Window_2x2_v3", "Mivorio_Window_2x2_v4", "Mivorio_Window_3x1", "Mivorio_Window_3x2_v1", "Mivorio_Window_3x2_v2",
-		"Mivorio_Window_3x2_v3", "Mivorio_Window_3x2_v4", "Mivorio_Window_4x1", "Mivorio_Window_4x2_v1", "Mivorio_Window_4x2_v2", "Mivorio_Window_4x2_v3", "Mivorio_Window_4x2_v4"
+		"Mivorio_Window_3x2_v3", "Mivorio_Window_3x2_v4", "Mivorio_Window_4x1", "Mivorio_Window_4x2_v1", "Mivorio_Window_4x2_v2", "Mivorio_Window_4x2_v3", "Mivorio_Window_4x2_v4", "Mivorio_Coffin_1", "Mivorio_Coffin_2"
 	};
 
 	/// <summary>
 	/// Includes Mivorio_Iron_Bell, which is not in HeavyBuildPrefabNames and costs Iron:5 rather
 	/// than stone.
 	/// </summary>
-	private static readonly string[] _customOrderHeavy = new string[11]
+	private static readonly string[] _customOrderHeavy = new string[13]
 	{
 		"Mivorio_Statue_Guardian", "Mivorio_Stone_Altar", "Mivorio_Stone_Throne", "Mivorio_Iron_Bell", DalbeVelPlugin.OccultPillarRoundAPrefabName, DalbeVelPlugin.OccultPillarRoundBPrefabName, DalbeVelPlugin.OccultPillarSquareAPrefabName, DalbeVelPlugin.OccultPillarSquareBPrefabName, "Mivorio_Stone_Tombs_1", "Mivorio_Stone_Tombs_2",
-		"Mivorio_Stone_Fence"
+		"Mivorio_Stone_Fence", "Mivorio_Cage_1", "Mivorio_Cage_2"
 	};
 
 	/// <summary>
-	/// Holds 66 names covering furniture, paintings, pots, gnomes, rugs, wall ropes and small
-	/// props. It omits the bookshelf, shelf and bookcase that MivorioCatFurniture contains.
+	/// Holds 72 names covering furniture, paintings, pots, gnomes, rugs, wall ropes, lights and small
+	/// props. It omits the bookshelf that MivorioCatFurniture contains.
 	/// </summary>
-	private static readonly string[] _customOrderFurniture = new string[66]
+	private static readonly string[] _customOrderFurniture = new string[72]
 	{
 		"Mivorio_Wardrobe_1", "Mivorio_Wardrobe_2", "Mivorio_Wooden_Dresser", "Mivorio_MedievalBottle", "Mivorio_Wooden_Stool", "Mivorio_Chair_Viking", "Mivorio_Chair_Nouveau", "Mivorio_Bench_Ornate", "Mivorio_Bench_Garden", "Mivorio_Bench_Wood",
 		"Mivorio_Table_Round", "Mivorio_Table_Medieval", "Mivorio_Table_Hildir", "Mivorio_Table_Nouveau", "Mivorio_Table_Wooden", "Mivorio_Table_Feasting", "Mivorio_Table_Center", "Mivorio_HildirSofa_Left", "Mivorio_HildirSofa_Right", "Mivorio_Sofa_Victorian_Right",
@@ -925,7 +936,8 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 		"Mivorio_Pot_Big_2", "Mivorio_Pot_Big_3", "Mivorio_Pot_Big_4", "Mivorio_Pot_Big_5", "Mivorio_Pot_1", "Mivorio_Pot_2", "Mivorio_Pot_3", "Mivorio_Pot_4", "Mivorio_Gnome_Red", "Mivorio_Gnome_Green",
 		"Mivorio_Rug_Circle_v1", "Mivorio_Rug_Circle_v2", "Mivorio_Rug_Small_v1", "Mivorio_Rug_Small_v2", "Mivorio_Rug_Small_v3", "Mivorio_Rug_Small_v4", "Mivorio_Rug_3x2_v1", "Mivorio_Rug_3x2_v2", "Mivorio_Rug_3x2_v3", "Mivorio_Rug_3x2_v4",
 		"Mivorio_Rug_4x2_v1", "Mivorio_Rug_4x2_v2", "Mivorio_Rug_4x2_v3", "Mivorio_Clutter_Rope_1", "Mivorio_Clutter_Rope_2", "Mivorio_HangingRope_Wall_1", "Mivorio_HangingRope_Float", "Mivorio_HangingRope_Wall_2", "Mivorio_HangingRope_Wall_3", "Mivorio_OwlStatue_Bronze",
-		"Mivorio_CrystalUnorevia", "Mivorio_BookAndQuill", "Mivorio_FryingPan", "Mivorio_Wooden_Ladles", "Mivorio_BreweryBarrel", "Mivorio_Medieval_Wheel"
+		"Mivorio_CrystalUnorevia", "Mivorio_BookAndQuill", "Mivorio_FryingPan", "Mivorio_Wooden_Ladles", "Mivorio_BreweryBarrel", "Mivorio_Medieval_Wheel",
+		"Mivorio_Wooden_Ornate_BookCase", "Mivorio_Wooden_Shelf", "Mivorio_Vase", "Mivorio_Alcohol_BoxSet", "Mivorio_Chandelier_Bronze", "Mivorio_Chandelier_Iron"
 	};
 
 	/// <summary>

@@ -50,6 +50,8 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
+    // The plug-in names this namespace in its using lines and takes nothing from it.
+    internal static class NamespaceMarker { }
 }
 
 namespace BepInEx.Logging
