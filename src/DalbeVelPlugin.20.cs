@@ -87,9 +87,9 @@ namespace DalbeVel
             }
 
             string name = piece.gameObject.name;
-            return string.Equals(name, "mivorio_horizontal_web", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(name, "mivorio_tunnel_web", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(name, "mivorio_vertical_web", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(name, "Mivorio_Web_Horizontal", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(name, "Mivorio_Web_Tunnel", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(name, "Mivorio_Web_Vertical", StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool IsMivorioPiece(Piece piece)

@@ -805,7 +805,7 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 		["Mivorio_Sofa_Victorian_Left"] = "Victorian Sofa (Left)",
 		["Mivorio_Sofa_Victorian_Right"] = "Victorian Sofa (Right)",
 		["Mivorio_HildirSofa_Left"] = "Hildir Sofa (Left)",
-		["Mivorio_HildirSofa_Right"] = "Hildir Sofa (Righ)",
+		["Mivorio_HildirSofa_Right"] = "Hildir Sofa (Right)",
 		["Mivorio_Wardrobe_1"] = "Fine Wardrobe",
 		["Mivorio_Wardrobe_2"] = "Antique Wardrobe",
 		["Mivorio_Wooden_Dresser"] = "Wooden Dresser",

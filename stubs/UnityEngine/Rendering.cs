@@ -38,6 +38,14 @@ namespace UnityEngine
                 s.m_defaults["_Mode"] = 0f;
                 s.m_defaults["_Cutoff"] = 0.5f;
             }
+            else if (name == "Custom/Vegetation")
+            {
+                // The game's vegetation shader: wind sway and player push.
+                s.m_defaults["_SwayDistance"] = 0f;
+                s.m_defaults["_SwaySpeed"] = 0f;
+                s.m_defaults["_PushDistance"] = 0f;
+                s.m_defaults["_PushClothMode"] = 0f;
+            }
             s_shaders[name] = s;
             return s;
         }

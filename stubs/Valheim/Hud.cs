@@ -99,12 +99,6 @@ public class Hud : MonoBehaviour
                 : s_colorRedBlueZeroAlpha;
         }
     }
-
-    /// <summary>Stand-in only: the icons now shown (the game keeps the same list private).</summary>
-    public List<PieceIconData> GetPieceIcons()
-    {
-        return m_pieceIcons;
-    }
 }
 
 /// <summary>One way of listing a piece table's pieces under tags (tabs) in the build menu.</summary>
@@ -204,8 +198,6 @@ public class BuildUi : MonoBehaviour
 
     private IPieceList[] m_pieceLists;
 
-    private int m_selectedList;
-
     private void Awake()
     {
         instance = this;
@@ -218,44 +210,5 @@ public class BuildUi : MonoBehaviour
         {
             instance = null;
         }
-    }
-
-    public void SetSelectedPieceList(int index)
-    {
-        m_selectedList = index;
-    }
-
-    public IPieceList GetSelectedPieceList()
-    {
-        return m_pieceLists != null && m_selectedList < m_pieceLists.Length ? m_pieceLists[m_selectedList] : null;
-    }
-
-    /// <summary>The tags the selected list shows for a table, as (id, name) pairs.</summary>
-    public List<KeyValuePair<int, string>> GetTags(PieceTable pieceTable)
-    {
-        List<KeyValuePair<int, string>> tags = new List<KeyValuePair<int, string>>();
-        IPieceList list = GetSelectedPieceList();
-        if (list == null)
-        {
-            return tags;
-        }
-        list.UpdateAvailableTags(pieceTable);
-        for (int i = 0; i < list.TagCount; i++)
-        {
-            tags.Add(new KeyValuePair<int, string>(list.GetTagIdByIndex(i), list.GetTagDisplayName(i)));
-        }
-        return tags;
-    }
-
-    /// <summary>The pieces the selected list shows under a tag id (-1 for all).</summary>
-    public List<Piece> GetPieces(PieceTable pieceTable, int tagId)
-    {
-        List<Piece> pieces = new List<Piece>();
-        IPieceList list = GetSelectedPieceList();
-        if (list != null)
-        {
-            list.GetAvailablePiecesWithTag(tagId, pieceTable, pieces);
-        }
-        return pieces;
     }
 }

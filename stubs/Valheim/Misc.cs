@@ -245,26 +245,11 @@ public static class Cover
     }
 }
 
-/// <summary>The game's input wrapper. The stand-in keeps the held buttons in a set that the host sets.</summary>
+/// <summary>The game's input wrapper. The stand-in world has no input device, so no button is held.</summary>
 public static class ZInput
 {
-    private static readonly HashSet<string> s_heldButtons = new HashSet<string>();
-
     public static bool GetButton(string name)
     {
-        return s_heldButtons.Contains(name);
-    }
-
-    /// <summary>Stand-in only: the host holds or releases a button.</summary>
-    public static void SetButtonHeld(string name, bool held)
-    {
-        if (held)
-        {
-            s_heldButtons.Add(name);
-        }
-        else
-        {
-            s_heldButtons.Remove(name);
-        }
+        return false;
     }
 }

@@ -191,16 +191,6 @@ public class PieceTable : MonoBehaviour
         }
     }
 
-    public Piece.PieceCategory GetSelectedCategory()
-    {
-        return m_selectedCategory;
-    }
-
-    public void SetCategory(Piece.PieceCategory category)
-    {
-        m_selectedCategory = category;
-    }
-
     /// <summary>The available pieces of the selected category (and those in every category), in table order.</summary>
     public List<Piece> GetPiecesInSelectedCategory()
     {

@@ -14,12 +14,6 @@ public class Character : MonoBehaviour
     {
         return m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
     }
-
-    /// <summary>Stand-in only: the host turns the player's view.</summary>
-    public void SetLookDir(Vector3 dir)
-    {
-        m_lookDir = dir.normalized;
-    }
 }
 
 /// <summary>The visual side of equipment: which item models a character shows in its hands.</summary>
@@ -175,11 +169,6 @@ public class Player : Humanoid
         m_debugMode = value;
     }
 
-    public static bool InDebugMode()
-    {
-        return m_debugMode;
-    }
-
     public bool NoCostCheat()
     {
         return m_noPlacementCost;
@@ -207,11 +196,6 @@ public class Player : Humanoid
         return m_buildPieces;
     }
 
-    public GameObject GetPlacementGhost()
-    {
-        return m_placementGhost;
-    }
-
     public List<Piece> GetBuildPieces()
     {
         return m_buildPieces != null ? m_buildPieces.GetPiecesInSelectedCategory() : new List<Piece>();
@@ -220,17 +204,6 @@ public class Player : Humanoid
     public Piece GetSelectedPiece()
     {
         return m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
-    }
-
-    /// <summary>Selects a piece of the current table and makes its placement ghost.</summary>
-    public bool SetSelectedPiece(Piece piece)
-    {
-        if (m_buildPieces == null || !m_buildPieces.SetSelected(piece))
-        {
-            return false;
-        }
-        SetupPlacementGhost();
-        return true;
     }
 
     protected override void SetPlaceMode(PieceTable buildPieces)
@@ -413,13 +386,6 @@ public class Player : Humanoid
             return true;
         }
         return false;
-    }
-
-    /// <summary>The game's place action: places the selected piece at the ghost.</summary>
-    public bool PlaceSelectedPiece()
-    {
-        Piece selected = GetSelectedPiece();
-        return selected != null && TryPlacePiece(selected);
     }
 
     /// <summary>Places the piece where the ghost stands and takes its cost from the inventory,
