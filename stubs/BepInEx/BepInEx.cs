@@ -17,19 +17,15 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -37,9 +33,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = Bootstrap.Chainloader.PendingInfo ?? new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
-            Info.Metadata = metadata;
-            Info.Instance = this;
+            Info = Bootstrap.Chainloader.PendingInfo ?? new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata?.Name ?? GetType().Name);
         }
 
@@ -117,7 +111,7 @@ namespace BepInEx.Bootstrap
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                 if (metadata == null || !typeof(BaseUnityPlugin).IsAssignableFrom(type) || type.IsAbstract) continue;
-                PendingInfo = new PluginInfo { Metadata = metadata, Location = assembly.Location };
+                PendingInfo = new PluginInfo { Location = assembly.Location };
                 try
                 {
                     BaseUnityPlugin plugin = (BaseUnityPlugin)ManagerObject.AddComponent(type);

@@ -238,7 +238,6 @@ namespace UnityEngine
         internal static double s_time;
         internal static int s_frameCount;
 
-        public static float time => (float)s_time;
         public static float deltaTime => EngineLoop.FrameTime;
     }
 
@@ -293,7 +292,6 @@ namespace UnityEngine
 
     public class UnityException : Exception
     {
-        public UnityException() { }
         public UnityException(string message) : base(message) { }
     }
 

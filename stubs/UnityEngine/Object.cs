@@ -9,7 +9,7 @@ using System.Runtime.Serialization;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
 
@@ -40,8 +40,6 @@ namespace UnityEngine
 
         public int GetInstanceID() => m_id;
 
-        internal bool IsAlive => !m_destroyed;
-
         public override string ToString() => m_destroyed ? "null" : $"{m_name} ({GetType().FullName})";
 
         // A destroyed object compares equal to null, as in the engine.
@@ -53,7 +51,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && m_destroyed;
         public override int GetHashCode() => m_id;
 

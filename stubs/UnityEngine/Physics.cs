@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public struct LayerMask
     {
@@ -25,18 +25,11 @@ namespace UnityEngine
             for (int i = 0; i < 32; i++) s_names[i] = named[i];
         }
 
-        int m_mask;
-        public int value { get => m_mask; set => m_mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_mask;
-        public static implicit operator LayerMask(int mask) => new LayerMask { m_mask = mask };
-
         public static int NameToLayer(string layerName)
         {
             if (string.IsNullOrEmpty(layerName)) return -1;
             return Array.IndexOf(s_names, layerName);
         }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] : "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -60,7 +53,6 @@ namespace UnityEngine
         public Vector3 normal { get => m_normal; set => m_normal = value; }
         public float distance { get => m_distance; set => m_distance = value; }
         public Collider collider => m_collider;
-        public Transform transform => m_collider?.transform;
     }
 
     public class Collider : Component
@@ -70,9 +62,6 @@ namespace UnityEngine
 
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get => m_isTrigger; set => m_isTrigger = value; }
-
-        /// <summary>World-space box around the collider.</summary>
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         /// <summary>The point of the collider nearest to the given one (the point itself when inside).</summary>
         public virtual Vector3 ClosestPoint(Vector3 position) => transform.position;
@@ -152,7 +141,6 @@ namespace UnityEngine
         public Vector3 size { get => m_size; set => m_size = value; }
 
         Bounds Local => new Bounds(m_center, m_size);
-        public override Bounds bounds => Geometry.WorldBounds(transform, Local);
         public override Vector3 ClosestPoint(Vector3 position) { BoxClosestPoint(Local, position, out Vector3 r); return r; }
         internal override bool Intersect(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal) =>
             BoxIntersect(Local, origin, dir, out distance, out normal);
@@ -167,7 +155,6 @@ namespace UnityEngine
 
         Vector3 WorldCenter => transform.TransformPoint(m_center);
         float WorldRadius => m_radius * MaxScale();
-        public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
 
         public override Vector3 ClosestPoint(Vector3 position)
         {
@@ -212,17 +199,6 @@ namespace UnityEngine
             float len2 = ab.sqrMagnitude;
             if (len2 < 1e-12f) return a;
             return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / len2);
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Segment(out Vector3 a, out Vector3 b, out float r);
-                var box = new Bounds(a, Vector3.one * (2f * r));
-                box.Encapsulate(new Bounds(b, Vector3.one * (2f * r)));
-                return box;
-            }
         }
 
         public override Vector3 ClosestPoint(Vector3 position)
@@ -271,8 +247,6 @@ namespace UnityEngine
         [SerializeField] bool m_convex;
         public Mesh sharedMesh { get => m_mesh; set => m_mesh = value; }
         public bool convex { get => m_convex; set => m_convex = value; }
-
-        public override Bounds bounds => m_mesh == null ? base.bounds : Geometry.WorldBounds(transform, m_mesh.bounds);
 
         public override Vector3 ClosestPoint(Vector3 position)
         {

@@ -6,8 +6,8 @@ using System.Collections.Generic;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum LightProbeUsage { BlendProbes = 1 }
+    public enum ReflectionProbeUsage { BlendProbes = 1 }
 }
 
 namespace UnityEngine
@@ -83,7 +83,6 @@ namespace UnityEngine
             }
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public int renderQueue { get => m_renderQueue < 0 ? 2000 : m_renderQueue; set => m_renderQueue = value; }
         public bool doubleSidedGI { get; set; }

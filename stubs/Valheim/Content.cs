@@ -260,14 +260,13 @@ public static partial class StandInContent
 
     // ---------------------------------------------------------------- items
 
-    private static GameObject MakeItem(string name, string token, int maxStack, Color color, bool tool = false)
+    private static GameObject MakeItem(string name, string token, Color color, bool tool = false)
     {
         GameObject go = NewPrefab(name, "item");
         ItemDrop itemDrop = go.AddComponent<ItemDrop>();
         itemDrop.m_itemData.m_shared.m_name = token;
         itemDrop.m_itemData.m_shared.m_description = token + "_description";
         itemDrop.m_itemData.m_shared.m_icons = new[] { Icon(name) };
-        itemDrop.m_itemData.m_shared.m_maxStackSize = maxStack;
         itemDrop.m_itemData.m_dropPrefab = go;
         Vector3 size = tool ? new Vector3(0.15f, 0.8f, 0.15f) : new Vector3(0.3f, 0.2f, 0.3f);
         GameObject holder = go;
@@ -288,7 +287,7 @@ public static partial class StandInContent
     {
         foreach (ItemRow row in ItemRows)
         {
-            MakeItem(row.Name, row.Token, row.MaxStack, row.Color);
+            MakeItem(row.Name, row.Token, row.Color);
         }
     }
 
@@ -300,7 +299,7 @@ public static partial class StandInContent
         {
             GameObject go = MakePiece(new PieceRow(row.Name, row.Token, Piece.PieceCategory.Crafting, WearNTear.MaterialType.Wood,
                 row.Size, row.Cost, ""));
-            go.AddComponent<CraftingStation>().m_name = row.Token;
+            go.AddComponent<CraftingStation>();
         }
     }
 
@@ -431,17 +430,10 @@ public static partial class StandInContent
             }
             case PieceKind.Prop:
             {
-                go.AddComponent<HoverText>().m_text = row.Token;
+                go.AddComponent<HoverText>();
                 go.AddComponent<StaticPhysics>();
                 // A world prop: what it leaves behind when broken.
-                DropOnDestroyed drops = go.AddComponent<DropOnDestroyed>();
-                drops.m_dropWhenDestroyed = new DropTable
-                {
-                    m_drops = new List<DropTable.DropData>
-                    {
-                        new DropTable.DropData { m_item = Get("Wood"), m_stackMin = 2, m_stackMax = 4, m_weight = 1f }
-                    }
-                };
+                go.AddComponent<DropOnDestroyed>();
                 break;
             }
         }
@@ -582,15 +574,13 @@ public static partial class StandInContent
         return part != null ? part.gameObject : null;
     }
 
-    private static DropTable Drops(string item, int min, int max)
+    private static DropTable Drops(string item)
     {
         return new DropTable
         {
-            m_dropMin = 1,
-            m_dropMax = 1,
             m_drops = new List<DropTable.DropData>
             {
-                new DropTable.DropData { m_item = Get(item), m_stackMin = min, m_stackMax = max, m_weight = 1f }
+                new DropTable.DropData { m_item = Get(item) }
             }
         };
     }
@@ -604,15 +594,14 @@ public static partial class StandInContent
             AddMeshCollider(Part(stub, "stub"));
             Destructible stubDestructible = stub.AddComponent<Destructible>();
             stubDestructible.m_destroyedEffect = Fx("sfx_wood_destroyed", "vfx_SawDust");
-            stubDestructible.m_hitEffect = Fx("sfx_wood_hit", "vfx_SawDust");
-            stub.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = Drops("Wood", 1, 2);
+            stub.AddComponent<DropOnDestroyed>();
 
             GameObject halfLog = MakeVegetation(row.Log + "_half", new Vector3(0.5f, 4f, 0.5f), "Custom/Vegetation", "Default", "PineTree_log (1)");
             AddCapsule(Part(halfLog, "PineTree_log (1)"), 0.25f, 4f, 1);
             TreeLog half = halfLog.AddComponent<TreeLog>();
             half.m_destroyedEffect = Fx("sfx_wood_destroyed", "vfx_SawDust");
             half.m_hitEffect = Fx("sfx_wood_hit", "vfx_SawDust");
-            half.m_dropWhenDestroyed = Drops(row.LogItem, 5, 10);
+            half.m_dropWhenDestroyed = Drops(row.LogItem);
 
             GameObject fullLog = MakeVegetation(row.Log, new Vector3(0.6f, 8f, 0.6f), "Custom/Vegetation", "Default", "log");
             AddCapsule(Part(fullLog, "log"), 0.3f, 8f, 1);
@@ -638,15 +627,10 @@ public static partial class StandInContent
             TreeBase treeBase = tree.AddComponent<TreeBase>();
             treeBase.m_stubPrefab = stub;
             treeBase.m_logPrefab = fullLog;
-            treeBase.m_destroyedEffect = Fx("sfx_tree_fall", "vfx_SawDust");
-            treeBase.m_hitEffect = Fx("sfx_tree_hit", "vfx_SawDust");
             treeBase.m_dropWhenDestroyed = new DropTable
             {
-                m_dropMin = 1,
-                m_dropMax = 2,
-                m_dropChance = 0.5f,
                 m_drops = row.Seed.Length > 0
-                    ? new List<DropTable.DropData> { new DropTable.DropData { m_item = Get(row.Seed), m_stackMin = 1, m_stackMax = 2, m_weight = 1f } }
+                    ? new List<DropTable.DropData> { new DropTable.DropData { m_item = Get(row.Seed) } }
                     : new List<DropTable.DropData>()
             };
         }
@@ -658,10 +642,9 @@ public static partial class StandInContent
             AddViewBlock(bush, row.Size, sphere: true);
             Destructible destructible = bush.AddComponent<Destructible>();
             destructible.m_destroyedEffect = Fx("sfx_bush_hit", "vfx_bush_destroyed");
-            destructible.m_hitEffect = Fx("sfx_bush_hit", "vfx_bush_hit");
             if (row.Drop.Length > 0)
             {
-                bush.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = Drops(row.Drop, 1, 2);
+                bush.AddComponent<DropOnDestroyed>();
             }
         }
 
@@ -680,9 +663,6 @@ public static partial class StandInContent
             piece.m_resources = Cost(row.Seed + ":1");
             piece.m_placeEffect = Fx("sfx_build_cultivator", "vfx_Place_sapling");
             Plant plant = sapling.AddComponent<Plant>();
-            plant.m_name = row.Token;
-            plant.m_growTime = row.GrowTime;
-            plant.m_growTimeMax = row.GrowTime * 2f;
             plant.m_grownPrefabs = Array.ConvertAll(row.Grown, name => Get(name));
             plant.m_minScale = 0.9f;
             plant.m_maxScale = 1.5f;
@@ -700,8 +680,7 @@ public static partial class StandInContent
             AddMeshCollider(Part(go, "model"));
             Destructible destructible = go.AddComponent<Destructible>();
             destructible.m_destroyedEffect = Fx("sfx_rock_destroyed", "vfx_RockDestroyed");
-            destructible.m_hitEffect = Fx("sfx_rock_hit", "vfx_RockHit");
-            go.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = Drops("Stone", 3, 6);
+            go.AddComponent<DropOnDestroyed>();
         }
     }
 
@@ -762,12 +741,12 @@ public static partial class StandInContent
         PieceTable cultivatorTable = MakePieceTable("_CultivatorPieceTable", cultivatorPieces,
             new[] { Piece.PieceCategory.Misc }, new[] { "$hud_misc" });
 
-        GameObject hammer = MakeItem("Hammer", "$item_hammer", 1, new Color(0.5f, 0.4f, 0.3f, 1f), tool: true);
+        GameObject hammer = MakeItem("Hammer", "$item_hammer", new Color(0.5f, 0.4f, 0.3f, 1f), tool: true);
         ItemDrop.ItemData.SharedData hammerShared = hammer.GetComponent<ItemDrop>().m_itemData.m_shared;
         hammerShared.m_buildPieces = hammerTable;
         MakeTool(hammerShared);
 
-        GameObject cultivator = MakeItem("Cultivator", "$item_cultivator", 1, new Color(0.6f, 0.45f, 0.2f, 1f), tool: true);
+        GameObject cultivator = MakeItem("Cultivator", "$item_cultivator", new Color(0.6f, 0.45f, 0.2f, 1f), tool: true);
         ItemDrop.ItemData.SharedData cultivatorShared = cultivator.GetComponent<ItemDrop>().m_itemData.m_shared;
         cultivatorShared.m_buildPieces = cultivatorTable;
         MakeTool(cultivatorShared);

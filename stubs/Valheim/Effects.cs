@@ -90,22 +90,6 @@ public class EffectList
         return created.ToArray();
     }
 
-    public bool HasEffects()
-    {
-        if (m_effectPrefabs == null)
-        {
-            return false;
-        }
-        foreach (EffectData effectData in m_effectPrefabs)
-        {
-            if (effectData != null && effectData.m_enabled && effectData.m_prefab != null)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
     private static Transform FindChild(Transform root, string name)
     {
         for (int i = 0; i < root.childCount; i++)

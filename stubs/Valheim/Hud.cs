@@ -12,8 +12,6 @@ namespace UnityEngine.UI
     public class Image : MonoBehaviour
     {
         public Color color { get; set; } = Color.white;
-
-        public Sprite sprite { get; set; }
     }
 }
 
@@ -93,7 +91,6 @@ public class Hud : MonoBehaviour
                 continue;
             }
             Piece piece = pieces[i];
-            icon.m_icon.sprite = piece.m_icon;
             icon.m_icon.color = player.HaveRequirements(piece, Player.RequirementMode.CanBuild)
                 ? Color.white
                 : s_colorRedBlueZeroAlpha;

@@ -16,7 +16,6 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public string m_description = "";
             public Sprite[] m_icons = new Sprite[0];
-            public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public bool m_useDurability;
             public bool m_destroyBroken = true;
@@ -33,9 +32,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
-        public int m_quality = 1;
-        public bool m_equipped;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
 
@@ -82,7 +78,6 @@ public class Recipe : ScriptableObject
 /// <summary>A workbench, forge or stonecutter.</summary>
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }
 
 /// <summary>The items a Humanoid carries, counted by their shared name.</summary>
@@ -96,14 +91,6 @@ public class Inventory
         return m_inventory;
     }
 
-    public void AddItem(ItemDrop.ItemData item)
-    {
-        if (item != null)
-        {
-            m_inventory.Add(item);
-        }
-    }
-
     /// <summary>Adds an item of the prefab's kind; returns the new item, or null if the prefab is not an item.</summary>
     public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
     {
@@ -115,7 +102,6 @@ public class Inventory
         ItemDrop.ItemData item = itemDrop.m_itemData.Clone();
         item.m_stack = amount;
         item.m_dropPrefab = prefab;
-        item.m_equipped = false;
         m_inventory.Add(item);
         return item;
     }

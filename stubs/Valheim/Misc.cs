@@ -3,7 +3,6 @@
 // HoverText, StaticPhysics, Chair, Container, Vagon, ItemStand, Fireplace, SmokeSpawner, Cover and
 // ZInput. Plain work only.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>The game's deterministic string hash, used to key prefabs and items by name.</summary>
@@ -49,7 +48,6 @@ public class ZNetView : MonoBehaviour
 /// <summary>A hover label on world props.</summary>
 public class HoverText : MonoBehaviour
 {
-    public string m_text = "";
 }
 
 /// <summary>Keeps a world prop in place until something moves it.</summary>
@@ -70,14 +68,9 @@ public class Heightmap : MonoBehaviour
     {
         None = 0,
         Meadows = 1,
-        Swamp = 2,
         Mountain = 4,
         BlackForest = 8,
         Plains = 16,
-        AshLands = 32,
-        DeepNorth = 64,
-        Ocean = 256,
-        Mistlands = 512,
         All = 895
     }
 }
@@ -96,10 +89,6 @@ public class HitData
     [Serializable]
     public struct DamageModifiers
     {
-        public float m_blunt;
-        public float m_slash;
-        public float m_pierce;
-        public float m_fire;
     }
 }
 
@@ -124,9 +113,7 @@ public class Container : MonoBehaviour
 {
     public enum PrivacySetting
     {
-        Private,
-        Group,
-        Public
+        Public = 2
     }
 
     public string m_name = "Container";
@@ -157,26 +144,6 @@ public class ItemStand : MonoBehaviour
     public bool HaveAttachment()
     {
         return !string.IsNullOrEmpty(m_attachedItem);
-    }
-
-    public string GetAttachedItem()
-    {
-        return m_attachedItem;
-    }
-
-    /// <summary>Hangs the item on the stand (by its drop prefab's name).</summary>
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-    {
-        if (HaveAttachment() || item == null || item.m_dropPrefab == null)
-        {
-            return false;
-        }
-        m_attachedItem = item.m_dropPrefab.name;
-        if (user != null)
-        {
-            user.GetInventory().RemoveOneItem(item);
-        }
-        return true;
     }
 
     /// <summary>Takes the item down again.</summary>

@@ -63,21 +63,4 @@ public class ObjectDB : MonoBehaviour
     {
         return m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
     }
-
-    public GameObject GetItemPrefab(ItemDrop.ItemData.SharedData sharedData)
-    {
-        return sharedData != null && m_itemByData.TryGetValue(sharedData, out GameObject item) ? item : null;
-    }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-        {
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-            {
-                return recipe;
-            }
-        }
-        return null;
-    }
 }

@@ -30,11 +30,6 @@ public class Piece : MonoBehaviour
         public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        public int GetAmount(int qualityLevel)
-        {
-            return qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
-        }
     }
 
     /// <summary>Every placed piece in the world (ghosts and templates are not).</summary>
@@ -138,12 +133,6 @@ public class Piece : MonoBehaviour
             }
         }
     }
-
-    /// <summary>Stand-in only: the placed pieces (the game keeps them in the same private list).</summary>
-    public static List<Piece> GetAllPieces()
-    {
-        return new List<Piece>(s_allPieces);
-    }
 }
 
 /// <summary>A build tool's pieces, the categories it shows as tabs, and which pieces the player
@@ -153,7 +142,6 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
-    public bool m_canRemovePieces = true;
 
     public HashSet<Piece> m_availablePieces = new HashSet<Piece>();
 
@@ -237,10 +225,7 @@ public class WearNTear : MonoBehaviour
         Wood,
         Stone,
         Iron,
-        HardWood,
-        Marble,
-        Ashstone,
-        Ancient
+        Marble = 4
     }
 
     public bool m_noRoofWear = true;
@@ -259,13 +244,11 @@ public class WearNTear : MonoBehaviour
     public EffectList m_hitEffect = new EffectList();
 
     private Piece m_piece;
-    private ZNetView m_nview;
     private bool m_destroyed;
 
     private void Awake()
     {
         m_piece = GetComponent<Piece>();
-        m_nview = GetComponent<ZNetView>();
     }
 
     /// <summary>Removes the piece (a player's deconstruction, or zero health).</summary>

@@ -58,11 +58,6 @@ public class Humanoid : Character
         return m_inventory;
     }
 
-    public ItemDrop.ItemData GetRightItem()
-    {
-        return m_rightItem;
-    }
-
     /// <summary>Puts the item in the right hand (tools and weapons; the stand-in has only tools).</summary>
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -70,24 +65,9 @@ public class Humanoid : Character
         {
             return false;
         }
-        if (m_rightItem != null)
-        {
-            m_rightItem.m_equipped = false;
-        }
         m_rightItem = item;
-        item.m_equipped = true;
         SetupEquipment();
         return true;
-    }
-
-    public void UnequipItem(ItemDrop.ItemData item)
-    {
-        if (item != null && item == m_rightItem)
-        {
-            m_rightItem.m_equipped = false;
-            m_rightItem = null;
-            SetupEquipment();
-        }
     }
 
     protected void SetupEquipment()
@@ -125,7 +105,10 @@ public class Player : Humanoid
 
     public static Player m_localPlayer;
 
+    // Read and set only by reflection (the plug-in and the tests), as the game's private field is.
+#pragma warning disable CS0169
     private static bool m_debugMode;
+#pragma warning restore CS0169
 
     public float m_maxPlaceDistance = 5f;
 
@@ -162,11 +145,6 @@ public class Player : Humanoid
     public void OnSpawned()
     {
         UpdateKnownMaterials();
-    }
-
-    public static void SetDebugMode(bool value)
-    {
-        m_debugMode = value;
     }
 
     public bool NoCostCheat()

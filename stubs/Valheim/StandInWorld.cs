@@ -13,10 +13,6 @@ public static class StandInWorld
 {
     public static ZNetScene NetScene { get; private set; }
     public static ObjectDB ObjectDB { get; private set; }
-    public static ZoneSystem ZoneSystem { get; private set; }
-    public static Hud Hud { get; private set; }
-    public static BuildUi BuildUi { get; private set; }
-    public static Player Player { get; private set; }
     public static GameObject Ground { get; private set; }
 
     /// <summary>What the local player carries when spawned, by item prefab name.</summary>
@@ -82,12 +78,12 @@ public static class StandInWorld
             db.m_items = new List<GameObject>(StandInContent.Items);
             db.m_recipes = new List<Recipe>(StandInContent.Recipes);
         });
-        ZoneSystem = Create<ZoneSystem>("_ZoneSystem", zones =>
+        Create<ZoneSystem>("_ZoneSystem", zones =>
         {
             zones.m_locations = new List<ZoneSystem.ZoneLocation>(StandInContent.Locations);
         });
-        Hud = Create<Hud>("_Hud", null);
-        BuildUi = Create<BuildUi>("_BuildUi", null);
+        Create<Hud>("_Hud", null);
+        Create<BuildUi>("_BuildUi", null);
 
         if (Menu != null)
         {
@@ -104,7 +100,6 @@ public static class StandInWorld
         GameObject go = Object.Instantiate(StandInContent.PlayerPrefab, Vector3.zero, Quaternion.identity);
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
-        Player = player;
 
         ItemDrop.ItemData hammer = null;
         foreach (KeyValuePair<string, int> entry in StartingItems)
@@ -122,46 +117,6 @@ public static class StandInWorld
         }
         player.OnSpawned();
         return player;
-    }
-
-    /// <summary>Ends the world: every engine object goes, and the game's statics are cleared.</summary>
-    public static void Stop()
-    {
-        EngineLoop.Reset();
-        Player.m_localPlayer = null;
-        Player.SetDebugMode(false);
-        ZNetView.m_forceDisableInit = false;
-        ZNetScene.instance = null;
-        ObjectDB.instance = null;
-        ZoneSystem.instance = null;
-        Hud.instance = null;
-        BuildUi.instance = null;
-        NetScene = null;
-        ObjectDB = null;
-        ZoneSystem = null;
-        Hud = null;
-        BuildUi = null;
-        Player = null;
-        Ground = null;
-        Menu = null;
-        ObjectDBPrefab = null;
-    }
-
-    /// <summary>The item of that prefab name in the local player's inventory, or null.</summary>
-    public static ItemDrop.ItemData FindInventoryItem(string prefabName)
-    {
-        if (Player == null)
-        {
-            return null;
-        }
-        foreach (ItemDrop.ItemData item in Player.GetInventory().GetAllItems())
-        {
-            if (item.m_dropPrefab != null && item.m_dropPrefab.name == prefabName)
-            {
-                return item;
-            }
-        }
-        return null;
     }
 
     // A system's object is made inactive, filled, then activated, so the engine calls its Awake

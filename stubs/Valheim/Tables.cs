@@ -1,7 +1,6 @@
 // Stand-in of the game (assembly_valheim): the lists of the vanilla content that StandInContent
 // (Content.cs) builds: effect names, items, crafting stations, build pieces, trees, bushes,
 // saplings, rocks, recipes and locations, each with the values the plug-in reads from it.
-using System.Collections.Generic;
 using UnityEngine;
 
 public static partial class StandInContent
@@ -57,14 +56,12 @@ public static partial class StandInContent
     {
         public string Name;
         public string Token;
-        public int MaxStack;
         public Color Color;
 
-        public ItemRow(string name, int maxStack, float r = 0.6f, float g = 0.6f, float b = 0.6f)
+        public ItemRow(string name, float r = 0.6f, float g = 0.6f, float b = 0.6f)
         {
             Name = name;
             Token = "$item_" + name.ToLowerInvariant();
-            MaxStack = maxStack;
             Color = new Color(r, g, b, 1f);
         }
     }
@@ -127,17 +124,15 @@ public static partial class StandInContent
         public string Token;
         public string Seed;
         public string[] Grown;
-        public float GrowTime;
         public bool Cultivated;
         public Heightmap.Biome Biome;
 
-        public SaplingRow(string name, string token, string seed, string[] grown, float growTime, Heightmap.Biome biome, bool cultivated = false)
+        public SaplingRow(string name, string token, string seed, string[] grown, Heightmap.Biome biome, bool cultivated = false)
         {
             Name = name;
             Token = token;
             Seed = seed;
             Grown = grown;
-            GrowTime = growTime;
             Cultivated = cultivated;
             Biome = biome;
         }
@@ -199,50 +194,50 @@ public static partial class StandInContent
 
     public static readonly ItemRow[] ItemRows =
     {
-        new ItemRow("Wood", 50, 0.55f, 0.4f, 0.25f),
-        new ItemRow("Stone", 50),
-        new ItemRow("Resin", 50, 0.8f, 0.55f, 0.1f),
-        new ItemRow("FineWood", 50, 0.7f, 0.55f, 0.35f),
-        new ItemRow("Coal", 50, 0.1f, 0.1f, 0.1f),
-        new ItemRow("DeerHide", 50, 0.6f, 0.45f, 0.3f),
-        new ItemRow("BoneFragments", 50, 0.9f, 0.9f, 0.85f),
-        new ItemRow("Copper", 50, 0.8f, 0.5f, 0.3f),
-        new ItemRow("CopperOre", 50, 0.7f, 0.45f, 0.3f),
-        new ItemRow("CopperScrap", 50, 0.7f, 0.45f, 0.3f),
-        new ItemRow("Tin", 50, 0.8f, 0.8f, 0.8f),
-        new ItemRow("TinOre", 50, 0.7f, 0.7f, 0.7f),
-        new ItemRow("Bronze", 50, 0.75f, 0.55f, 0.25f),
-        new ItemRow("BronzeNails", 100, 0.75f, 0.55f, 0.25f),
-        new ItemRow("Iron", 50, 0.45f, 0.45f, 0.5f),
-        new ItemRow("IronOre", 50, 0.45f, 0.4f, 0.4f),
-        new ItemRow("IronNails", 100, 0.45f, 0.45f, 0.5f),
-        new ItemRow("ScrapIron", 50, 0.45f, 0.4f, 0.4f),
-        new ItemRow("Silver", 50, 0.85f, 0.85f, 0.9f),
-        new ItemRow("SilverOre", 50, 0.7f, 0.7f, 0.75f),
-        new ItemRow("BlackMetal", 50, 0.2f, 0.2f, 0.25f),
-        new ItemRow("BlackMetalScrap", 50, 0.2f, 0.2f, 0.25f),
-        new ItemRow("Crystal", 50, 0.7f, 0.8f, 1f),
-        new ItemRow("BlackMarble", 50, 0.15f, 0.15f, 0.17f),
-        new ItemRow("MechanicalSpring", 50, 0.5f, 0.5f, 0.55f),
-        new ItemRow("Flametal", 50, 0.9f, 0.4f, 0.1f),
-        new ItemRow("FlametalOre", 50, 0.8f, 0.35f, 0.1f),
-        new ItemRow("FlametalNew", 50, 0.9f, 0.4f, 0.1f),
-        new ItemRow("Grausten", 50, 0.35f, 0.33f, 0.33f),
-        new ItemRow("LeatherScraps", 50, 0.5f, 0.35f, 0.2f),
-        new ItemRow("RoundLog", 50, 0.5f, 0.35f, 0.2f),
-        new ItemRow("Flax", 50, 0.6f, 0.6f, 0.3f),
-        new ItemRow("LinenThread", 50, 0.9f, 0.9f, 0.8f),
-        new ItemRow("JuteRed", 50, 0.7f, 0.15f, 0.15f),
-        new ItemRow("BarleyFlour", 50, 0.9f, 0.85f, 0.7f),
-        new ItemRow("Raspberry", 50, 0.8f, 0.1f, 0.2f),
-        new ItemRow("Blueberries", 50, 0.2f, 0.2f, 0.7f),
-        new ItemRow("Feathers", 50, 0.9f, 0.9f, 0.9f),
-        new ItemRow("FreezeGland", 50, 0.6f, 0.8f, 0.9f),
-        new ItemRow("BeechSeeds", 100, 0.5f, 0.35f, 0.2f),
-        new ItemRow("BirchSeeds", 100, 0.6f, 0.5f, 0.3f),
-        new ItemRow("Acorn", 100, 0.5f, 0.35f, 0.15f),
-        new ItemRow("PineCone", 100, 0.45f, 0.3f, 0.15f),
-        new ItemRow("FirCone", 100, 0.45f, 0.3f, 0.15f),
+        new ItemRow("Wood", 0.55f, 0.4f, 0.25f),
+        new ItemRow("Stone"),
+        new ItemRow("Resin", 0.8f, 0.55f, 0.1f),
+        new ItemRow("FineWood", 0.7f, 0.55f, 0.35f),
+        new ItemRow("Coal", 0.1f, 0.1f, 0.1f),
+        new ItemRow("DeerHide", 0.6f, 0.45f, 0.3f),
+        new ItemRow("BoneFragments", 0.9f, 0.9f, 0.85f),
+        new ItemRow("Copper", 0.8f, 0.5f, 0.3f),
+        new ItemRow("CopperOre", 0.7f, 0.45f, 0.3f),
+        new ItemRow("CopperScrap", 0.7f, 0.45f, 0.3f),
+        new ItemRow("Tin", 0.8f, 0.8f, 0.8f),
+        new ItemRow("TinOre", 0.7f, 0.7f, 0.7f),
+        new ItemRow("Bronze", 0.75f, 0.55f, 0.25f),
+        new ItemRow("BronzeNails", 0.75f, 0.55f, 0.25f),
+        new ItemRow("Iron", 0.45f, 0.45f, 0.5f),
+        new ItemRow("IronOre", 0.45f, 0.4f, 0.4f),
+        new ItemRow("IronNails", 0.45f, 0.45f, 0.5f),
+        new ItemRow("ScrapIron", 0.45f, 0.4f, 0.4f),
+        new ItemRow("Silver", 0.85f, 0.85f, 0.9f),
+        new ItemRow("SilverOre", 0.7f, 0.7f, 0.75f),
+        new ItemRow("BlackMetal", 0.2f, 0.2f, 0.25f),
+        new ItemRow("BlackMetalScrap", 0.2f, 0.2f, 0.25f),
+        new ItemRow("Crystal", 0.7f, 0.8f, 1f),
+        new ItemRow("BlackMarble", 0.15f, 0.15f, 0.17f),
+        new ItemRow("MechanicalSpring", 0.5f, 0.5f, 0.55f),
+        new ItemRow("Flametal", 0.9f, 0.4f, 0.1f),
+        new ItemRow("FlametalOre", 0.8f, 0.35f, 0.1f),
+        new ItemRow("FlametalNew", 0.9f, 0.4f, 0.1f),
+        new ItemRow("Grausten", 0.35f, 0.33f, 0.33f),
+        new ItemRow("LeatherScraps", 0.5f, 0.35f, 0.2f),
+        new ItemRow("RoundLog", 0.5f, 0.35f, 0.2f),
+        new ItemRow("Flax", 0.6f, 0.6f, 0.3f),
+        new ItemRow("LinenThread", 0.9f, 0.9f, 0.8f),
+        new ItemRow("JuteRed", 0.7f, 0.15f, 0.15f),
+        new ItemRow("BarleyFlour", 0.9f, 0.85f, 0.7f),
+        new ItemRow("Raspberry", 0.8f, 0.1f, 0.2f),
+        new ItemRow("Blueberries", 0.2f, 0.2f, 0.7f),
+        new ItemRow("Feathers", 0.9f, 0.9f, 0.9f),
+        new ItemRow("FreezeGland", 0.6f, 0.8f, 0.9f),
+        new ItemRow("BeechSeeds", 0.5f, 0.35f, 0.2f),
+        new ItemRow("BirchSeeds", 0.6f, 0.5f, 0.3f),
+        new ItemRow("Acorn", 0.5f, 0.35f, 0.15f),
+        new ItemRow("PineCone", 0.45f, 0.3f, 0.15f),
+        new ItemRow("FirCone", 0.45f, 0.3f, 0.15f),
     };
 
     public static readonly StationRow[] StationRows =
@@ -362,11 +357,11 @@ public static partial class StandInContent
 
     public static readonly SaplingRow[] SaplingRows =
     {
-        new SaplingRow("Beech_Sapling", "$prop_beech_sapling", "BeechSeeds", new[] { "Beech1" }, 3000f, Heightmap.Biome.Meadows),
-        new SaplingRow("Birch_Sapling", "$prop_birch_sapling", "BirchSeeds", new[] { "Birch1" }, 3000f, Heightmap.Biome.Meadows | Heightmap.Biome.Plains),
-        new SaplingRow("Oak_Sapling", "$prop_oak_sapling", "Acorn", new[] { "Oak1" }, 3000f, Heightmap.Biome.Meadows),
-        new SaplingRow("PineTree_Sapling", "$prop_pine_sapling", "PineCone", new[] { "Pinetree_01" }, 3000f, Heightmap.Biome.BlackForest),
-        new SaplingRow("FirTree_Sapling", "$prop_fir_sapling", "FirCone", new[] { "FirTree" }, 3000f,
+        new SaplingRow("Beech_Sapling", "$prop_beech_sapling", "BeechSeeds", new[] { "Beech1" }, Heightmap.Biome.Meadows),
+        new SaplingRow("Birch_Sapling", "$prop_birch_sapling", "BirchSeeds", new[] { "Birch1" }, Heightmap.Biome.Meadows | Heightmap.Biome.Plains),
+        new SaplingRow("Oak_Sapling", "$prop_oak_sapling", "Acorn", new[] { "Oak1" }, Heightmap.Biome.Meadows),
+        new SaplingRow("PineTree_Sapling", "$prop_pine_sapling", "PineCone", new[] { "Pinetree_01" }, Heightmap.Biome.BlackForest),
+        new SaplingRow("FirTree_Sapling", "$prop_fir_sapling", "FirCone", new[] { "FirTree" },
             Heightmap.Biome.BlackForest | Heightmap.Biome.Mountain),
     };
 

@@ -115,14 +115,4 @@ public class ZoneSystem : MonoBehaviour
     {
         return m_globalKeys.Contains(key.ToString().ToLowerInvariant());
     }
-
-    public void SetGlobalKey(GlobalKeys key)
-    {
-        m_globalKeys.Add(key.ToString().ToLowerInvariant());
-    }
-
-    public void RemoveGlobalKey(GlobalKeys key)
-    {
-        m_globalKeys.Remove(key.ToString().ToLowerInvariant());
-    }
 }
