@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -21,22 +20,6 @@ namespace DalbeVel.Tests
             TimedDestruction[] before = Object.FindObjectsByType<TimedDestruction>(FindObjectsSortMode.None);
             placed.GetComponent<WearNTear>().Remove();
             return Object.FindObjectsByType<TimedDestruction>(FindObjectsSortMode.None).Except(before).Select(t => t.name).OrderBy(n => n).ToArray();
-        }
-
-        private static string ConsoleOf(Action action)
-        {
-            TextWriter original = Console.Out;
-            StringWriter captured = new StringWriter();
-            Console.SetOut(captured);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Console.SetOut(original);
-            }
-            return captured.ToString();
         }
 
         /// <summary>Job 9: a window's glass children ("Cube…", from its model) are turned off before its fragments are made.</summary>
@@ -135,7 +118,7 @@ namespace DalbeVel.Tests
             ItemStand stand = new GameObject("itemstand").AddComponent<ItemStand>();
             stand.SetAttachedItemForTest("NoLongerAnItem");
 
-            string log = ConsoleOf(() => Assert.True(stand.Interact(null, false, false)));
+            string log = Host.ConsoleOf(() => Assert.True(stand.Interact(null, false, false)));
 
             Assert.Contains("[DalbeVel] Swallowed ItemStand.DropItem exception", log);
         }

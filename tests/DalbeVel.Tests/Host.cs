@@ -43,7 +43,22 @@ namespace DalbeVel.Tests
             lock (ManualLogSource.Lines) return ManualLogSource.Lines.ToArray();
         }
 
-        public static Type PluginType(BaseUnityPlugin plugin) => plugin.GetType();
+        /// <summary>What the action writes to the console (where the stand-in engine's Debug writes).</summary>
+        public static string ConsoleOf(Action action)
+        {
+            TextWriter original = Console.Out;
+            StringWriter captured = new StringWriter();
+            Console.SetOut(captured);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+            return captured.ToString();
+        }
 
         public static object Call(object target, string name, params object[] args)
         {

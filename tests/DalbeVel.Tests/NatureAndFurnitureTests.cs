@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using BepInEx;
 using UnityEngine;
@@ -92,10 +91,7 @@ namespace DalbeVel.Tests
 
             // The game's ZoneSystem.Start (patched) starts the retry; it tries once a frame. Once the 30 tries
             // have run out, a camp that turns up later is no longer looked for.
-            StringWriter console = new StringWriter();
-            TextWriter previous = Console.Out;
-            Console.SetOut(console);
-            try
+            string console = Host.ConsoleOf(() =>
             {
                 Host.Call(ZoneSystem.instance, "Start");
                 EngineLoop.Step(campPresent ? 1 : 30);
@@ -104,12 +100,8 @@ namespace DalbeVel.Tests
                     locations.Add(campLocation);
                     EngineLoop.Step(5);
                 }
-            }
-            finally
-            {
-                Console.SetOut(previous);
-            }
-            Assert.DoesNotContain(console.ToString().Split('\n'), line => line.StartsWith("Exception: ") || line.StartsWith("Error: ") || line.StartsWith("[Error"));
+            });
+            Assert.DoesNotContain(console.Split('\n'), line => line.StartsWith("Exception: ") || line.StartsWith("Error: ") || line.StartsWith("[Error"));
 
             Assert.Equal(campPresent ? 1 : 0, campLocation.m_prefab.HoldCount);
             foreach (string name in HildirPieces)
