@@ -367,7 +367,8 @@ private void ApplyExternalBumpMapOnce(
         return;
     }
 
-    Texture2D customBumpMap = new Texture2D(2, 2, TextureFormat.RGBA32, true);
+    // Normal data is not colour, so the texture is linear and is read without gamma decoding.
+    Texture2D customBumpMap = new Texture2D(2, 2, TextureFormat.RGBA32, true, true);
     customBumpMap.name = marker + "_Texture";
 
     if (!ImageConversion.LoadImage(customBumpMap, bytes))

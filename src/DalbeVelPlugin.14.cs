@@ -492,10 +492,36 @@ namespace DalbeVel
             }
             // The bounds start from the first renderer rather than from a default Bounds.
             // Otherwise the origin would always be included.
-            Bounds bounds = renderers[0].bounds;
+            Bounds bounds = GetRendererWorldBounds(renderers[0]);
             for (int i = 1; i < renderers.Length; i++)
             {
-                bounds.Encapsulate(renderers[i].bounds);
+                bounds.Encapsulate(GetRendererWorldBounds(renderers[i]));
+            }
+            return bounds;
+        }
+
+        /// <summary>
+        /// Renderer.bounds is an empty box while the renderer's object is inactive in the
+        /// hierarchy, as every prefab under the inactive runtime container is. The mesh's own box
+        /// is then taken to world space through the renderer's transform, corner by corner.
+        /// </summary>
+        private static Bounds GetRendererWorldBounds(Renderer renderer)
+        {
+            MeshFilter filter = renderer.GetComponent<MeshFilter>();
+            SkinnedMeshRenderer skinned = renderer as SkinnedMeshRenderer;
+            Mesh mesh = skinned != null ? skinned.sharedMesh : filter != null ? filter.sharedMesh : null;
+            if (renderer.gameObject.activeInHierarchy || mesh == null)
+            {
+                return renderer.bounds;
+            }
+            Bounds meshBounds = mesh.bounds;
+            Bounds bounds = new Bounds(renderer.transform.TransformPoint(meshBounds.min), Vector3.zero);
+            for (int corner = 1; corner < 8; corner++)
+            {
+                bounds.Encapsulate(renderer.transform.TransformPoint(new Vector3(
+                    (corner & 1) == 0 ? meshBounds.min.x : meshBounds.max.x,
+                    (corner & 2) == 0 ? meshBounds.min.y : meshBounds.max.y,
+                    (corner & 4) == 0 ? meshBounds.min.z : meshBounds.max.z)));
             }
             return bounds;
         }
@@ -519,7 +545,7 @@ namespace DalbeVel
                 {
                     continue;
                 }
-                Bounds bounds = renderer.bounds;
+                Bounds bounds = GetRendererWorldBounds(renderer);
                 Vector3 min = bounds.min;
                 Vector3 max = bounds.max;
                 for (int x = 0; x < 2; x++)

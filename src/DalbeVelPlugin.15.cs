@@ -168,9 +168,14 @@ namespace DalbeVel
 
                 touched++;
                 bool borrowed;
+                WearNTear wear = prefab.GetComponent<WearNTear>();
+                bool hadFragments = wear != null && wear.m_autoCreateFragments;
                 if (DisableFragmentsAndBorrowFx(prefab, prefabName, woodSource, stoneSource, ironSource, out borrowed))
                 {
-                    fragmentsOff++;
+                    if (hadFragments)
+                    {
+                        fragmentsOff++;
+                    }
                     if (borrowed)
                     {
                         borrowedCount++;

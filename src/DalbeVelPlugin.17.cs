@@ -366,20 +366,14 @@ namespace DalbeVel
                 // With no capsule, the Z axis (2) is assumed to be the long axis.
                 int halfCapsuleAxis = halfCapsule != null ? halfCapsule.direction : 2;
 
-                // Shorten the mesh along the capsule's long axis.
+                // Shorten the mesh along the capsule's long axis. The capsule sits on the same
+                // transform, so this halves its length too while its radius stays.
                 Vector3 newHalfScale = halfLogChild.transform.localScale;
                 // The Vector3 indexer maps 0, 1 and 2 to x, y and z, which matches
                 // CapsuleCollider.direction. For example, a scale of (1, 1, 4) with direction 2
                 // becomes (1, 1, 2).
                 newHalfScale[halfCapsuleAxis] *= 0.5f;
                 halfLogChild.transform.localScale = newHalfScale;
-
-                if (halfCapsule != null)
-                {
-                    // The height is halved to match the shortened mesh. The radius stays, since
-                    // only the length changes.
-                    halfCapsule.height *= 0.5f;
-                }
             }
             else
             {

@@ -336,16 +336,18 @@ namespace DalbeVel
 
             UnityEngine.Bounds meshBounds = visualFilter.sharedMesh.bounds;
 
+            // Sizes are measured with the slot's scale; the capsule's centre, height and radius
+            // are set in the slot's own space, which that scale then takes to the world.
             UnityEngine.Vector3 worldSize = UnityEngine.Vector3.Scale(meshBounds.size, slotScale);
-            UnityEngine.Vector3 center = UnityEngine.Vector3.Scale(meshBounds.center, slotScale);
+            UnityEngine.Vector3 center = meshBounds.center;
             UnityEngine.GameObject trunkAnchor = FindChildByName(sourceModelWrapper, "TrunkAnchor");
             // TrunkAnchor moves only the x/z centre. The y centre stays at the mesh bounds'
             // centre.
             if ((UnityEngine.Object)trunkAnchor != (UnityEngine.Object)null)
             {
                 UnityEngine.Vector3 anchor = trunkAnchor.transform.localPosition;
-                center.x = anchor.x * slotScale.x;
-                center.z = anchor.z * slotScale.z;
+                center.x = anchor.x;
+                center.z = anchor.z;
             }
             UnityEngine.Vector3 visualSize = worldSize;
 
@@ -359,25 +361,26 @@ namespace DalbeVel
 
             UnityEngine.CapsuleCollider trunkCapsule = slot.AddComponent<UnityEngine.CapsuleCollider>();
             trunkCapsule.direction = 1; // Y-axis
-            trunkCapsule.radius = radius * 0.5f;
+            trunkCapsule.radius = radius * 0.5f / UnityEngine.Mathf.Max(UnityEngine.Mathf.Abs(slotScale.x), UnityEngine.Mathf.Abs(slotScale.z));
+            float heightScale = UnityEngine.Mathf.Abs(slotScale.y);
             if (heightFraction >= 1f)
             {
                 // Keep the full mesh height.
-                trunkCapsule.height = UnityEngine.Mathf.Max(visualSize.y, radius);
+                trunkCapsule.height = UnityEngine.Mathf.Max(visualSize.y, radius) / heightScale;
                 trunkCapsule.center = center;
             }
             else
             {
                 // Trim height from the mesh's bottom up, keeping its bottom
                 // fixed at the original visual bottom.
-                float visualBottomY = meshBounds.min.y * slotScale.y;
+                float visualBottomY = meshBounds.min.y;
                 float fraction = UnityEngine.Mathf.Clamp01(heightFraction);
                 // With bounds min.y = 0, size.y = 10 and a fraction of 0.4, the height is 4 and
                 // the centre y is 2. A fraction of 0 or less clamps to 0, and the height then
                 // falls back to the radius value.
                 float trimmedHeight = UnityEngine.Mathf.Max(visualSize.y * fraction, radius);
-                trunkCapsule.height = trimmedHeight;
-                trunkCapsule.center = new UnityEngine.Vector3(center.x, visualBottomY + (trimmedHeight * 0.5f), center.z);
+                trunkCapsule.height = trimmedHeight / heightScale;
+                trunkCapsule.center = new UnityEngine.Vector3(center.x, visualBottomY + (trimmedHeight * 0.5f / heightScale), center.z);
             }
         }
 
@@ -409,8 +412,8 @@ namespace DalbeVel
             if ((UnityEngine.Object)slotRenderer != (UnityEngine.Object)null)
                 slotRenderer.sharedMaterials = sourceRenderer.sharedMaterials;
 
-            // The slot's scale is replaced before the capsule is sized, and the capsule sizes
-            // below multiply by the same scale.
+            // The slot's scale is replaced before the capsule is sized. The sizes below are
+            // measured with the same scale and divided back by it, since the slot applies it.
             slot.transform.localScale = sourceFilter.transform.localScale;
 
             // Resize the slot's capsule along the new mesh's longest axis and
@@ -435,11 +438,11 @@ namespace DalbeVel
                 float crossB = worldSize[(longAxis + 2) % 3];
                 float radius = UnityEngine.Mathf.Max(0.05f, UnityEngine.Mathf.Min(crossA, crossB) * 0.5f);
                 slotCapsule.direction = longAxis;
-                slotCapsule.radius = radius;
+                slotCapsule.radius = radius / UnityEngine.Mathf.Max(UnityEngine.Mathf.Abs(scale[(longAxis + 1) % 3]), UnityEngine.Mathf.Abs(scale[(longAxis + 2) % 3]));
                 // The height is kept at least one diameter. The radius floor of 0.05 keeps a flat
                 // mesh from producing a zero-width capsule.
-                slotCapsule.height = UnityEngine.Mathf.Max(length, radius * 2f);
-                slotCapsule.center = UnityEngine.Vector3.Scale(bounds.center, scale);
+                slotCapsule.height = UnityEngine.Mathf.Max(length, radius * 2f) / UnityEngine.Mathf.Abs(scale[longAxis]);
+                slotCapsule.center = bounds.center;
 
                 TreeLog treeLog = root.GetComponent<TreeLog>();
                 // Sub-log points move only when the root has a TreeLog with at least one point.
@@ -448,8 +451,10 @@ namespace DalbeVel
                     treeLog.m_subLogPoints != null &&
                     treeLog.m_subLogPoints.Length > 0)
                 {
+                    // The step along the long axis is divided by the slot's scale, which
+                    // TransformPoint below applies again, so the spread keeps the world length.
                     UnityEngine.Vector3 axis = UnityEngine.Vector3.zero;
-                    axis[longAxis] = 1f;
+                    axis[longAxis] = 1f / scale[longAxis];
                     UnityEngine.Transform[] subPoints = treeLog.m_subLogPoints;
                     int count = subPoints.Length;
                     for (int i = 0; i < count; i++)
@@ -475,14 +480,14 @@ namespace DalbeVel
         private static Piece.PieceCategory GetForcedCategory(string prefabName, Piece.PieceCategory fallback)
         {
             // The sets are checked in this order, so a name in several sets takes the first match.
-            // Names in none of them get Misc.
+            // Names in none of them keep the fallback.
             if (VegetationPrefabNames.Contains(prefabName))
                 return Piece.PieceCategory.BuildingWorkbench;
             if (HeavyBuildPrefabNames.Contains(prefabName))
                 return Piece.PieceCategory.BuildingStonecutter;
             if (FurniturePrefabNames.Contains(prefabName))
                 return Piece.PieceCategory.Furniture;
-            return Piece.PieceCategory.Misc;
+            return fallback;
         }
 
         // Heavy builds get the configured destroyed VFX/SFX and an extra build

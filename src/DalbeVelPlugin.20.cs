@@ -26,7 +26,7 @@ namespace DalbeVel
 
             Texture2D texture = new Texture2D(32, 32, TextureFormat.RGBA32, false);
             Color transparent = new Color(0f, 0f, 0f, 0f);
-            Color pale = new Color(0.85f, BigPotExtraScale, 0.95f, 1f);
+            Color pale = new Color(0.85f, 0.9f, 0.95f, 1f);
 
             for (int y = 0; y < 32; y++)
             {

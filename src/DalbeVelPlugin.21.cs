@@ -138,7 +138,7 @@ namespace DalbeVel
         /// </summary>
         private static void EncapsulateRendererBoundsInLocal(GameObject root, Renderer renderer, ref Bounds localBounds, ref bool found)
         {
-            Bounds bounds = renderer.bounds;
+            Bounds bounds = GetRendererWorldBounds(renderer);
             for (int xIndex = 0; xIndex < 2; xIndex++)
             {
                 for (int yIndex = 0; yIndex < 2; yIndex++)

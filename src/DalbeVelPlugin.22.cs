@@ -688,7 +688,7 @@ namespace DalbeVel
                     // saturation 0.65 this gives 0.35 / 0.7 = 0.5. The 0.01 floor avoids dividing
                     // by zero when the minimum is 1.
                     float amount = Mathf.Clamp01((saturation - minimumSaturation) / Mathf.Max(0.01f, 1f - minimumSaturation));
-                    amount = Mathf.Lerp(0.45f, BigPotExtraScale, amount);
+                    amount = Mathf.Lerp(0.45f, 0.9f, amount);
                     // Follows the pixel's own brightness: value 0.5 gives a multiplier of 0.9, and
                     // value 1 gives 1.08.
                     Color replacement = stainColor * Mathf.Lerp(0.72f, 1.08f, value);

@@ -262,7 +262,7 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 	/// </summary>
 	private static readonly Dictionary<string, Vector3> Rope26VisualOffsetByPrefab = new Dictionary<string, Vector3>(StringComparer.OrdinalIgnoreCase)
 	{
-		["Mivorio_Rope_Short_v1"] = new Vector3(0f, BigPotExtraScale, 0f),
+		["Mivorio_Rope_Short_v1"] = new Vector3(0f, 0.9f, 0f),
 		["Mivorio_Rope_Short_26_v2"] = new Vector3(0f, -0.9f, 0f),
 		["Mivorio_Rope_Short_26_v1"] = new Vector3(0f, -0.8f, 0f),
 		["Mivorio_Rope_26_v2"] = new Vector3(0f, -0.1f, 0f),

@@ -486,7 +486,7 @@ namespace DalbeVel
 
                 if (isWoodRod)
                 {
-                    Bounds beamBounds = renderer.bounds;
+                    Bounds beamBounds = GetRendererWorldBounds(renderer);
                     // A beam counts as a horizontal rail unless its height is strictly its largest
                     // extent. A 1.0 x 0.1 x 0.1 beam is a rail, while 0.1 x 1.0 x 0.1 is an
                     // upright. Of the rails, the one with the lowest bottom wins, and on a tie the
@@ -546,7 +546,7 @@ namespace DalbeVel
 
         private static void ConfigureVentanasSillSurface(GameObject colliderParent, Renderer sillRenderer)
         {
-            Bounds sillBounds = sillRenderer.bounds;
+            Bounds sillBounds = GetRendererWorldBounds(sillRenderer);
             Vector3 min = sillBounds.min;
             Vector3 max = sillBounds.max;
             bool hasLocalBounds = false;

@@ -334,12 +334,12 @@ namespace DalbeVel
                 else if (string.Equals(prefabName, "OfficeDesk_mivorio", StringComparison.OrdinalIgnoreCase))
                 {
                     // Slab thickness is 18% of the height, capped at 0.16, and the slab is
-                    // anchored at the bottom of the bounds. Example: height 0.8 gives 0.144, while
+                    // anchored at the top of the bounds. Example: height 0.8 gives 0.144, while
                     // height 1.2 hits the 0.16 cap.
                     float tabletopThickness = Mathf.Min(0.16f, localBounds.size.y * 0.18f);
                     collider.center = new Vector3(
                         localBounds.center.x,
-                        localBounds.min.y + tabletopThickness * 0.5f,
+                        localBounds.max.y - tabletopThickness * 0.5f,
                         localBounds.center.z
                     );
                     collider.size = new Vector3(localBounds.size.x * 0.92f, tabletopThickness, localBounds.size.z * 0.88f);
@@ -474,15 +474,15 @@ namespace DalbeVel
                                 // local space only while the prefab and its container sit at the
                                 // world origin with no rotation or scale. If no child name
                                 // matches, the first box keeps the size AddComponent gave it.
-                                collider.center = r.bounds.center;
-                                collider.size = r.bounds.size;
+                                collider.center = GetRendererWorldBounds(r).center;
+                                collider.size = GetRendererWorldBounds(r).size;
                                 firstObjectCollider = false;
                             }
                             else
                             {
                                 BoxCollider diamon = runtimePrefab.AddComponent<BoxCollider>();
-                                diamon.center = r.bounds.center;
-                                diamon.size = r.bounds.size;
+                                diamon.center = GetRendererWorldBounds(r).center;
+                                diamon.size = GetRendererWorldBounds(r).size;
                                 diamon.isTrigger = false;
                             }
                         }

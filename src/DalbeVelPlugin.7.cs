@@ -331,7 +331,7 @@ namespace DalbeVel
             // Two side posts and a top block.
             const float sideGapFraction = 0.22f;
             const float doorHeightFraction = 0.64f;
-            float wallDepth = Mathf.Max(0.18f, bounds.size.z * BigPotExtraScale);
+            float wallDepth = Mathf.Max(0.18f, bounds.size.z * 0.9f);
             // For bounds 3 wide and 4 high, the side posts are 0.66 wide and 2.56 high, and the
             // top block is 1.44 high across the full width. That leaves a 1.68 wide opening. The
             // 0.10 minimums keep tiny models from getting zero-size boxes.
@@ -372,7 +372,7 @@ namespace DalbeVel
             for (int i = 0; i < renderers.Length; ++i)
             {
                 Renderer renderer = renderers[i];
-                if (renderer == null || !renderer.enabled || renderer.bounds.size.sqrMagnitude <= 0.00000001f) continue;
+                if (renderer == null || !renderer.enabled || GetRendererWorldBounds(renderer).size.sqrMagnitude <= 0.00000001f) continue;
                 bool any = false;
                 Bounds local = new Bounds(Vector3.zero, Vector3.zero);
                 EncapsulateRendererBoundsInLocal(colliderParent, renderer, ref local, ref any);

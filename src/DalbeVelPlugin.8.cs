@@ -21,8 +21,8 @@ namespace DalbeVel
                 // Unreadable or missing meshes give no vertex data, so the whole renderer's bounds
                 // are used as one box.
                 UnityEngine.BoxCollider fallbackCollider = colliderParent.AddComponent<UnityEngine.BoxCollider>();
-                fallbackCollider.center = colliderParent.transform.InverseTransformPoint(renderer.bounds.center);
-                fallbackCollider.size = renderer.bounds.size;
+                fallbackCollider.center = colliderParent.transform.InverseTransformPoint(GetRendererWorldBounds(renderer).center);
+                fallbackCollider.size = GetRendererWorldBounds(renderer).size;
                 fallbackCollider.isTrigger = isTrigger;
                 return;
             }
@@ -88,8 +88,8 @@ namespace DalbeVel
             if (sourceMesh == null || !sourceMesh.isReadable || segments <= 1)
             {
                 UnityEngine.BoxCollider fallbackCollider = colliderParent.AddComponent<UnityEngine.BoxCollider>();
-                fallbackCollider.center = colliderParent.transform.InverseTransformPoint(renderer.bounds.center);
-                fallbackCollider.size = renderer.bounds.size;
+                fallbackCollider.center = colliderParent.transform.InverseTransformPoint(GetRendererWorldBounds(renderer).center);
+                fallbackCollider.size = GetRendererWorldBounds(renderer).size;
                 fallbackCollider.isTrigger = false;
                 return;
             }
@@ -102,7 +102,7 @@ namespace DalbeVel
                 worldVertices[i] = meshTransform.TransformPoint(vertices[i]);
             }
 
-            UnityEngine.Bounds bounds = renderer.bounds;
+            UnityEngine.Bounds bounds = GetRendererWorldBounds(renderer);
             // The axis is the direction of the world bounds diagonal, from min toward max. A size
             // of (2, 0.5, 0.5) gives about (0.94, 0.24, 0.24). The 0.0001 threshold avoids
             // normalising a near-zero vector.
@@ -174,8 +174,8 @@ namespace DalbeVel
             if (sourceMesh == null || !sourceMesh.isReadable || segments < 2)
             {
                 UnityEngine.BoxCollider fallbackCollider = colliderParent.AddComponent<UnityEngine.BoxCollider>();
-                fallbackCollider.center = colliderParent.transform.InverseTransformPoint(renderer.bounds.center);
-                fallbackCollider.size = renderer.bounds.size;
+                fallbackCollider.center = colliderParent.transform.InverseTransformPoint(GetRendererWorldBounds(renderer).center);
+                fallbackCollider.size = GetRendererWorldBounds(renderer).size;
                 fallbackCollider.isTrigger = false;
                 return;
             }

@@ -238,8 +238,10 @@ namespace UnityEngine
 
         internal virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
 
-        /// <summary>World-space box around the mesh (a point at the position when there is none).</summary>
-        public Bounds bounds => Geometry.WorldBounds(transform, BoundsMesh?.bounds ?? new Bounds(Vector3.zero, Vector3.zero));
+        /// <summary>World-space box around the mesh (a point at the position when there is none); as in the
+        /// engine, an empty box at the origin while the object is inactive in the hierarchy.</summary>
+        public Bounds bounds => !gameObject.activeInHierarchy ? new Bounds(Vector3.zero, Vector3.zero)
+            : Geometry.WorldBounds(transform, BoundsMesh?.bounds ?? new Bounds(Vector3.zero, Vector3.zero));
     }
 
     public sealed class MeshRenderer : Renderer { }

@@ -274,5 +274,22 @@ namespace DalbeVel.Tests
             Assert.Equal("Wood:3,Stone:2", Costs(made.m_resources));
             Assert.Equal("piece_workbench", made.m_repairStation.name);
         }
+
+        /// <summary>A window pane's packaged bump map is normal data: it goes onto a copy of the material as a linear texture.</summary>
+        [Fact]
+        public void PackagedBumpMapIsLinear()
+        {
+            BaseUnityPlugin plugin = Host.LoadPlugin();
+            GameObject pane = new GameObject("Cube");
+            Material glass = new Material(Shader.Find("Standard")) { name = "glass" };
+            glass.SetTexture("_BumpMap", null);
+            pane.AddComponent<MeshRenderer>().sharedMaterial = glass;
+
+            Host.Call(plugin, "ApplyExternalBumpMapOnce", pane, "Cristal_BumpMap.png", "Mivorio_VentanasGlassBump");
+
+            Material copy = pane.GetComponent<MeshRenderer>().sharedMaterial;
+            Assert.Equal("glass_Mivorio_VentanasGlassBump", copy.name);
+            Assert.False(copy.GetTexture("_BumpMap").isDataSRGB);
+        }
     }
 }

@@ -59,6 +59,25 @@ namespace DalbeVel.Tests
                 Assert.NotNull(prefab.GetComponent<ZNetView>());
                 Assert.NotEmpty(prefab.GetComponentsInChildren<Collider>(true));
             }
+            // These boxes are measured while the prefab sits under the inactive container.
+            foreach (string name in new[] { "Mivorio_Sofa_Victorian_Left", "Mivorio_Table_Feasting" })
+            {
+                Assert.NotEqual(Vector3.zero, pieces.Single(prefab => prefab.name == name).GetComponent<BoxCollider>().size);
+            }
+        }
+
+        /// <summary>The office desk's box is the tabletop slab: it sits at the top of the model.</summary>
+        [Fact]
+        public void OfficeDeskSlabSitsAtTheTopOfItsModel()
+        {
+            BaseUnityPlugin plugin = Host.Start();
+            Host.Call(plugin, "CreateRuntimePieceFromBundle", Host.Field(plugin, "_recuperacionBundle"), "Mivorio_Coffin_1_Model", "OfficeDesk_mivorio",
+                "Office Desk", "A desk.", Piece.PieceCategory.Furniture, null, "Mivorio_DecorTemplate_Wood");
+            GameObject desk = ((IEnumerable)Host.Field(plugin, "_piecePrefabs")).Cast<GameObject>().Single(prefab => prefab.name == "OfficeDesk_mivorio");
+            BoxCollider slab = desk.GetComponents<BoxCollider>().Single();
+            Bounds model = (Bounds)Host.Call(plugin.GetType(), "CalculateRendererBounds", desk.transform.Find("Mivorio_Coffin_1_Visual").gameObject);
+            Assert.True(model.size.y > slab.size.y);
+            Assert.Equal(model.max.y, slab.center.y + slab.size.y * 0.5f, 3);
         }
     }
 }

@@ -49,6 +49,50 @@ namespace DalbeVel.Tests
                 Assert.Equal(sapling == "Mivorio_Willow_Tree_Sappling_2", plant.m_minScale == 1.4f && plant.m_maxScale == 1.4f);
             }
             Assert.Equal(10, MoltenTable().Count(p => p.name.StartsWith("Mivorio_Jungle_Foliage_")));
+            // The palm's half log is shortened with its mesh, its capsule with it: half the full log's length.
+            Assert.Equal(0.5f, CapsuleLength(Host.Prefab("Mivorio_Palm_Log_Half").transform.Find("log").GetComponent<CapsuleCollider>())
+                / CapsuleLength(Host.Prefab("Mivorio_Palm_Log").transform.Find("log").GetComponent<CapsuleCollider>()), 3);
+        }
+
+        private static float CapsuleLength(CapsuleCollider capsule) => capsule.height * Mathf.Abs(capsule.transform.lossyScale[capsule.direction]);
+
+        private static GameObject MeshChild(GameObject parent, string name, Bounds meshBounds, float scale)
+        {
+            GameObject child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            child.transform.localScale = Vector3.one * scale;
+            child.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = meshBounds };
+            child.AddComponent<MeshRenderer>();
+            return child;
+        }
+
+        /// <summary>On a slot that carries a scale, a swapped log's capsule and sub-log points and a trunk's capsule
+        /// keep the model's world size: the slot's scale is applied once.</summary>
+        [Fact]
+        public void TreeCapsulesKeepTheModelsWorldSizeOnAScaledSlot()
+        {
+            BaseUnityPlugin plugin = Host.LoadPlugin();
+            GameObject logModel = new GameObject("LogModel");
+            MeshChild(logModel, "Mesh", new Bounds(Vector3.zero, new Vector3(2f, 0.4f, 0.4f)), 2f);
+            GameObject log = new GameObject("TreeLogRoot");
+            GameObject logSlot = MeshChild(log, "log", new Bounds(Vector3.zero, Vector3.one), 1f);
+            CapsuleCollider logCapsule = logSlot.AddComponent<CapsuleCollider>();
+            Transform[] points = Enumerable.Range(0, 3).Select(i => new GameObject("point").transform).ToArray();
+            log.AddComponent<TreeLog>().m_subLogPoints = points;
+
+            Host.Call(plugin, "SwapTreeLogMeshChild", log, "log", logModel);
+            Assert.Equal(0, logCapsule.direction);
+            Assert.Equal(4f, CapsuleLength(logCapsule), 3);
+            Assert.Equal(0.4f, logCapsule.radius * 2f, 3);
+            Assert.Equal(new[] { -1f, 0f, 1f }, points.Select(p => (float)Math.Round(p.position.x, 3)));
+
+            GameObject tree = new GameObject("Tree");
+            GameObject trunk = MeshChild(tree, "trunk", new Bounds(new Vector3(0f, 5f, 0f), new Vector3(2f, 10f, 2f)), 2f);
+            Host.Call(plugin, "ApplyTrunkOnlyTreeCollider", tree, "trunk", new GameObject("TreeModel"), 0.25f, 1f);
+            CapsuleCollider trunkCapsule = trunk.GetComponent<CapsuleCollider>();
+            Assert.Equal(20f, CapsuleLength(trunkCapsule), 3);
+            Assert.Equal(0.5f, trunkCapsule.radius * 2f, 3);
+            Assert.Equal(10f, trunk.transform.TransformPoint(trunkCapsule.center).y, 3);
         }
 
         /// <summary>Job 6: the Hildir sofas (sittable) and table, and the Dvergr crate made from dvergrprops_crate,
