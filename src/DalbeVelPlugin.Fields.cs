@@ -29,7 +29,7 @@ namespace DalbeVel
         private readonly HashSet<int> _groundedSkeletonPrefabs = new HashSet<int>();
         private readonly HashSet<int> _configuredStatueMaterials = new HashSet<int>();
         private readonly HashSet<int> _configuredFaceMaterials = new HashSet<int>();
-        private readonly Dictionary<string, Sprite> _requestedPieceIconOverrides = new Dictionary<string, Sprite>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Sprite> _pieceIconOverrides = new Dictionary<string, Sprite>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, GameObject> _scaledEffectPrefabCache = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
     }
 }

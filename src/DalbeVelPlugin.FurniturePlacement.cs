@@ -151,7 +151,7 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
     /// Order matters throughout. Each placement helper clears all restrictions before setting its
     /// own flags, and later steps work on snap points or pivots set by earlier ones.
     /// </summary>
-    private void ConfigureRequestedFurnitureFunctionality()
+    private void ConfigureFurnitureFunctionality()
     {
         ConfigureCenteredDirectPlacement(FindLoadedPrefab("Mivorio_Iron_Bell"));
         ConfigureCenteredDirectPlacement(FindLoadedPrefab("Mivorio_Wooden_Cage_Small"));
@@ -266,7 +266,7 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
         ConfigureSingleSeatFromTemplate("Mivorio_Stone_Throne", "piece_throne02", 0f, 0f, 0f, false);
         ConfigureFinalHayBaleHitbox("Mivorio_HayBale_Detailed");
         ConfigureFinalHayBaleHitbox("Mivorio_HayBale_Simple");
-        foreach (string prefabName in RequestedNaturalSupportPrefabNames)
+        foreach (string prefabName in NaturalSupportPrefabNames)
         {
             ConfigureNaturalSupportSurface(prefabName);
         }

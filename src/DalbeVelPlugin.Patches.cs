@@ -77,7 +77,7 @@ namespace DalbeVel
             }
         }
 
-        private sealed class RequestedEffectProfile
+        private sealed class EffectProfile
         {
             public readonly string[] BuildSfx;
             public readonly string[] DestroySfx;
@@ -85,10 +85,10 @@ namespace DalbeVel
             /// <summary>
             /// This overload wraps each sound name in a one-element array.
             /// </summary>
-            public RequestedEffectProfile(string buildSfx, string destroySfx)
+            public EffectProfile(string buildSfx, string destroySfx)
                 : this(new[] { buildSfx }, new[] { destroySfx }) { }
 
-            public RequestedEffectProfile(string[] buildSfx, string[] destroySfx)
+            public EffectProfile(string[] buildSfx, string[] destroySfx)
             {
                 BuildSfx = buildSfx;
                 DestroySfx = destroySfx;

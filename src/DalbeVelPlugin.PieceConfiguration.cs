@@ -334,12 +334,12 @@ namespace DalbeVel
             }
         }
 
-        private void ApplyRequestedPieceIconOverrides()
+        private void ApplyPieceIconOverrides()
         {
             string pluginFolder = Path.GetDirectoryName(Info.Location);
             int updated = 0;
 
-            foreach (KeyValuePair<string, string> entry in RequestedPieceIconFileNames)
+            foreach (KeyValuePair<string, string> entry in PieceIconFileNames)
             {
                 GameObject prefab = FindLoadedPrefab(entry.Key) ?? FindZNetPrefab(entry.Key);
                 Piece piece = prefab == null ? null : prefab.GetComponent<Piece>();
@@ -352,12 +352,12 @@ namespace DalbeVel
                 Sprite requestedIcon;
                 // A cached icon is reused. A failed load is not cached, so it is tried again on
                 // the next call.
-                if (!_requestedPieceIconOverrides.TryGetValue(entry.Key, out requestedIcon) || requestedIcon == null)
+                if (!_pieceIconOverrides.TryGetValue(entry.Key, out requestedIcon) || requestedIcon == null)
                 {
                     requestedIcon = LoadRuntimeIcon(pluginFolder, entry.Value, entry.Key + "_Icon", piece.m_icon);
                     if (requestedIcon != null)
                     {
-                        _requestedPieceIconOverrides[entry.Key] = requestedIcon;
+                        _pieceIconOverrides[entry.Key] = requestedIcon;
                     }
                 }
 
@@ -683,14 +683,14 @@ namespace DalbeVel
                 ConfigureHeavyBuildDestroyedEffects(prefab);
                 ConfigureHeavyBuildStructuralSupport(prefab);
                 ConfigureVanillaReferenceEffects(prefab);
-                ConfigureRequestedRuntimeEffects(prefab);
+                ConfigureRuntimeEffects(prefab);
 
                 string requestedRequirements;
-                // Requirements priority: the requested list wins, then the decorative default
+                // Requirements priority: the RequirementsByPrefab entry wins, then the decorative default
                 // (only when the config entry is blank), then the config entry. A tuning list
                 // below then overrides all three. A null parse leaves m_resources as it was, so
                 // one piece can add to requirementsChanged twice.
-                if (RequestedRequirementsByPrefab.TryGetValue(prefab.name, out requestedRequirements))
+                if (RequirementsByPrefab.TryGetValue(prefab.name, out requestedRequirements))
                 {
                     Piece.Requirement[] parsed = ParseRequirements(requestedRequirements);
                     if (parsed != null)
@@ -706,8 +706,8 @@ namespace DalbeVel
                 }
                 else if (IsRuntimeDecorativePiece(prefab.name) && string.IsNullOrWhiteSpace(binding.Requirements.Value))
                 {
-                    // If an older DalbeVel.cfg was generated before this request, its blank
-                    // Requirements entry would otherwise override the intended recipe forever.
+                    // If an older DalbeVel.cfg holds a blank Requirements entry, that
+                    // entry would otherwise override the intended recipe forever.
                     Piece.Requirement[] parsed = ParseRequirements(GetRuntimeDecorativeRequirements(prefab.name));
                     if (parsed != null)
                     {
@@ -838,7 +838,7 @@ namespace DalbeVel
                 GameObject vanillaGlassSource = FindZNetPrefab("crystal_wall_1x1");
                 if (windowWear != null && vanillaGlassSource != null)
                 {
-                    EffectList glassCrackEffect = CreateRequestedEffectList(new string[] { "sfx_wood_destroyed" });
+                    EffectList glassCrackEffect = CreateEffectList(new string[] { "sfx_wood_destroyed" });
                     EffectList vanillaDestroyedEffect = GetDestroyedEffect(vanillaGlassSource);
                     EffectList combinedDestroyEffect = CreateMixedDestroyedEffect(glassCrackEffect, vanillaDestroyedEffect);
                     // An empty combined list leaves the window's current destroy effect in place.
@@ -888,7 +888,7 @@ namespace DalbeVel
             }
 
             // Runs for every prefab, whichever branch above applied.
-            ConfigureRequestedVisualMaterials(prefab);
+            ConfigureVisualMaterials(prefab);
             if (string.Equals(prefab.name, "Mivorio_CrystalUnorevia", StringComparison.OrdinalIgnoreCase))
             {
                 RemoveCrystalUnoreviaEffects(prefab);

@@ -688,9 +688,9 @@ namespace DalbeVel
                 FixJungleFoliageMaterials();
                 ConfigurePotMaterials();
                 ConfigureNatureGroundOnlyPlacement();
-                ApplyRequestedPieceIconOverrides();
+                ApplyPieceIconOverrides();
                 ConfigurePieces();
-                ConfigureRequestedFurnitureFunctionality();
+                ConfigureFurnitureFunctionality();
                 ConfigureRugs();
                 ApplyNoAutoFragments();
                 ConfigureRecuperacionDestroyEffects();

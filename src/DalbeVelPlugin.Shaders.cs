@@ -956,7 +956,7 @@ namespace DalbeVel
                     FixAllLoadedMaterials();
                     SetupMivorioMoltenHammer();
                     ConfigurePieces();
-                    ConfigureRequestedFurnitureFunctionality();
+                    ConfigureFurnitureFunctionality();
                     RemoveExcludedPiecesFromTables();
                     ApplyCustomPieceOrder();
                     RefreshAvailablePieces(Player.m_localPlayer);

@@ -5,7 +5,6 @@ using BepInEx;
 using HarmonyLib;
 using System.Linq;
 using UnityEngine;
-using Unity;
 using UnityEngine.Rendering;
 
 namespace DalbeVel;

@@ -83,7 +83,7 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 	/// These six come last in _customOrderMisc and have fixed display names in
 	/// ForcedPieceDisplayNames.
 	/// </summary>
-	private static readonly Dictionary<string, string> RequestedPieceIconFileNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+	private static readonly Dictionary<string, string> PieceIconFileNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
 	{
 		["Mivorio_Catel_1"] = "Mivorio_Catel_1.png",
 		["Mivorio_Catel_2"] = "Mivorio_Catel_2.png",
@@ -322,7 +322,7 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 	/// Mivorio_Timber_Knee, Mivorio_DragonHead and Mivorio_WoodPole_WhitRope also have
 	/// PieceTuningOverrides entries.
 	/// </summary>
-	private static readonly string[] RequestedNaturalSupportPrefabNames = new string[31]
+	private static readonly string[] NaturalSupportPrefabNames = new string[31]
 	{
 		"Mivorio_BoxWithRope_1", "Mivorio_BoxWithRope_2", "Mivorio_BoxWithRope_3", "Mivorio_Coffin_Broken", "Mivorio_Clutter_1", "Mivorio_Clutter_2", "Mivorio_Clutter_3", "Mivorio_Iron_Bell", "Mivorio_Hanging_Float", "Mivorio_Rope_Horizontal",
 		"Mivorio_Rope_Vertical", "Mivorio_Timber_Knee", "Mivorio_DragonHead", "Mivorio_WoodPole_WhitRope", "Mivorio_Wooden_Cage_Big", "Mivorio_Wooden_Cage_Medium", "Mivorio_Wooden_Cage_Small", "Mivorio_Bench_Ornate", "Mivorio_DvergrCrate", "Mivorio_FeedingTrough",
@@ -364,7 +364,7 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
 	/// initializers a repeated key overwrites silently instead of throwing, so the last entry for a
 	/// prefab wins.
 	/// </summary>
-	private static readonly Dictionary<string, string> RequestedRequirementsByPrefab = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+	private static readonly Dictionary<string, string> RequirementsByPrefab = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
 	{
 		["Mivorio_Jungle_Foliage_1"] = "Wood:1",
 		["Mivorio_Jungle_Foliage_2"] = "Wood:1",

@@ -262,7 +262,7 @@ namespace DalbeVel
         /// Exactly one branch runs per prefab, matched by the full name with case ignored. Prefabs
         /// not listed here are left unchanged.
         /// </summary>
-        private void ConfigureRequestedVisualMaterials(GameObject prefab)
+        private void ConfigureVisualMaterials(GameObject prefab)
         {
             string name = prefab.name;
             if (string.Equals(name, "Mivorio_Wooden_ShortCrate", StringComparison.OrdinalIgnoreCase))

@@ -578,11 +578,11 @@ namespace DalbeVel
                     $"(material={wearNTear.m_materialType}, noSupportWear=false) to {prefab.name}.");
         }
 
-        private void ConfigureRequestedRuntimeEffects(UnityEngine.GameObject prefab)
+        private void ConfigureRuntimeEffects(UnityEngine.GameObject prefab)
         {
             if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
                 return;
-            if (!RequestedEffectProfilesByPrefab.TryGetValue(prefab.name, out RequestedEffectProfile profile))
+            if (!EffectProfilesByPrefab.TryGetValue(prefab.name, out EffectProfile profile))
                 return;
 
             Piece piece = prefab.GetComponent<Piece>();
@@ -593,7 +593,7 @@ namespace DalbeVel
                 var buildPrefabNames = new List<string> { "vfx_Place_chest" };
                 if (profile.BuildSfx != null)
                     buildPrefabNames.AddRange(profile.BuildSfx);
-                piece.m_placeEffect = CreateRequestedEffectList(buildPrefabNames.ToArray());
+                piece.m_placeEffect = CreateEffectList(buildPrefabNames.ToArray());
             }
 
             WearNTear wearNTear = prefab.GetComponent<WearNTear>();
@@ -606,11 +606,11 @@ namespace DalbeVel
                     destroyPrefabNames.AddRange(profile.DestroySfx);
                 if (AdditionalMetalBlockedDestroySoundPrefabs.Contains(prefab.name))
                     destroyPrefabNames.Add("sfx_metal_blocked");
-                wearNTear.m_destroyedEffect = CreateRequestedEffectList(destroyPrefabNames.ToArray());
+                wearNTear.m_destroyedEffect = CreateEffectList(destroyPrefabNames.ToArray());
             }
         }
 
-        private EffectList CreateRequestedEffectList(params string[] prefabNames)
+        private EffectList CreateEffectList(params string[] prefabNames)
         {
             var effects = new List<EffectList.EffectData>();
             // Names that do not resolve are skipped, so the list can be empty but is never null.

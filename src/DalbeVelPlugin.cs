@@ -46,7 +46,7 @@ namespace DalbeVel
         /// scale.
         /// </summary>
         private const float BigPotPushFactor = 0.5f;
-        private static readonly Dictionary<string, RequestedEffectProfile> RequestedEffectProfilesByPrefab = CreateRequestedEffectProfiles();
+        private static readonly Dictionary<string, EffectProfile> EffectProfilesByPrefab = CreateEffectProfiles();
         /// <summary>
         /// Null until Awake assigns them.
         /// </summary>
@@ -250,18 +250,18 @@ namespace DalbeVel
         /// the last profile written without any error. The order of the blocks below therefore
         /// decides which profile wins, not the first mention.
         /// </summary>
-        private static Dictionary<string, RequestedEffectProfile> CreateRequestedEffectProfiles()
+        private static Dictionary<string, EffectProfile> CreateEffectProfiles()
         {
-            var profiles = new Dictionary<string, RequestedEffectProfile>(StringComparer.OrdinalIgnoreCase);
+            var profiles = new Dictionary<string, EffectProfile>(StringComparer.OrdinalIgnoreCase);
 
-            AddRequestedEffectProfiles(profiles, new[]
+            AddEffectProfiles(profiles, new[]
             {
                 "Mivorio_WheatSack", "Mivorio_Wooden_ShortCrate", "Mivorio_BookAndQuill", "Mivorio_Wooden_Ladles", "Mivorio_HayBale_Detailed", "Mivorio_HayBale_Simple",
                 "Mivorio_Web_Horizontal", "Mivorio_Web_Vertical", "Mivorio_Web_Tunnel", "Mivorio_CrystalUnorevia", "Mivorio_Painting_Meadows", "Mivorio_Painting_BlackForest",
                 "Mivorio_Painting_Swamp", "Mivorio_Painting_Mountain", "Mivorio_Painting_Plains", "Mivorio_Painting_Mistland", "Mivorio_Painting_Ashland", "Mivorio_Painting_Ocean"
             }, "sfx_build_hammer_default", "sfx_wood_destroyed");
 
-            AddRequestedEffectProfiles(profiles, new[]
+            AddEffectProfiles(profiles, new[]
             {
                 "Mivorio_Table_Feasting", "Mivorio_Sofa_Victorian_Left", "Mivorio_Bench_Ornate", "Mivorio_Table_Nouveau", "Mivorio_Chair_Nouveau", "Mivorio_WoodenBucket_1",
                 "Mivorio_FeedingTrough", "Mivorio_Chair_Viking", "Mivorio_Wardrobe_1", "Mivorio_Wooden_Stool", "Mivorio_BreweryBarrel", "Mivorio_WoodenBucket_2",
@@ -270,25 +270,25 @@ namespace DalbeVel
                 "Mivorio_WoodenCross", "Mivorio_WoodenBoxes", "Mivorio_Wooden_Dresser"
             }, "sfx_build_hammer_wood", "sfx_wood_destroyed");
 
-            AddRequestedEffectProfiles(profiles, new[] { "Mivorio_FryingPan", "Mivorio_OwlStatue_Bronze" }, "sfx_build_hammer_metal", "sfx_metal_destroyed");
+            AddEffectProfiles(profiles, new[] { "Mivorio_FryingPan", "Mivorio_OwlStatue_Bronze" }, "sfx_build_hammer_metal", "sfx_metal_destroyed");
 
             // A single profile with the default build sound and "sfx_metal_blocked" as the destroy
             // sound.
-            profiles["Mivorio_ShipCannon"] = new RequestedEffectProfile("sfx_build_hammer_default", "sfx_metal_blocked");
+            profiles["Mivorio_ShipCannon"] = new EffectProfile("sfx_build_hammer_default", "sfx_metal_blocked");
 
             // These prefabs get a build sound and a null destroy list.
             foreach (string prefabName in new[] { "Mivorio_Vase", "Mivorio_Alcohol_BoxSet", "Mivorio_Alcohol", "Mivorio_Alcohol_Whiskey", "Mivorio_Alcohol_Bourbon", "Mivorio_Alcohol_CuresAll", "Mivorio_Alcohol_Cherry_Brandy" })
             {
-                profiles[prefabName] = new RequestedEffectProfile(new[] { "sfx_build_hammer_default" }, null);
+                profiles[prefabName] = new EffectProfile(new[] { "sfx_build_hammer_default" }, null);
             }
 
             // The reverse case: a null build list and a single destroy sound.
-            profiles["Mivorio_Chandelier_Iron"] = new RequestedEffectProfile(null, new[] { "sfx_metal_blocked" });
-            profiles["Mivorio_Chandelier_Bronze"] = new RequestedEffectProfile(null, new[] { "sfx_metal_blocked" });
-            profiles["Mivorio_Hanging_FishingNet"] = new RequestedEffectProfile("sfx_build_hammer_wood", "sfx_wood_destroyed");
-            profiles["Mivorio_Fishing_Tramp"] = new RequestedEffectProfile(new[] { "sfx_build_hammer_wood" }, null);
+            profiles["Mivorio_Chandelier_Iron"] = new EffectProfile(null, new[] { "sfx_metal_blocked" });
+            profiles["Mivorio_Chandelier_Bronze"] = new EffectProfile(null, new[] { "sfx_metal_blocked" });
+            profiles["Mivorio_Hanging_FishingNet"] = new EffectProfile("sfx_build_hammer_wood", "sfx_wood_destroyed");
+            profiles["Mivorio_Fishing_Tramp"] = new EffectProfile(new[] { "sfx_build_hammer_wood" }, null);
 
-            AddRequestedEffectProfiles(profiles, new[]
+            AddEffectProfiles(profiles, new[]
             {
                 "Mivorio_Clutter_1", "Mivorio_Clutter_2", "Mivorio_Clutter_3", "Mivorio_BoxWithRope_1", "Mivorio_BoxWithRope_2", "Mivorio_BoxWithRope_3",
                 "Mivorio_Tied_Sack_Small", "Mivorio_Tied_Sack_Big", "Mivorio_Wooden_Cage_Small", "Mivorio_Wooden_Cage_Medium", "Mivorio_Wooden_Cage_Big",
@@ -297,7 +297,7 @@ namespace DalbeVel
                 "Mivorio_Tethered_Rope_1", "Mivorio_Tethered_Rope_2", "Mivorio_Wooden_Ornate_BookCase"
             }, "sfx_build_hammer_wood", "sfx_wood_destroyed");
 
-            AddRequestedEffectProfiles(profiles, new[]
+            AddEffectProfiles(profiles, new[]
             {
                 "Mivorio_Books_1", "Mivorio_Books_2", "Mivorio_Books_3", "Mivorio_Books_4", "Mivorio_Books_5", "Mivorio_Scroll_1", "Mivorio_Scroll_2", "Mivorio_Scroll_3",
                 "Mivorio_Scroll_4", "Mivorio_OpenBook", "Mivorio_Catel_1", "Mivorio_Catel_2", "Mivorio_Catel_3", "Mivorio_Catel_4", "Mivorio_Catel_5", "Mivorio_Catel_6",
@@ -309,15 +309,15 @@ namespace DalbeVel
             }, "sfx_build_hammer_default", "sfx_wood_destroyed");
 
             // Uses the array overload so that both destroy sounds go into one profile.
-            AddRequestedEffectProfiles(profiles, new[] { "Mivorio_Cage_1", "Mivorio_Cage_2", "Mivorio_Iron_Bell" }, "sfx_build_hammer_metal", new[] { "sfx_metal_blocked", "sfx_metal_blocked_overlay" });
+            AddEffectProfiles(profiles, new[] { "Mivorio_Cage_1", "Mivorio_Cage_2", "Mivorio_Iron_Bell" }, "sfx_build_hammer_metal", new[] { "sfx_metal_blocked", "sfx_metal_blocked_overlay" });
 
             // Two build sounds and two destroy sounds in one profile, mixing the wood and metal
             // names.
-            profiles["Mivorio_Tethered_Chain"] = new RequestedEffectProfile(
+            profiles["Mivorio_Tethered_Chain"] = new EffectProfile(
                 new[] { "sfx_build_hammer_wood", "sfx_build_hammer_metal" },
                 new[] { "sfx_wood_destroyed", "sfx_metal_blocked" });
-            profiles["Mivorio_Hanging_Float"] = new RequestedEffectProfile("sfx_build_hammer_wood", "sfx_wood_destroyed");
-            profiles["Mivorio_MedievalBottle"] = new RequestedEffectProfile(new[] { "sfx_build_hammer_default" }, null);
+            profiles["Mivorio_Hanging_Float"] = new EffectProfile("sfx_build_hammer_wood", "sfx_wood_destroyed");
+            profiles["Mivorio_MedievalBottle"] = new EffectProfile(new[] { "sfx_build_hammer_default" }, null);
 
             return profiles;
         }
@@ -326,11 +326,11 @@ namespace DalbeVel
         /// Passes both names straight to the two-string constructor. Each listed prefab gets its
         /// own new profile object.
         /// </summary>
-        private static void AddRequestedEffectProfiles(Dictionary<string, RequestedEffectProfile> profiles, IEnumerable<string> prefabNames, string buildSfx, string destroySfx)
+        private static void AddEffectProfiles(Dictionary<string, EffectProfile> profiles, IEnumerable<string> prefabNames, string buildSfx, string destroySfx)
         {
             foreach (string prefabName in prefabNames)
             {
-                profiles[prefabName] = new RequestedEffectProfile(buildSfx, destroySfx);
+                profiles[prefabName] = new EffectProfile(buildSfx, destroySfx);
             }
         }
 
@@ -338,11 +338,11 @@ namespace DalbeVel
         /// Wraps buildSfx in a one-element array so that it can go to the array constructor
         /// together with several destroy sounds.
         /// </summary>
-        private static void AddRequestedEffectProfiles(Dictionary<string, RequestedEffectProfile> profiles, IEnumerable<string> prefabNames, string buildSfx, string[] destroySfx)
+        private static void AddEffectProfiles(Dictionary<string, EffectProfile> profiles, IEnumerable<string> prefabNames, string buildSfx, string[] destroySfx)
         {
             foreach (string prefabName in prefabNames)
             {
-                profiles[prefabName] = new RequestedEffectProfile(new[] { buildSfx }, destroySfx);
+                profiles[prefabName] = new EffectProfile(new[] { buildSfx }, destroySfx);
             }
         }
 

@@ -314,9 +314,3 @@ namespace UnityEngine.SceneManagement
         internal const string DontDestroyOnLoadSceneName = "DontDestroyOnLoad";
     }
 }
-
-// The namespace that the plug-in's `using Unity;` line names; nothing in it is used.
-namespace Unity
-{
-    internal static class NamespaceMarker { }
-}

@@ -90,7 +90,7 @@ namespace DalbeVel.Tests
             List<GameObject> pieces = Pieces(plugin);
             GameObject Piece(string name) => pieces.Single(prefab => prefab.name == name);
 
-            IDictionary<string, string> requested = (IDictionary<string, string>)Host.Field(plugin.GetType(), "RequestedRequirementsByPrefab");
+            IDictionary<string, string> requested = (IDictionary<string, string>)Host.Field(plugin.GetType(), "RequirementsByPrefab");
             List<GameObject> costed = pieces.Where(prefab => requested.ContainsKey(prefab.name)).ToList();
             Assert.Equal(requested.Count, costed.Count);
             Assert.All(costed, prefab => Assert.Equal(requested[prefab.name].Replace(" ", ""), Costs(prefab.GetComponent<Piece>().m_resources)));
@@ -119,7 +119,7 @@ namespace DalbeVel.Tests
             Assert.NotNull(Piece("Mivorio_Chandelier_Iron").GetComponentInChildren<Fireplace>(true).m_fuelItem);
             Material web = Piece("Mivorio_Web_Vertical").GetComponentInChildren<Renderer>(true).sharedMaterial;
             Assert.Equal(0f, web.GetFloat("_Cull"));
-            Assert.Same(((IDictionary<string, Sprite>)Host.Field(plugin, "_requestedPieceIconOverrides"))["Mivorio_Catel_1"], Piece("Mivorio_Catel_1").GetComponent<Piece>().m_icon);
+            Assert.Same(((IDictionary<string, Sprite>)Host.Field(plugin, "_pieceIconOverrides"))["Mivorio_Catel_1"], Piece("Mivorio_Catel_1").GetComponent<Piece>().m_icon);
         }
 
         /// <summary>Job 4: the pass run again after ObjectDB.CopyOtherDB gives the same world (nothing twice, strays taken out of other tables).</summary>
