@@ -82,11 +82,11 @@ namespace DalbeVel
             string assemblyDir = Path.GetDirectoryName(Info.Location);
             CreateRuntimePieceFromBundle(_recuperacionBundle, "Mivorio_Chandelier_Iron_Model", "Mivorio_Chandelier_Iron",
                 "Chandelier Iron", "An iron candle chandelier that lights when fuelled.", Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(assemblyDir, "Mivorio_Chandelier_Iron.png", "Mivorio_Chandelier_Iron_Icon"), template);
+                LoadPackagedIcon(assemblyDir, "Mivorio_Chandelier_Iron.png", "Mivorio_Chandelier_Iron_Icon"), template);
 
             CreateRuntimePieceFromBundle(_recuperacionBundle, "Mivorio_Chandelier_Bronze_Model", "Mivorio_Chandelier_Bronze",
                 "Chandelier Bronze", "A bronze candle chandelier that lights when fuelled.", Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(assemblyDir, "Mivorio_Chandelier_Bronze.png", "Mivorio_Chandelier_Bronze_Icon"), template);
+                LoadPackagedIcon(assemblyDir, "Mivorio_Chandelier_Bronze.png", "Mivorio_Chandelier_Bronze_Icon"), template);
 
             GameObject iron = FindLoadedPrefab("Mivorio_Chandelier_Iron");
             // Only a prefab the bundle call actually produced is registered and given flames.

@@ -1287,7 +1287,7 @@ private void ConfigureOriginalCrystalGlassOnce(GameObject visual)
 /// with a centered pivot, so a source of another shape is stretched; for example, 512x256 is
 /// squeezed to square. A failure returns null, so the next call tries again.
 /// </summary>
-private Sprite LoadDecorSetTwoIcon(
+private Sprite LoadPackagedIcon(
     string pluginDir,
     string fileName,
     string iconName,

@@ -349,7 +349,7 @@ namespace DalbeVel
             }
             string dir = Path.GetDirectoryName(Info.Location);
             // The clone keeps the vanilla icons when no sprite is returned.
-            Sprite iconSprite = LoadDecorSetTwoIcon(dir, "hammerMoltenIco.png", "Mivorio_MoltenHammer_Icon", _mivorioMoltenHammerIcon);
+            Sprite iconSprite = LoadPackagedIcon(dir, "hammerMoltenIco.png", "Mivorio_MoltenHammer_Icon", _mivorioMoltenHammerIcon);
             if (iconSprite != null)
             {
                 _mivorioMoltenHammerIcon = iconSprite;

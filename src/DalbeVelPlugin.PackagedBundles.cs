@@ -874,13 +874,13 @@ namespace DalbeVel
 
             const Piece.PieceCategory category = Piece.PieceCategory.Furniture;
             // Every piece in this set uses the wood decor template, and its icon is loaded through
-            // LoadDecorSetTwoIcon.
-            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "WoodenBucket_Model", "Mivorio_WoodenBucket_1", "Wooden Bucket", "A sturdy wooden bucket reinforced with metal bands.", category, LoadDecorSetTwoIcon(pluginDir, "WoodenBucketIcon.png", "WoodenBucketIcon", null), "Mivorio_DecorTemplate_Wood");
-            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "FeedingTrough_Model", "Mivorio_FeedingTrough", "Feeding Trough", "A wooden trough for feeding livestock.", category, LoadDecorSetTwoIcon(pluginDir, "FeedingTroughIcon.png", "FeedingTroughIcon", null), "Mivorio_DecorTemplate_Wood");
-            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "BookSet_Model", "Mivorio_BookAndQuill", "Book and Quill", "An old book accompanied by ink and a writing quill.", category, LoadDecorSetTwoIcon(pluginDir, "BookSetIcon.png", "BookSetIcon", null), "Mivorio_DecorTemplate_Wood");
-            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "VikingChair_Model", "Mivorio_Chair_Viking", "Viking Chair", "A tall carved wooden chair in the Viking style.", category, LoadDecorSetTwoIcon(pluginDir, "VikingChairIcon.png", "VikingChairIcon", null), "Mivorio_DecorTemplate_Wood");
-            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "OldCloset_Model", "Mivorio_Wardrobe_1", "Old Closet", "A tall wooden closet with doors and drawers.", category, LoadDecorSetTwoIcon(pluginDir, "OldClosetIcon.png", "OldClosetIcon", null), "Mivorio_DecorTemplate_Wood");
-            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "FryingPan_Model", "Mivorio_FryingPan", "Old Frying Pan", "A heavy old iron frying pan.", category, LoadDecorSetTwoIcon(pluginDir, "FryingPanIcon.png", "FryingPanIcon", null), "Mivorio_DecorTemplate_Wood");
+            // LoadPackagedIcon.
+            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "WoodenBucket_Model", "Mivorio_WoodenBucket_1", "Wooden Bucket", "A sturdy wooden bucket reinforced with metal bands.", category, LoadPackagedIcon(pluginDir, "WoodenBucketIcon.png", "WoodenBucketIcon", null), "Mivorio_DecorTemplate_Wood");
+            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "FeedingTrough_Model", "Mivorio_FeedingTrough", "Feeding Trough", "A wooden trough for feeding livestock.", category, LoadPackagedIcon(pluginDir, "FeedingTroughIcon.png", "FeedingTroughIcon", null), "Mivorio_DecorTemplate_Wood");
+            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "BookSet_Model", "Mivorio_BookAndQuill", "Book and Quill", "An old book accompanied by ink and a writing quill.", category, LoadPackagedIcon(pluginDir, "BookSetIcon.png", "BookSetIcon", null), "Mivorio_DecorTemplate_Wood");
+            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "VikingChair_Model", "Mivorio_Chair_Viking", "Viking Chair", "A tall carved wooden chair in the Viking style.", category, LoadPackagedIcon(pluginDir, "VikingChairIcon.png", "VikingChairIcon", null), "Mivorio_DecorTemplate_Wood");
+            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "OldCloset_Model", "Mivorio_Wardrobe_1", "Old Closet", "A tall wooden closet with doors and drawers.", category, LoadPackagedIcon(pluginDir, "OldClosetIcon.png", "OldClosetIcon", null), "Mivorio_DecorTemplate_Wood");
+            CreateRuntimePieceFromBundle(_furnitureSetThreeBundle, "FryingPan_Model", "Mivorio_FryingPan", "Old Frying Pan", "A heavy old iron frying pan.", category, LoadPackagedIcon(pluginDir, "FryingPanIcon.png", "FryingPanIcon", null), "Mivorio_DecorTemplate_Wood");
         }
     }
 }

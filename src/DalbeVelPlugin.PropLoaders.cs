@@ -26,13 +26,13 @@ namespace DalbeVel
                 return;
             }
 
-            // The vanilla web icon is used only when LoadDecorSetTwoIcon yields null. It is
+            // The vanilla web icon is used only when LoadPackagedIcon yields null. It is
             // fetched separately for each of the three icons.
-            Sprite horizontalWebIcon = LoadDecorSetTwoIcon(pluginDir, "HorizontalWebIcon.png", "HorizontalWebIcon") ?? GetVanillaWebIcon();
+            Sprite horizontalWebIcon = LoadPackagedIcon(pluginDir, "HorizontalWebIcon.png", "HorizontalWebIcon") ?? GetVanillaWebIcon();
 
-            Sprite verticalWebIcon = LoadDecorSetTwoIcon(pluginDir, "VerticalWebIcon.png", "VerticalWebIcon") ?? GetVanillaWebIcon();
+            Sprite verticalWebIcon = LoadPackagedIcon(pluginDir, "VerticalWebIcon.png", "VerticalWebIcon") ?? GetVanillaWebIcon();
 
-            Sprite tunnelWebIcon = LoadDecorSetTwoIcon(pluginDir, "TunnelWebIcon.png", "TunnelWebIcon") ?? GetVanillaWebIcon();
+            Sprite tunnelWebIcon = LoadPackagedIcon(pluginDir, "TunnelWebIcon.png", "TunnelWebIcon") ?? GetVanillaWebIcon();
 
             // All three webs pass the same final name, "spiderWeb4_mivorio", where other groups
             // pass a decor template name.
@@ -89,7 +89,7 @@ namespace DalbeVel
                 "Wooden Ladles and Spoons",
                 "A rack of carved wooden kitchen utensils.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "WoodenLadlesIcon.png", "WoodenLadlesIcon"),
+                LoadPackagedIcon(pluginDir, "WoodenLadlesIcon.png", "WoodenLadlesIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -99,7 +99,7 @@ namespace DalbeVel
                 "Old Wooden Stool",
                 "A worn wooden stool covered by an old cloth.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "OldWoodenStoolIcon.png", "OldWoodenStoolIcon"),
+                LoadPackagedIcon(pluginDir, "OldWoodenStoolIcon.png", "OldWoodenStoolIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -109,7 +109,7 @@ namespace DalbeVel
                 "Wooden Barrel",
                 "A sturdy wooden barrel fitted with a tap.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "WoodenBarrel2Icon.png", "WoodenBarrel2Icon"),
+                LoadPackagedIcon(pluginDir, "WoodenBarrel2Icon.png", "WoodenBarrel2Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -119,13 +119,13 @@ namespace DalbeVel
                 "Wooden Bucket 2",
                 "A simple wooden bucket with a rope handle.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "WoodenBucket2Icon.png", "WoodenBucket2Icon"),
+                LoadPackagedIcon(pluginDir, "WoodenBucket2Icon.png", "WoodenBucket2Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             // The table and bench icons are loaded before either piece is created. Unlike the web
             // icons, they have no fallback, so a failed load is passed straight through.
-            Sprite tableIcon = LoadDecorSetTwoIcon(pluginDir, "WoodenTable2Icon.png", "WoodenTable2Icon");
-            Sprite benchIcon = LoadDecorSetTwoIcon(pluginDir, "WoodenBench2Icon.png", "WoodenBench2Icon");
+            Sprite tableIcon = LoadPackagedIcon(pluginDir, "WoodenTable2Icon.png", "WoodenTable2Icon");
+            Sprite benchIcon = LoadPackagedIcon(pluginDir, "WoodenBench2Icon.png", "WoodenBench2Icon");
             CreateRuntimePieceFromBundle(
                 _furnitureSetFourBundle,
                 "WoodenTable2_Model",
@@ -153,7 +153,7 @@ namespace DalbeVel
                 "Wooden Park Bench",
                 "A long wooden bench with armrests.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "WoodenParkBenchIcon.png", "WoodenParkBenchIcon"),
+                LoadPackagedIcon(pluginDir, "WoodenParkBenchIcon.png", "WoodenParkBenchIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
         }
@@ -180,7 +180,7 @@ namespace DalbeVel
                 "Occult Pillar Round 1",
                 "A carved round occult stone pillar.",
                 Piece.PieceCategory.BuildingStonecutter,
-                LoadDecorSetTwoIcon(pluginDir, "OccultPillarRoundAIcon.png", "OccultPillarRoundAIcon"),
+                LoadPackagedIcon(pluginDir, "OccultPillarRoundAIcon.png", "OccultPillarRoundAIcon"),
                 "Mivorio_DecorTemplate_Stone"
             );
             CreateRuntimePieceFromBundle(
@@ -190,7 +190,7 @@ namespace DalbeVel
                 "Occult Pillar Round 2",
                 "A second round occult stone pillar variant.",
                 Piece.PieceCategory.BuildingStonecutter,
-                LoadDecorSetTwoIcon(pluginDir, "OccultPillarRoundBIcon.png", "OccultPillarRoundBIcon"),
+                LoadPackagedIcon(pluginDir, "OccultPillarRoundBIcon.png", "OccultPillarRoundBIcon"),
                 "Mivorio_DecorTemplate_Stone"
             );
             CreateRuntimePieceFromBundle(
@@ -200,7 +200,7 @@ namespace DalbeVel
                 "Occult Pillar Square 1",
                 "A carved square occult stone pillar.",
                 Piece.PieceCategory.BuildingStonecutter,
-                LoadDecorSetTwoIcon(pluginDir, "OccultPillarSquareAIcon.png", "OccultPillarSquareAIcon"),
+                LoadPackagedIcon(pluginDir, "OccultPillarSquareAIcon.png", "OccultPillarSquareAIcon"),
                 "Mivorio_DecorTemplate_Stone"
             );
             CreateRuntimePieceFromBundle(
@@ -210,7 +210,7 @@ namespace DalbeVel
                 "Occult Pillar Square 2",
                 "A second square occult stone pillar variant.",
                 Piece.PieceCategory.BuildingStonecutter,
-                LoadDecorSetTwoIcon(pluginDir, "OccultPillarSquareBIcon.png", "OccultPillarSquareBIcon"),
+                LoadPackagedIcon(pluginDir, "OccultPillarSquareBIcon.png", "OccultPillarSquareBIcon"),
                 "Mivorio_DecorTemplate_Stone"
             );
         }
@@ -234,7 +234,7 @@ namespace DalbeVel
                 "Medieval Glass Bottle",
                 "A glass container protected by a medieval frame.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "MedievalBottleIcon.png", "MedievalBottleIcon"),
+                LoadPackagedIcon(pluginDir, "MedievalBottleIcon.png", "MedievalBottleIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
         }
@@ -259,7 +259,7 @@ namespace DalbeVel
                 "Covered Crates 1",
                 "A crate and fermenter kept hidden under a weathered cloth cover.",
                 Piece.PieceCategory.Misc,
-                LoadDecorSetTwoIcon(pluginDir, "Clutter_1Icon.png", "Clutter_1Icon"),
+                LoadPackagedIcon(pluginDir, "Clutter_1Icon.png", "Clutter_1Icon"),
                 "Mivorio_DvergrCrate"
             );
             CreateRuntimePieceFromBundle(
@@ -269,7 +269,7 @@ namespace DalbeVel
                 "Covered Crates 2",
                 "A stack of crates and a fermenter kept hidden under a weathered cloth cover.",
                 Piece.PieceCategory.Misc,
-                LoadDecorSetTwoIcon(pluginDir, "Clutter_2Icon.png", "Clutter_2Icon"),
+                LoadPackagedIcon(pluginDir, "Clutter_2Icon.png", "Clutter_2Icon"),
                 "Mivorio_DvergrCrate"
             );
             CreateRuntimePieceFromBundle(
@@ -279,7 +279,7 @@ namespace DalbeVel
                 "Covered Crates 3",
                 "A pile of crates and fermenters kept hidden under a weathered cloth cover.",
                 Piece.PieceCategory.Misc,
-                LoadDecorSetTwoIcon(pluginDir, "Clutter_3Icon.png", "Clutter_3Icon"),
+                LoadPackagedIcon(pluginDir, "Clutter_3Icon.png", "Clutter_3Icon"),
                 "Mivorio_DvergrCrate"
             );
         }
@@ -304,7 +304,7 @@ namespace DalbeVel
                 "Rope-Bound Crates 1",
                 "A wooden crate bound with rope.",
                 Piece.PieceCategory.Misc,
-                LoadDecorSetTwoIcon(pluginDir, "BoxWithRope_1Icon.png", "BoxWithRope_1Icon"),
+                LoadPackagedIcon(pluginDir, "BoxWithRope_1Icon.png", "BoxWithRope_1Icon"),
                 "Mivorio_DvergrCrate"
             );
             CreateRuntimePieceFromBundle(
@@ -314,7 +314,7 @@ namespace DalbeVel
                 "Rope-Bound Crates 2",
                 "A wooden crate bound with rope.",
                 Piece.PieceCategory.Misc,
-                LoadDecorSetTwoIcon(pluginDir, "BoxWithRope_2Icon.png", "BoxWithRope_2Icon"),
+                LoadPackagedIcon(pluginDir, "BoxWithRope_2Icon.png", "BoxWithRope_2Icon"),
                 "Mivorio_DvergrCrate"
             );
             CreateRuntimePieceFromBundle(
@@ -324,7 +324,7 @@ namespace DalbeVel
                 "Rope-Bound Crates 3",
                 "A wooden crate bound with rope.",
                 Piece.PieceCategory.Misc,
-                LoadDecorSetTwoIcon(pluginDir, "BoxWithRope_3Icon.png", "BoxWithRope_3Icon"),
+                LoadPackagedIcon(pluginDir, "BoxWithRope_3Icon.png", "BoxWithRope_3Icon"),
                 "Mivorio_DvergrCrate"
             );
         }
@@ -349,7 +349,7 @@ namespace DalbeVel
                 "Coiled Rope 1",
                 "A coil of rope left in a pile.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Clutter_Rope_1Icon.png", "Clutter_Rope_1Icon"),
+                LoadPackagedIcon(pluginDir, "Clutter_Rope_1Icon.png", "Clutter_Rope_1Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -359,7 +359,7 @@ namespace DalbeVel
                 "Coiled Rope 2",
                 "A coil of rope left in a pile.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Clutter_Rope_2Icon.png", "Clutter_Rope_2Icon"),
+                LoadPackagedIcon(pluginDir, "Clutter_Rope_2Icon.png", "Clutter_Rope_2Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             // The prefab name ends in "_Wall_1" while the asset and icon names have no number.
@@ -370,7 +370,7 @@ namespace DalbeVel
                 "Hanging Rope",
                 "A length of rope hung from a wall peg.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "HangingRope_WallIcon.png", "HangingRope_WallIcon"),
+                LoadPackagedIcon(pluginDir, "HangingRope_WallIcon.png", "HangingRope_WallIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -380,7 +380,7 @@ namespace DalbeVel
                 "Rope 1",
                 "A length of rope.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Rope_1Icon.png", "Rope_1Icon"),
+                LoadPackagedIcon(pluginDir, "Rope_1Icon.png", "Rope_1Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -390,7 +390,7 @@ namespace DalbeVel
                 "Rope 2",
                 "A length of rope.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Rope_2Icon.png", "Rope_2Icon"),
+                LoadPackagedIcon(pluginDir, "Rope_2Icon.png", "Rope_2Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -400,7 +400,7 @@ namespace DalbeVel
                 "Rope 3",
                 "A length of rope.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Rope_3Icon.png", "Rope_3Icon"),
+                LoadPackagedIcon(pluginDir, "Rope_3Icon.png", "Rope_3Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -410,7 +410,7 @@ namespace DalbeVel
                 "Rope 4",
                 "A length of rope.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Rope_4Icon.png", "Rope_4Icon"),
+                LoadPackagedIcon(pluginDir, "Rope_4Icon.png", "Rope_4Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -420,7 +420,7 @@ namespace DalbeVel
                 "Roped Wood Pole",
                 "A wooden pole with rope wrapped around it.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "WoodPole_WhitRopeIcon.png", "WoodPole_WhitRopeIcon"),
+                LoadPackagedIcon(pluginDir, "WoodPole_WhitRopeIcon.png", "WoodPole_WhitRopeIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
         }
@@ -479,7 +479,7 @@ namespace DalbeVel
                     displayNames[i],
                     "A decorative length of rope.",
                     Piece.PieceCategory.Furniture,
-                    LoadDecorSetTwoIcon(pluginDir, bundleAssetBase + ".png", bundleAssetBase),
+                    LoadPackagedIcon(pluginDir, bundleAssetBase + ".png", bundleAssetBase),
                     "Mivorio_DecorTemplate_Wood"
                 );
             }
@@ -506,7 +506,7 @@ namespace DalbeVel
                 "Hanging Fishing Net",
                 "A net bag hung with a catch tucked inside.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "FishinNetIcon.png", "FishinNetIcon"),
+                LoadPackagedIcon(pluginDir, "FishinNetIcon.png", "FishinNetIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -516,7 +516,7 @@ namespace DalbeVel
                 "Hanging Fishing Float",
                 "A wooden fishing float bound with rope.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "mivorio_float_hangingIcon.png", "mivorio_float_hangingIcon"),
+                LoadPackagedIcon(pluginDir, "mivorio_float_hangingIcon.png", "mivorio_float_hangingIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             // The prefab name "Mivorio_HangingRope_Float" does not follow the "Mivorio_Hanging_"
@@ -529,7 +529,7 @@ namespace DalbeVel
                 "Wall Fishing Float",
                 "A wooden fishing float mounted on the wall.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "mivorio_float_wallIcon.png", "mivorio_float_wallIcon"),
+                LoadPackagedIcon(pluginDir, "mivorio_float_wallIcon.png", "mivorio_float_wallIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -539,7 +539,7 @@ namespace DalbeVel
                 "Coiled Wall Rope 1",
                 "A rope coiled and hung from a wall peg.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "mivorio_hangingrope_wall_1Icon.png", "mivorio_hangingrope_wall_1Icon"),
+                LoadPackagedIcon(pluginDir, "mivorio_hangingrope_wall_1Icon.png", "mivorio_hangingrope_wall_1Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -549,7 +549,7 @@ namespace DalbeVel
                 "Coiled Wall Rope 2",
                 "A rope coiled and hung from a wall peg.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "mivorio_hangingrope_wall_2Icon.png", "mivorio_hangingrope_wall_2Icon"),
+                LoadPackagedIcon(pluginDir, "mivorio_hangingrope_wall_2Icon.png", "mivorio_hangingrope_wall_2Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -559,7 +559,7 @@ namespace DalbeVel
                 "Horizontal Rope",
                 "A length of rope.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "mivorio_rope_horizontalIcon.png", "mivorio_rope_horizontalIcon"),
+                LoadPackagedIcon(pluginDir, "mivorio_rope_horizontalIcon.png", "mivorio_rope_horizontalIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -569,7 +569,7 @@ namespace DalbeVel
                 "Vertical Rope",
                 "A length of rope.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "mivorio_rope_verticalIcon.png", "mivorio_rope_verticalIcon"),
+                LoadPackagedIcon(pluginDir, "mivorio_rope_verticalIcon.png", "mivorio_rope_verticalIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
         }
@@ -594,7 +594,7 @@ namespace DalbeVel
                 "Tethered Chain",
                 "A chain tethered to a wooden peg.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Tethered_ChainIcon.png", "Tethered_ChainIcon"),
+                LoadPackagedIcon(pluginDir, "Tethered_ChainIcon.png", "Tethered_ChainIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -604,7 +604,7 @@ namespace DalbeVel
                 "Tethered Rope 1",
                 "A rope tethered between two wooden pegs.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Tethered_Rope_1Icon.png", "Tethered_Rope_1Icon"),
+                LoadPackagedIcon(pluginDir, "Tethered_Rope_1Icon.png", "Tethered_Rope_1Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -614,7 +614,7 @@ namespace DalbeVel
                 "Tethered Rope 2",
                 "A rope tethered between two wooden pegs.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Tethered_Rope_2Icon.png", "Tethered_Rope_2Icon"),
+                LoadPackagedIcon(pluginDir, "Tethered_Rope_2Icon.png", "Tethered_Rope_2Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -624,7 +624,7 @@ namespace DalbeVel
                 "Tied Sack",
                 "A cloth sack tied shut with rope.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Tied_SackIcon.png", "Tied_SackIcon"),
+                LoadPackagedIcon(pluginDir, "Tied_SackIcon.png", "Tied_SackIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -634,7 +634,7 @@ namespace DalbeVel
                 "Large Tied Sack",
                 "A large cloth sack tied shut with rope.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Tied_Sack_BigIcon.png", "Tied_Sack_BigIcon"),
+                LoadPackagedIcon(pluginDir, "Tied_Sack_BigIcon.png", "Tied_Sack_BigIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -644,7 +644,7 @@ namespace DalbeVel
                 "Timber Knee",
                 "A carved wooden support bracket.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Timber_Knee_2Icon.png", "Timber_Knee_2Icon"),
+                LoadPackagedIcon(pluginDir, "Timber_Knee_2Icon.png", "Timber_Knee_2Icon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -654,7 +654,7 @@ namespace DalbeVel
                 "Wooden Dragon Head",
                 "A carved wooden dragon head ornament.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "Wood_DragonHeadIcon.png", "Wood_DragonHeadIcon"),
+                LoadPackagedIcon(pluginDir, "Wood_DragonHeadIcon.png", "Wood_DragonHeadIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -664,7 +664,7 @@ namespace DalbeVel
                 "Medieval Wheel",
                 "A wooden wagon wheel.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "RuedaMedievalIcon.png", "RuedaMedievalIcon"),
+                LoadPackagedIcon(pluginDir, "RuedaMedievalIcon.png", "RuedaMedievalIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
         }
@@ -689,7 +689,7 @@ namespace DalbeVel
                 "Antique Wooden Wardrobe",
                 "A tall antique wardrobe made from aged wood.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "AntiqueWardrobeIcon.png", "AntiqueWardrobeIcon"),
+                LoadPackagedIcon(pluginDir, "AntiqueWardrobeIcon.png", "AntiqueWardrobeIcon"),
                 "Mivorio_Wardrobe_1"
             );
         }
@@ -714,7 +714,7 @@ namespace DalbeVel
                 "Hay Bale 1",
                 "A tightly bound rectangular bale of dried hay.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "HayBaleDetailedIcon.png", "HayBaleDetailedIcon"),
+                LoadPackagedIcon(pluginDir, "HayBaleDetailedIcon.png", "HayBaleDetailedIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -724,7 +724,7 @@ namespace DalbeVel
                 "Hay Bale 2",
                 "A compact bale of dried hay tied for storage.",
                 Piece.PieceCategory.Furniture,
-                LoadDecorSetTwoIcon(pluginDir, "HayBaleSimpleIcon.png", "HayBaleSimpleIcon"),
+                LoadPackagedIcon(pluginDir, "HayBaleSimpleIcon.png", "HayBaleSimpleIcon"),
                 "Mivorio_DecorTemplate_Wood"
             );
             CreateRuntimePieceFromBundle(
@@ -734,7 +734,7 @@ namespace DalbeVel
                 "Wooden Cross",
                 "A rustic wooden cross bound with rope.",
                 Piece.PieceCategory.Misc,
-                LoadDecorSetTwoIcon(pluginDir, "WoodenCrossIcon.png", "WoodenCrossIcon"),
+                LoadPackagedIcon(pluginDir, "WoodenCrossIcon.png", "WoodenCrossIcon"),
                 "piece_table"
             );
         }
@@ -759,7 +759,7 @@ namespace DalbeVel
             // Prefers the icon of the furniture set four wooden table and falls back to the
             // feasting table's icon when the first lookup yields null.
             Sprite hildirTableFallbackIcon = FindLoadedPieceIcon("Mivorio_Table_Wooden") ?? FindLoadedPieceIcon("Mivorio_Table_Feasting");
-            // LoadRuntimeIcon takes the fallback as an argument, unlike LoadDecorSetTwoIcon, which
+            // LoadRuntimeIcon takes the fallback as an argument, unlike LoadPackagedIcon, which
             // is combined with ?? above.
             Sprite hildirSofaLeftIcon = LoadRuntimeIcon(pluginDir, "HildirSofaLeftIcon.png", "HildirSofaLeftIcon", hildirSofaFallbackIcon);
             Sprite hildirSofaRightIcon = LoadRuntimeIcon(pluginDir, "HildirSofaRightIcon.png", "HildirSofaRightIcon", hildirSofaFallbackIcon);

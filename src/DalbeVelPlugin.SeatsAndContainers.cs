@@ -604,7 +604,7 @@ public partial class DalbeVelPlugin : BaseUnityPlugin
             return fallback;
         }
 
-        return LoadDecorSetTwoIcon(pluginDir, fileName, iconName, null) ?? fallback;
+        return LoadPackagedIcon(pluginDir, fileName, iconName, null) ?? fallback;
     }
 
     private void RegisterLateZNetPrefab(GameObject prefab)

@@ -694,11 +694,11 @@ namespace DalbeVel
 
             // Each call is given the field's current value and writes its result back to the same
             // field.
-            _stoneAltarIcon = LoadDecorSetTwoIcon(pluginDir, "StoneAltarIcon.png", "StoneAltarIcon", _stoneAltarIcon);
-            _decorBenchIcon = LoadDecorSetTwoIcon(pluginDir, "DecorBenchIcon.png", "DecorBenchIcon", _decorBenchIcon);
-            _nouveauTableIcon = LoadDecorSetTwoIcon(pluginDir, "NouveauTableIcon.png", "NouveauTableIcon", _nouveauTableIcon);
-            _nouveauChairIcon = LoadDecorSetTwoIcon(pluginDir, "NouveauChairIcon.png", "NouveauChairIcon", _nouveauChairIcon);
-            _stalagmiteIcon = LoadDecorSetTwoIcon(pluginDir, "StalagmiteIcon.png", "StalagmiteIcon", _stalagmiteIcon);
+            _stoneAltarIcon = LoadPackagedIcon(pluginDir, "StoneAltarIcon.png", "StoneAltarIcon", _stoneAltarIcon);
+            _decorBenchIcon = LoadPackagedIcon(pluginDir, "DecorBenchIcon.png", "DecorBenchIcon", _decorBenchIcon);
+            _nouveauTableIcon = LoadPackagedIcon(pluginDir, "NouveauTableIcon.png", "NouveauTableIcon", _nouveauTableIcon);
+            _nouveauChairIcon = LoadPackagedIcon(pluginDir, "NouveauChairIcon.png", "NouveauChairIcon", _nouveauChairIcon);
+            _stalagmiteIcon = LoadPackagedIcon(pluginDir, "StalagmiteIcon.png", "StalagmiteIcon", _stalagmiteIcon);
 
             CreateRuntimePieceFromBundle(
                 _decorSetTwoBundle,
