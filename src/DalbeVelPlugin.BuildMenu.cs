@@ -38,17 +38,17 @@ namespace DalbeVel
                     return;
                 }
 
-                HashSet<Piece> hashSet = pieceTable.m_availablePieces;
+                HashSet<Piece> availablePieces = pieceTable.m_availablePieces;
                 List<GameObject> pieces = pieceTable.m_pieces;
                 if (pieces == null)
                 {
                     // Without m_pieces, order follows the available set's enumeration, so the
                     // "all" view here is not grouped.
-                    foreach (Piece item in pieceTable.m_availablePieces)
+                    foreach (Piece piece in pieceTable.m_availablePieces)
                     {
-                        if (!(item == null) && (item.m_repairPiece || item.m_removePiece || tagId == -1 || ClassifyMivorioBuildCategory(item.name) == tagId))
+                        if (piece != null && (piece.m_repairPiece || piece.m_removePiece || tagId == -1 || ClassifyMivorioBuildCategory(piece.name) == tagId))
                         {
-                            resultOut.Add(item);
+                            resultOut.Add(piece);
                         }
                     }
 
@@ -57,16 +57,16 @@ namespace DalbeVel
 
                 if (tagId == -1)
                 {
-                    foreach (GameObject item2 in pieces)
+                    foreach (GameObject prefab in pieces)
                     {
-                        if (!(item2 == null))
+                        if (prefab != null)
                         {
-                            Piece component = item2.GetComponent<Piece>();
+                            Piece piece = prefab.GetComponent<Piece>();
                             // A null available set means no availability filter, so every piece in
                             // m_pieces counts.
-                            if (!((UnityEngine.Object)(object)component == (UnityEngine.Object)null) && (hashSet == null || hashSet.Contains(component)) && (component.m_repairPiece || component.m_removePiece))
+                            if (piece != null && (availablePieces == null || availablePieces.Contains(piece)) && (piece.m_repairPiece || piece.m_removePiece))
                             {
-                                resultOut.Add(component);
+                                resultOut.Add(piece);
                             }
                         }
                     }
@@ -76,14 +76,14 @@ namespace DalbeVel
                     // 0–5 appears in no group.
                     for (int i = 0; i < Labels.Length; i++)
                     {
-                        foreach (GameObject item3 in pieces)
+                        foreach (GameObject prefab in pieces)
                         {
-                            if (!(item3 == null))
+                            if (prefab != null)
                             {
-                                Piece component2 = item3.GetComponent<Piece>();
-                                if (!((UnityEngine.Object)(object)component2 == (UnityEngine.Object)null) && (hashSet == null || hashSet.Contains(component2)) && !component2.m_repairPiece && !component2.m_removePiece && ClassifyMivorioBuildCategory(component2.name) == i)
+                                Piece piece = prefab.GetComponent<Piece>();
+                                if (piece != null && (availablePieces == null || availablePieces.Contains(piece)) && !piece.m_repairPiece && !piece.m_removePiece && ClassifyMivorioBuildCategory(piece.name) == i)
                                 {
-                                    resultOut.Add(component2);
+                                    resultOut.Add(piece);
                                 }
                             }
                         }
@@ -92,14 +92,14 @@ namespace DalbeVel
                     return;
                 }
 
-                foreach (GameObject item4 in pieces)
+                foreach (GameObject prefab in pieces)
                 {
-                    if (!(item4 == null))
+                    if (prefab != null)
                     {
-                        Piece component3 = item4.GetComponent<Piece>();
-                        if (!((UnityEngine.Object)(object)component3 == (UnityEngine.Object)null) && (hashSet == null || hashSet.Contains(component3)) && (component3.m_repairPiece || component3.m_removePiece || ClassifyMivorioBuildCategory(component3.name) == tagId))
+                        Piece piece = prefab.GetComponent<Piece>();
+                        if (piece != null && (availablePieces == null || availablePieces.Contains(piece)) && (piece.m_repairPiece || piece.m_removePiece || ClassifyMivorioBuildCategory(piece.name) == tagId))
                         {
-                            resultOut.Add(component3);
+                            resultOut.Add(piece);
                         }
                     }
                 }
@@ -119,20 +119,20 @@ namespace DalbeVel
                     return;
                 }
 
-                IList list = PieceListsField.GetValue(__instance) as IList;
-                if (list == null || list.Count == 0)
+                IList pieceLists = PieceListsField.GetValue(__instance) as IList;
+                if (pieceLists == null || pieceLists.Count == 0)
                 {
                     return;
                 }
 
                 // Wrapping only when not already wrapped stops a second Awake from nesting
                 // wrappers; only the first list is replaced.
-                if (!(list[0] is MivorioUsagePieceList))
+                if (!(pieceLists[0] is MivorioUsagePieceList))
                 {
-                    IPieceList pieceList = list[0] as IPieceList;
+                    IPieceList pieceList = pieceLists[0] as IPieceList;
                     if (pieceList != null)
                     {
-                        list[0] = new MivorioUsagePieceList(pieceList);
+                        pieceLists[0] = new MivorioUsagePieceList(pieceList);
                     }
                 }
             }

@@ -624,7 +624,7 @@ namespace DalbeVel
             }
 
             object asset = assetProperty.GetValue(softReference, null);
-            return asset is UnityEngine.GameObject ? (UnityEngine.GameObject)asset : null;
+            return asset as UnityEngine.GameObject;
         }
 
         private static UnityEngine.GameObject FindChildByName(UnityEngine.GameObject root, string childName)

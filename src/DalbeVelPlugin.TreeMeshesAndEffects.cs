@@ -29,17 +29,17 @@ namespace DalbeVel
             {
                 foreach (var sharedMaterial in renderer.sharedMaterials)
                 {
-                    if ((UnityEngine.Object)sharedMaterial == (UnityEngine.Object)null)
+                    if (sharedMaterial == null)
                         continue;
 
                     // Matches any shader whose name begins with "Standard", ignoring case.
                     // FixCustomTreeMaterials below instead requires the exact name.
-                    if ((UnityEngine.Object)sharedMaterial.shader != (UnityEngine.Object)null
+                    if (sharedMaterial.shader != null
                         && sharedMaterial.shader.name.StartsWith("Standard", StringComparison.OrdinalIgnoreCase))
                     {
                         UnityEngine.Shader vegShader = FindCachedShader("Custom/Vegetation")
                                                     ?? FindCachedShader("Custom/Grass");
-                        if ((UnityEngine.Object)vegShader != (UnityEngine.Object)null)
+                        if (vegShader != null)
                         {
                             // The main texture is read before the shader swap and written back
                             // after it, so the texture carries over to the new shader.
@@ -87,14 +87,14 @@ namespace DalbeVel
             HashSet<string> trunkMaterialNames,
             float cutoff)
         {
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
                 return;
 
             foreach (var renderer in prefab.GetComponentsInChildren<UnityEngine.Renderer>(true))
             {
                 foreach (var sharedMaterial in renderer.sharedMaterials)
                 {
-                    if ((UnityEngine.Object)sharedMaterial == (UnityEngine.Object)null)
+                    if (sharedMaterial == null)
                         continue;
 
                     // Only non-trunk materials get the alpha cutoff. Trunk materials keep their
@@ -108,7 +108,7 @@ namespace DalbeVel
 
         private void MakeMaterialsDoubleSided(UnityEngine.GameObject prefab)
         {
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
                 return;
 
             int changed = 0;
@@ -118,7 +118,7 @@ namespace DalbeVel
                 for (int i = 0; i < mats.Length; i++)
                 {
                     UnityEngine.Material m = mats[i];
-                    if ((UnityEngine.Object)m == (UnityEngine.Object)null)
+                    if (m == null)
                         continue;
                     // _Cull 0 is CullMode.Off in Unity, which renders both faces.
                     if (m.HasProperty("_Cull") && m.GetFloat("_Cull") != 0f)
@@ -148,7 +148,7 @@ namespace DalbeVel
 
         private void FixCustomTreeMaterials(UnityEngine.GameObject prefab)
         {
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
                 return;
 
             int total = 0;
@@ -160,8 +160,8 @@ namespace DalbeVel
             {
                 foreach (var sharedMaterial in renderer.sharedMaterials)
                 {
-                    if ((UnityEngine.Object)sharedMaterial == (UnityEngine.Object)null
-                        || (UnityEngine.Object)sharedMaterial.shader == (UnityEngine.Object)null)
+                    if (sharedMaterial == null
+                        || sharedMaterial.shader == null)
                         continue;
 
                     ++total;
@@ -185,7 +185,7 @@ namespace DalbeVel
 
                     UnityEngine.Shader replacement = FindCachedShader("Custom/Vegetation")
                                                   ?? FindCachedShader("Custom/Grass");
-                    bool remapped = (UnityEngine.Object)replacement != (UnityEngine.Object)null;
+                    bool remapped = replacement != null;
                     if (remapped)
                     {
                         UnityEngine.Texture keepTexture = sharedMaterial.mainTexture;
@@ -245,7 +245,7 @@ namespace DalbeVel
         private void SwapTreeMeshChild(UnityEngine.GameObject root, string childName, UnityEngine.GameObject newModelWrapper, bool resizeMeshCollider)
         {
             UnityEngine.GameObject slot = FindChildByName(root, childName);
-            if ((UnityEngine.Object)slot == (UnityEngine.Object)null)
+            if (slot == null)
             {
                 base.Logger.LogWarning($"{root.name} has no child named {childName} to receive the swapped mesh.");
                 return;
@@ -255,7 +255,7 @@ namespace DalbeVel
             // may sit on different children.
             UnityEngine.MeshFilter sourceFilter = newModelWrapper.GetComponentInChildren<UnityEngine.MeshFilter>(true);
             UnityEngine.MeshRenderer sourceRenderer = newModelWrapper.GetComponentInChildren<UnityEngine.MeshRenderer>(true);
-            if ((UnityEngine.Object)sourceFilter == (UnityEngine.Object)null || (UnityEngine.Object)sourceRenderer == (UnityEngine.Object)null)
+            if (sourceFilter == null || sourceRenderer == null)
             {
                 base.Logger.LogWarning($"{newModelWrapper.name} has no mesh to copy onto {childName}.");
                 return;
@@ -264,9 +264,9 @@ namespace DalbeVel
             UnityEngine.MeshFilter slotFilter = slot.GetComponent<UnityEngine.MeshFilter>();
             UnityEngine.MeshRenderer slotRenderer = slot.GetComponent<UnityEngine.MeshRenderer>();
 
-            if ((UnityEngine.Object)slotFilter != (UnityEngine.Object)null)
+            if (slotFilter != null)
                 slotFilter.sharedMesh = sourceFilter.sharedMesh;
-            if ((UnityEngine.Object)slotRenderer != (UnityEngine.Object)null)
+            if (slotRenderer != null)
                 slotRenderer.sharedMaterials = sourceRenderer.sharedMaterials;
 
             // Only the source's local scale is copied. Scale from its parents inside the wrapper
@@ -278,7 +278,7 @@ namespace DalbeVel
             if (resizeMeshCollider)
             {
                 UnityEngine.MeshCollider slotCollider = slot.GetComponent<UnityEngine.MeshCollider>();
-                if ((UnityEngine.Object)slotCollider != (UnityEngine.Object)null)
+                if (slotCollider != null)
                     slotCollider.sharedMesh = sourceFilter.sharedMesh;
             }
         }
@@ -296,17 +296,17 @@ namespace DalbeVel
             float heightFraction = 1f)
         {
             UnityEngine.GameObject slot = FindChildByName(root, childName);
-            if ((UnityEngine.Object)slot == (UnityEngine.Object)null)
+            if (slot == null)
                 return;
 
             // The old MeshCollider is removed before any early return below. A slot with no visual
             // mesh therefore ends up with no collider at all.
-            UnityEngine.MeshCollider rootMeshCollider = slot.GetComponent<UnityEngine.MeshCollider>();
-            if ((UnityEngine.Object)rootMeshCollider != (UnityEngine.Object)null)
-                UnityEngine.Object.DestroyImmediate(rootMeshCollider);
+            UnityEngine.MeshCollider slotMeshCollider = slot.GetComponent<UnityEngine.MeshCollider>();
+            if (slotMeshCollider != null)
+                UnityEngine.Object.DestroyImmediate(slotMeshCollider);
 
             UnityEngine.MeshFilter visualFilter = slot.GetComponent<UnityEngine.MeshFilter>();
-            if ((UnityEngine.Object)visualFilter == (UnityEngine.Object)null || (UnityEngine.Object)visualFilter.sharedMesh == (UnityEngine.Object)null)
+            if (visualFilter == null || visualFilter.sharedMesh == null)
                 return;
 
             UnityEngine.Vector3 slotScale = slot.transform.localScale;
@@ -319,7 +319,7 @@ namespace DalbeVel
                 if (!t.name.StartsWith("ColliderPart_", StringComparison.OrdinalIgnoreCase))
                     continue;
                 UnityEngine.MeshFilter mf = t.GetComponent<UnityEngine.MeshFilter>();
-                if ((UnityEngine.Object)mf != (UnityEngine.Object)null && (UnityEngine.Object)mf.sharedMesh != (UnityEngine.Object)null)
+                if (mf != null && mf.sharedMesh != null)
                     authoredParts.Add(mf);
             }
             // Authored parts become colliders on the slot itself. Each part's mesh is used in the
@@ -343,7 +343,7 @@ namespace DalbeVel
             UnityEngine.GameObject trunkAnchor = FindChildByName(sourceModelWrapper, "TrunkAnchor");
             // TrunkAnchor moves only the x/z centre. The y centre stays at the mesh bounds'
             // centre.
-            if ((UnityEngine.Object)trunkAnchor != (UnityEngine.Object)null)
+            if (trunkAnchor != null)
             {
                 UnityEngine.Vector3 anchor = trunkAnchor.transform.localPosition;
                 center.x = anchor.x;
@@ -390,7 +390,7 @@ namespace DalbeVel
             UnityEngine.GameObject newModelWrapper)
         {
             UnityEngine.GameObject slot = FindChildByName(root, childName);
-            if ((UnityEngine.Object)slot == (UnityEngine.Object)null)
+            if (slot == null)
             {
                 base.Logger.LogWarning($"{root.name} has no child named {childName} to receive the swapped log mesh.");
                 return;
@@ -398,7 +398,7 @@ namespace DalbeVel
 
             UnityEngine.MeshFilter sourceFilter = newModelWrapper.GetComponentInChildren<UnityEngine.MeshFilter>(true);
             UnityEngine.MeshRenderer sourceRenderer = newModelWrapper.GetComponentInChildren<UnityEngine.MeshRenderer>(true);
-            if ((UnityEngine.Object)sourceFilter == (UnityEngine.Object)null || (UnityEngine.Object)sourceRenderer == (UnityEngine.Object)null)
+            if (sourceFilter == null || sourceRenderer == null)
             {
                 base.Logger.LogWarning($"{newModelWrapper.name} has no mesh to copy onto {childName}.");
                 return;
@@ -407,9 +407,9 @@ namespace DalbeVel
             UnityEngine.MeshFilter slotFilter = slot.GetComponent<UnityEngine.MeshFilter>();
             UnityEngine.MeshRenderer slotRenderer = slot.GetComponent<UnityEngine.MeshRenderer>();
 
-            if ((UnityEngine.Object)slotFilter != (UnityEngine.Object)null)
+            if (slotFilter != null)
                 slotFilter.sharedMesh = sourceFilter.sharedMesh;
-            if ((UnityEngine.Object)slotRenderer != (UnityEngine.Object)null)
+            if (slotRenderer != null)
                 slotRenderer.sharedMaterials = sourceRenderer.sharedMaterials;
 
             // The slot's scale is replaced before the capsule is sized. The sizes below are
@@ -419,8 +419,8 @@ namespace DalbeVel
             // Resize the slot's capsule along the new mesh's longest axis and
             // spread the log's sub-log points along that axis.
             UnityEngine.CapsuleCollider slotCapsule = slot.GetComponent<UnityEngine.CapsuleCollider>();
-            if ((UnityEngine.Object)slotCapsule != (UnityEngine.Object)null &&
-                (UnityEngine.Object)sourceFilter.sharedMesh != (UnityEngine.Object)null)
+            if (slotCapsule != null &&
+                sourceFilter.sharedMesh != null)
             {
                 UnityEngine.Bounds bounds = sourceFilter.sharedMesh.bounds;
                 UnityEngine.Vector3 scale = sourceFilter.transform.localScale;
@@ -447,7 +447,7 @@ namespace DalbeVel
                 TreeLog treeLog = root.GetComponent<TreeLog>();
                 // Sub-log points move only when the root has a TreeLog with at least one point.
                 // Null entries are skipped.
-                if ((UnityEngine.Object)treeLog != (UnityEngine.Object)null &&
+                if (treeLog != null &&
                     treeLog.m_subLogPoints != null &&
                     treeLog.m_subLogPoints.Length > 0)
                 {
@@ -460,7 +460,7 @@ namespace DalbeVel
                     for (int i = 0; i < count; i++)
                     {
                         UnityEngine.Transform point = subPoints[i];
-                        if ((UnityEngine.Object)point == (UnityEngine.Object)null)
+                        if (point == null)
                             continue;
                         // Spreads sub-log points evenly over the middle half of the capsule's
                         // length. With 3 points and a length of 4, normalized runs -0.5, 0, 0.5,
@@ -496,20 +496,20 @@ namespace DalbeVel
         {
             if (!_replaceHeavyBuildDestroyedEffects.Value)
                 return;
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null || !HeavyBuildPrefabNames.Contains(prefab.name))
+            if (prefab == null || !HeavyBuildPrefabNames.Contains(prefab.name))
                 return;
 
             WearNTear wearNTear = prefab.GetComponent<WearNTear>();
-            if ((UnityEngine.Object)wearNTear == (UnityEngine.Object)null)
+            if (wearNTear == null)
                 return;
 
             UnityEngine.GameObject vfxPrefab = FindZNetPrefab(_heavyBuildDestroyedVfx.Value);
             UnityEngine.GameObject sfxPrefab = FindZNetPrefab(_heavyBuildDestroyedSfx.Value);
 
             var destroyedEffects = new List<EffectList.EffectData>();
-            if ((UnityEngine.Object)vfxPrefab != (UnityEngine.Object)null)
+            if (vfxPrefab != null)
                 destroyedEffects.Add(new EffectList.EffectData { m_prefab = vfxPrefab, m_enabled = true, m_variant = -1 });
-            if ((UnityEngine.Object)sfxPrefab != (UnityEngine.Object)null)
+            if (sfxPrefab != null)
                 destroyedEffects.Add(new EffectList.EffectData { m_prefab = sfxPrefab, m_enabled = true, m_variant = -1 });
             // The destroyed effect is replaced only when at least one configured prefab resolves.
             // Otherwise the existing effect stays.
@@ -518,15 +518,15 @@ namespace DalbeVel
 
             Piece piece = prefab.GetComponent<Piece>();
             UnityEngine.GameObject buildSfxPrefab = FindZNetPrefab(_heavyBuildBuildSfx.Value);
-            if ((UnityEngine.Object)piece != (UnityEngine.Object)null && (UnityEngine.Object)buildSfxPrefab != (UnityEngine.Object)null)
+            if (piece != null && buildSfxPrefab != null)
             {
                 var placeEffects = new List<EffectList.EffectData>();
                 // Existing place effects are kept except null entries and hammer build sounds, and
                 // the configured build SFX is appended last.
-                if ((object)piece.m_placeEffect != null && piece.m_placeEffect.m_effectPrefabs != null)
+                if (piece.m_placeEffect != null && piece.m_placeEffect.m_effectPrefabs != null)
                     foreach (EffectList.EffectData existing in piece.m_placeEffect.m_effectPrefabs)
                         // Drop the hammer SFX if a template carries one.
-                        if ((object)existing != null && (UnityEngine.Object)existing.m_prefab != (UnityEngine.Object)null
+                        if (existing != null && existing.m_prefab != null
                             && !existing.m_prefab.name.StartsWith("sfx_build_hammer_", StringComparison.OrdinalIgnoreCase))
                             placeEffects.Add(existing);
                 placeEffects.Add(new EffectList.EffectData { m_prefab = buildSfxPrefab, m_enabled = true, m_variant = -1 });
@@ -536,25 +536,25 @@ namespace DalbeVel
 
         private void ConfigureHeavyBuildStructuralSupport(UnityEngine.GameObject prefab)
         {
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
                 return;
             if (!HeavyBuildPrefabNames.Contains(prefab.name))
                 return;
 
             WearNTear wearNTear = prefab.GetComponent<WearNTear>();
-            if ((UnityEngine.Object)wearNTear == (UnityEngine.Object)null)
+            if (wearNTear == null)
                 return;
 
             // The stone floor WearNTear is cached after the first successful lookup. While it is
             // missing, every call looks it up again.
-            if ((UnityEngine.Object)_stoneFloorTemplateWearNTear == (UnityEngine.Object)null)
+            if (_stoneFloorTemplateWearNTear == null)
             {
                 UnityEngine.GameObject templatePrefab = FindZNetPrefab("stone_floor_2x2");
-                _stoneFloorTemplateWearNTear = (UnityEngine.Object)templatePrefab != (UnityEngine.Object)null
+                _stoneFloorTemplateWearNTear = templatePrefab != null
                     ? templatePrefab.GetComponent<WearNTear>()
                     : null;
             }
-            if ((UnityEngine.Object)_stoneFloorTemplateWearNTear == (UnityEngine.Object)null)
+            if (_stoneFloorTemplateWearNTear == null)
             {
                 // The warning is logged once per plugin instance, and only while change logging is
                 // on.
@@ -580,13 +580,13 @@ namespace DalbeVel
 
         private void ConfigureRuntimeEffects(UnityEngine.GameObject prefab)
         {
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
                 return;
             if (!EffectProfilesByPrefab.TryGetValue(prefab.name, out EffectProfile profile))
                 return;
 
             Piece piece = prefab.GetComponent<Piece>();
-            if ((UnityEngine.Object)piece != (UnityEngine.Object)null && profile.BuildSfx != null)
+            if (piece != null && profile.BuildSfx != null)
             {
                 // Place effects always start with vfx_Place_chest and are rebuilt only when the
                 // profile lists build sounds. An empty list leaves just that VFX.
@@ -597,7 +597,7 @@ namespace DalbeVel
             }
 
             WearNTear wearNTear = prefab.GetComponent<WearNTear>();
-            if ((UnityEngine.Object)wearNTear != (UnityEngine.Object)null && profile.DestroySfx != null)
+            if (wearNTear != null && profile.DestroySfx != null)
             {
                 // Destroyed effects always start with vfx_SawDust. Prefabs in the metal set also
                 // get sfx_metal_blocked last.
@@ -617,7 +617,7 @@ namespace DalbeVel
             foreach (string prefabName in prefabNames)
             {
                 UnityEngine.GameObject effectPrefab = FindAnyPrefab(prefabName);
-                if ((UnityEngine.Object)effectPrefab == (UnityEngine.Object)null)
+                if (effectPrefab == null)
                 {
                     if (_logChanges.Value)
                         base.Logger.LogInfo($"Requested effect prefab was not found (will retry on a later pass): {prefabName}");
@@ -641,7 +641,7 @@ namespace DalbeVel
         {
             if (!_copyVanillaPieceEffects.Value)
                 return;
-            if ((UnityEngine.Object)targetPrefab == (UnityEngine.Object)null)
+            if (targetPrefab == null)
                 return;
 
             // Skeleton pieces are matched by name ignoring case and bypass the reference-source
@@ -656,18 +656,18 @@ namespace DalbeVel
 
             // Skeletons take place effects from rug_deer and hit/debris effects from bone_stack.
             // Other pieces use their single reference source for both.
-            UnityEngine.GameObject cagePiece = FindZNetPrefab(isSkeletonPuppet ? "rug_deer" : referenceSourceName);
-            UnityEngine.GameObject debrisPiece = FindZNetPrefab(isSkeletonPuppet ? "bone_stack" : referenceSourceName);
+            UnityEngine.GameObject placeSourcePrefab = FindZNetPrefab(isSkeletonPuppet ? "rug_deer" : referenceSourceName);
+            UnityEngine.GameObject damageSourcePrefab = FindZNetPrefab(isSkeletonPuppet ? "bone_stack" : referenceSourceName);
 
             Piece piece = targetPrefab.GetComponent<Piece>();
-            Piece cageSource = (UnityEngine.Object)cagePiece == (UnityEngine.Object)null ? null : cagePiece.GetComponent<Piece>();
-            if ((UnityEngine.Object)piece != (UnityEngine.Object)null && (UnityEngine.Object)cageSource != (UnityEngine.Object)null)
-                piece.m_placeEffect = cageSource.m_placeEffect;
+            Piece placeSource = placeSourcePrefab == null ? null : placeSourcePrefab.GetComponent<Piece>();
+            if (piece != null && placeSource != null)
+                piece.m_placeEffect = placeSource.m_placeEffect;
 
             WearNTear wearNTear = targetPrefab.GetComponent<WearNTear>();
-            WearNTear damageSource = (UnityEngine.Object)debrisPiece == (UnityEngine.Object)null ? null : debrisPiece.GetComponent<WearNTear>();
+            WearNTear damageSource = damageSourcePrefab == null ? null : damageSourcePrefab.GetComponent<WearNTear>();
             // The place effect above is already applied even when this check returns early.
-            if ((UnityEngine.Object)wearNTear == (UnityEngine.Object)null || (UnityEngine.Object)damageSource == (UnityEngine.Object)null)
+            if (wearNTear == null || damageSource == null)
                 return;
 
             wearNTear.m_hitEffect = damageSource.m_hitEffect;
@@ -677,7 +677,7 @@ namespace DalbeVel
                 // Skeleton destroyed effects take the sound entries from bone_stack and the
                 // non-sound entries from piece_asksvinskeleton.
                 wearNTear.m_destroyedEffect = CreateMixedDestroyedEffect(
-                    GetDestroyedEffect(debrisPiece),
+                    GetDestroyedEffect(damageSourcePrefab),
                     GetDestroyedEffect(skeletonBoneSource));
                 return;
             }
@@ -692,7 +692,7 @@ namespace DalbeVel
                 EffectList mixedDestroyedEffects = CreateMixedDestroyedEffect(
                     GetCombinedDestroyedEffect(FindZNetPrefab("piece_pot3")),
                     GetCombinedDestroyedEffect(visualSource));
-                if ((object)mixedDestroyedEffects != null)
+                if (mixedDestroyedEffects != null)
                 {
                     wearNTear.m_destroyedEffect = mixedDestroyedEffects;
                     if (_logChanges.Value)
@@ -710,7 +710,7 @@ namespace DalbeVel
                 // in place of the wall's own destroyed effects.
                 EffectList combinedDestroyedEffect = CreatePotAndRugDestroyedEffect();
                 wearNTear.m_destroyedEffect = combinedDestroyedEffect ?? damageSource.m_destroyedEffect;
-                if ((object)combinedDestroyedEffect != null && _logChanges.Value)
+                if (combinedDestroyedEffect != null && _logChanges.Value)
                 {
                     int effectCount = combinedDestroyedEffect.m_effectPrefabs != null ? combinedDestroyedEffect.m_effectPrefabs.Length : 0;
                     base.Logger.LogInfo($"Replaced crystal_wall_1x1 destroyed effects with piece_pot3 + rug_deer for {targetPrefab.name} ({effectCount} entries).");
@@ -731,45 +731,45 @@ namespace DalbeVel
 
         private static EffectList GetDestroyedEffect(UnityEngine.GameObject source)
         {
-            if ((UnityEngine.Object)source == (UnityEngine.Object)null)
+            if (source == null)
                 return null;
             // WearNTear wins. The Destructible effect is used only when there is no WearNTear.
             WearNTear wear = source.GetComponent<WearNTear>();
-            if ((UnityEngine.Object)wear != (UnityEngine.Object)null)
+            if (wear != null)
                 return wear.m_destroyedEffect;
             Destructible destructible = source.GetComponent<Destructible>();
-            return (UnityEngine.Object)destructible == (UnityEngine.Object)null ? null : destructible.m_destroyedEffect;
+            return destructible == null ? null : destructible.m_destroyedEffect;
         }
 
         private static EffectList GetCombinedDestroyedEffect(UnityEngine.GameObject source)
         {
-            if ((UnityEngine.Object)source == (UnityEngine.Object)null)
+            if (source == null)
                 return null;
             // Collects WearNTear entries first, then Destructible entries. Returns null when
             // neither yields a usable entry.
             var effects = new List<EffectList.EffectData>();
             WearNTear wear = source.GetComponent<WearNTear>();
-            AddEffectEntries(effects, (UnityEngine.Object)wear == (UnityEngine.Object)null ? null : wear.m_destroyedEffect);
+            AddEffectEntries(effects, wear == null ? null : wear.m_destroyedEffect);
             Destructible destructible = source.GetComponent<Destructible>();
-            AddEffectEntries(effects, (UnityEngine.Object)destructible == (UnityEngine.Object)null ? null : destructible.m_destroyedEffect);
+            AddEffectEntries(effects, destructible == null ? null : destructible.m_destroyedEffect);
             return effects.Count > 0 ? new EffectList { m_effectPrefabs = effects.ToArray() } : null;
         }
 
         private static void AddEffectEntries(List<EffectList.EffectData> effects, EffectList source)
         {
-            if (effects == null || (object)source == null || source.m_effectPrefabs == null)
+            if (effects == null || source == null || source.m_effectPrefabs == null)
                 return;
             foreach (EffectList.EffectData effect in source.m_effectPrefabs)
-                if ((object)effect != null && (UnityEngine.Object)effect.m_prefab != (UnityEngine.Object)null)
+                if (effect != null && effect.m_prefab != null)
                     effects.Add(effect);
         }
 
         private static bool IsAudioEffectPrefab(UnityEngine.GameObject prefab)
         {
             // Any one of ZSFX, an AudioSource or an "sfx_" name prefix marks a prefab as audio.
-            return (UnityEngine.Object)prefab != (UnityEngine.Object)null
-                && ((UnityEngine.Object)prefab.GetComponent<ZSFX>() != (UnityEngine.Object)null
-                    || (UnityEngine.Object)prefab.GetComponent<UnityEngine.AudioSource>() != (UnityEngine.Object)null
+            return prefab != null
+                && (prefab.GetComponent<ZSFX>() != null
+                    || prefab.GetComponent<UnityEngine.AudioSource>() != null
                     || prefab.name.StartsWith("sfx_", StringComparison.OrdinalIgnoreCase));
         }
 
@@ -778,13 +778,13 @@ namespace DalbeVel
             // Takes only audio entries from the sound source and only non-audio entries from the
             // visual source, sounds first. The result is never null but may be empty.
             var effects = new List<EffectList.EffectData>();
-            if ((object)soundSource != null && soundSource.m_effectPrefabs != null)
+            if (soundSource != null && soundSource.m_effectPrefabs != null)
                 foreach (EffectList.EffectData effect in soundSource.m_effectPrefabs)
-                    if ((object)effect != null && IsAudioEffectPrefab(effect.m_prefab))
+                    if (effect != null && IsAudioEffectPrefab(effect.m_prefab))
                         effects.Add(effect);
-            if ((object)visualSource != null && visualSource.m_effectPrefabs != null)
+            if (visualSource != null && visualSource.m_effectPrefabs != null)
                 foreach (EffectList.EffectData effect in visualSource.m_effectPrefabs)
-                    if ((object)effect != null && (UnityEngine.Object)effect.m_prefab != (UnityEngine.Object)null &&
+                    if (effect != null && effect.m_prefab != null &&
                         !IsAudioEffectPrefab(effect.m_prefab))
                         effects.Add(effect);
             return new EffectList { m_effectPrefabs = effects.ToArray() };
@@ -795,7 +795,7 @@ namespace DalbeVel
             string forcedName;
             // The name is changed only for prefabs listed in the forced-name table. Any other
             // piece keeps its name.
-            if ((UnityEngine.Object)piece != (UnityEngine.Object)null &&
+            if (piece != null &&
                 prefabName != null &&
                 ForcedPieceDisplayNames.TryGetValue(prefabName, out forcedName))
                 piece.m_name = forcedName;
