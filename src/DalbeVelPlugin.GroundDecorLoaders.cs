@@ -106,7 +106,7 @@ namespace DalbeVel
                 return;
             }
 
-            string[] bigPotNames =
+            string[] potNames =
             {
                 "Mivorio_Pot_Big_1",
                 "Mivorio_Pot_Big_2",
@@ -118,7 +118,7 @@ namespace DalbeVel
                 "Mivorio_Pot_3",
                 "Mivorio_Pot_4"
             };
-            string[] bigPotDisplayNames =
+            string[] potDisplayNames =
             {
                 "Potted Big 1",
                 "Potted Big 2",
@@ -132,18 +132,18 @@ namespace DalbeVel
             };
 
             // The two arrays are paired by index and must stay the same length and order. The loop
-            // is bounded by bigPotNames, so a shorter display-name array throws at the first
+            // is bounded by potNames, so a shorter display-name array throws at the first
             // missing index.
-            for (int i = 0; i < bigPotNames.Length; i++)
+            for (int i = 0; i < potNames.Length; i++)
             {
                 CreateRuntimePieceFromBundle(
                     _potsBundle,
-                    bigPotNames[i] + "_Model",
-                    bigPotNames[i],
-                    bigPotDisplayNames[i],
+                    potNames[i] + "_Model",
+                    potNames[i],
+                    potDisplayNames[i],
                     "A decorative potted plant.",
                     Piece.PieceCategory.Misc,
-                    LoadPackagedIcon(pluginDir, bigPotNames[i] + ".png", bigPotNames[i] + "_Icon"),
+                    LoadPackagedIcon(pluginDir, potNames[i] + ".png", potNames[i] + "_Icon"),
                     "Mivorio_DecorTemplate_Wood");
             }
         }
@@ -169,17 +169,17 @@ namespace DalbeVel
                 // "Mivorio_Rug_Blue_2" gives "mivorio_rug_blue_2", so the model asset is
                 // "mivorio_rug_blue_2_Model" and the icon file is "mivorio_rug_blue_2.png". A name
                 // without the prefix is used unchanged for both.
-                string iconKey = rugName.StartsWith("Mivorio_Rug_", StringComparison.Ordinal)
+                string assetBase = rugName.StartsWith("Mivorio_Rug_", StringComparison.Ordinal)
                     ? "mivorio_rug_" + rugName.Substring("Mivorio_Rug_".Length).ToLowerInvariant()
                     : rugName;
                 CreateRuntimePieceFromBundle(
                     _rugsBundle,
-                    iconKey + "_Model",
+                    assetBase + "_Model",
                     rugName,
                     displayName,
                     "A decorative floor rug.",
                     Piece.PieceCategory.Misc,
-                    LoadPackagedIcon(pluginDir, iconKey + ".png", iconKey),
+                    LoadPackagedIcon(pluginDir, assetBase + ".png", assetBase),
                     "Mivorio_DecorTemplate_Wood");
             }
         }

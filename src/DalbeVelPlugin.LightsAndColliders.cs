@@ -101,11 +101,11 @@ namespace DalbeVel
             if (chandelier == null) return;
             // Captured before any flame is cloned, so the marker scan and the hiding pass below
             // never see the MivorioCandleFlame clones, even though their name contains "flame".
-            Transform[] xs = chandelier.GetComponentsInChildren<Transform>(true);
+            Transform[] chandelierTransforms = chandelier.GetComponentsInChildren<Transform>(true);
 
             // The mesh itself casts no shadows.
-            Renderer[] rs = chandelier.GetComponentsInChildren<Renderer>(true);
-            foreach (Renderer r in rs)
+            Renderer[] renderers = chandelier.GetComponentsInChildren<Renderer>(true);
+            foreach (Renderer r in renderers)
             {
                 if (r == null || r is ParticleSystemRenderer) continue;
                 r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -113,19 +113,19 @@ namespace DalbeVel
             const float candleGlowBoost = 1.35f;
             const float candleGlowRange = 1.2f;
             Light[] lights = chandelier.GetComponentsInChildren<Light>(true);
-            foreach (Light l in lights)
+            foreach (Light light in lights)
             {
-                if (l == null) continue;
+                if (light == null) continue;
                 // This multiplies the current values, so each run on the same prefab compounds:
                 // intensity 2 becomes 2.7 after one run and 3.645 after two, and range 10 becomes
                 // 12. Only lights present before the flames are added are touched.
-                l.intensity = l.intensity * candleGlowBoost;
-                l.range = l.range * candleGlowRange;
+                light.intensity = light.intensity * candleGlowBoost;
+                light.range = light.range * candleGlowRange;
             }
 
             // Discover the candle markers baked into the model: named, empty transforms.
             List<Transform> markers = new List<Transform>();
-            foreach (Transform x in xs)
+            foreach (Transform x in chandelierTransforms)
             {
                 string n = x.gameObject.name;
                 // A name prefix alone is not enough: objects that already carry a particle system,
@@ -153,13 +153,12 @@ namespace DalbeVel
             // Diagnostic: dump the template tree.
             {
                 StringBuilder dump = new StringBuilder();
-                foreach (Transform x in xs)
+                foreach (Transform x in chandelierTransforms)
                 {
                     string n = x.gameObject.name;
                     if (n.Contains("Visual") || n.Contains("Combined") || n == "Flame") continue;
                     dump.Append(" | ").Append(n);
-                    ParticleSystem xp = x.GetComponent<ParticleSystem>();
-                    if (xp != null) dump.Append("<PS>");
+                    if (x.GetComponent<ParticleSystem>() != null) dump.Append("<PS>");
                     if (x.GetComponent<MeshRenderer>() != null) dump.Append("<MR>");
                     if (x.GetComponent<Light>() != null) dump.Append("<L>");
                     if (!x.gameObject.activeSelf) dump.Append("<off>");
@@ -174,7 +173,7 @@ namespace DalbeVel
             // follow whatever turns it on and off. The root is the last resort and keeps them
             // always shown.
             if (fire != null && fire.m_enabledObject != null) enabledParent = fire.m_enabledObject;
-            if (enabledParent == null) { foreach (Transform x in xs) { if (x.gameObject.name == "_enabled") { enabledParent = x.gameObject; break; } } }
+            if (enabledParent == null) { foreach (Transform x in chandelierTransforms) { if (x.gameObject.name == "_enabled") { enabledParent = x.gameObject; break; } } }
             if (enabledParent == null) enabledParent = chandelier;
 
             // The candle flame is cloned from a vanilla candle prefab; the list holds
@@ -186,38 +185,38 @@ namespace DalbeVel
             // The first prefab that exists and has any particle system wins. Within it, a system
             // named with flame, fire or candle is preferred, else the first one. A prefab without
             // particles moves on to the next name.
-            foreach (string cnName in candleNames)
+            foreach (string candleName in candleNames)
             {
-                GameObject cn = FindZNetPrefab(cnName);
-                if (cn == null) { continue; }
-                ParticleSystem[] cps = cn.GetComponentsInChildren<ParticleSystem>(true);
-                foreach (ParticleSystem cp in cps)
+                GameObject candlePrefab = FindZNetPrefab(candleName);
+                if (candlePrefab == null) { continue; }
+                ParticleSystem[] candleParticles = candlePrefab.GetComponentsInChildren<ParticleSystem>(true);
+                foreach (ParticleSystem candleParticle in candleParticles)
                 {
-                    string nl = cp.gameObject.name.ToLowerInvariant();
-                    if (nl.Contains("flame") || nl.Contains("fire") || nl.Contains("candle")) { candleFx = cp; break; }
+                    string lowerName = candleParticle.gameObject.name.ToLowerInvariant();
+                    if (lowerName.Contains("flame") || lowerName.Contains("fire") || lowerName.Contains("candle")) { candleFx = candleParticle; break; }
                 }
-                if (candleFx == null && cps.Length > 0) candleFx = cps[0];
+                if (candleFx == null && candleParticles.Length > 0) candleFx = candleParticles[0];
                 if (candleFx != null)
                 {
                     fromCandle = true;
-                    Logger.LogInfo(chandelier.name + ": candle flame source = '" + cnName + "/" + candleFx.gameObject.name + "'.");
+                    Logger.LogInfo(chandelier.name + ": candle flame source = '" + candleName + "/" + candleFx.gameObject.name + "'.");
                     break;
                 }
             }
             if (candleFx == null)
             {
-                StringBuilder cand = new StringBuilder();
+                StringBuilder candleLikeNames = new StringBuilder();
                 if (ZNetScene.instance != null)
                     foreach (GameObject o in ZNetScene.instance.m_prefabs)
-                        if (o != null && o.name.ToLowerInvariant().Contains("candle")) cand.Append(" | ").Append(o.name);
-                Logger.LogWarning(chandelier.name + ": no vanilla candle prefab resolved. candle-ish prefabs:" + cand.ToString());
+                        if (o != null && o.name.ToLowerInvariant().Contains("candle")) candleLikeNames.Append(" | ").Append(o.name);
+                Logger.LogWarning(chandelier.name + ": no vanilla candle prefab resolved. candle-ish prefabs:" + candleLikeNames.ToString());
             }
 
             // FALLBACK flame source: a flame already baked INSIDE this model. Prefer an
             // active one over an inactive one.
             if (candleFx == null)
             {
-                foreach (Transform x in xs)
+                foreach (Transform x in chandelierTransforms)
                 {
                     ParticleSystem ps = x.GetComponent<ParticleSystem>();
                     if (ps == null) continue;
@@ -233,7 +232,7 @@ namespace DalbeVel
             // LAST fallback: any flame or fire particle of the model.
             if (candleFx == null)
             {
-                foreach (Transform x in xs)
+                foreach (Transform x in chandelierTransforms)
                 {
                     ParticleSystem ps = x.GetComponent<ParticleSystem>();
                     if (ps == null) continue;
@@ -250,7 +249,7 @@ namespace DalbeVel
                 return;
             }
             // A fallback source is shrunk and slowed down so it reads as a candle flame.
-            float flIntensity = fromCandle ? 1.0f : 0.5f;
+            float flameScale = fromCandle ? 1.0f : 0.5f;
             // For a fallback source, start size 0.4 becomes 0.048, start speed 2 becomes 0.6, and
             // 20 particles per second become 10.
             float sizeMul = fromCandle ? 1.0f : 0.12f;
@@ -271,25 +270,25 @@ namespace DalbeVel
                 flame.transform.rotation = x.rotation;
                 {
                     Vector3 s = candleFx.transform.localScale;
-                    // flIntensity acts as a scale factor here: a fallback source with scale 1
+                    // flameScale acts as a scale factor here: a fallback source with scale 1
                     // gives clones at scale 0.5.
-                    flame.transform.localScale = new Vector3(s.x * flIntensity, s.y * flIntensity, s.z * flIntensity);
+                    flame.transform.localScale = new Vector3(s.x * flameScale, s.y * flameScale, s.z * flameScale);
                 }
                 flame.name = "MivorioCandleFlame";
-                Light[] flightsInFlame = flame.GetComponentsInChildren<Light>(true);
+                Light[] flameLights = flame.GetComponentsInChildren<Light>(true);
                 // Only the chandelier's own lights remain, boosted above; no candle adds a light
                 // of its own.
-                foreach (Light l in flightsInFlame)
-                    UnityEngine.Object.DestroyImmediate(l);
+                foreach (Light light in flameLights)
+                    UnityEngine.Object.DestroyImmediate(light);
                 if (!fromCandle)
                 {
                     foreach (ParticleSystem p in flame.GetComponentsInChildren<ParticleSystem>(true))
                     {
-                        ParticleSystem.MainModule fm = p.main;
-                        fm.startSizeMultiplier = fm.startSizeMultiplier * sizeMul;
-                        fm.startSpeedMultiplier = fm.startSpeedMultiplier * speedMul;
-                        ParticleSystem.EmissionModule fem = p.emission;
-                        fem.rateOverTimeMultiplier = fem.rateOverTimeMultiplier * emissionMul;
+                        ParticleSystem.MainModule main = p.main;
+                        main.startSizeMultiplier = main.startSizeMultiplier * sizeMul;
+                        main.startSpeedMultiplier = main.startSpeedMultiplier * speedMul;
+                        ParticleSystem.EmissionModule emission = p.emission;
+                        emission.rateOverTimeMultiplier = emission.rateOverTimeMultiplier * emissionMul;
                     }
                 }
                 // A fallback source can be inactive and its clone copies that state, so each clone
@@ -301,18 +300,18 @@ namespace DalbeVel
 
                 // Hide the model's other flame, fire, spark and ember objects that carry a
                 // particle system or mesh renderer. Skip "Visual" and "Combined".
-                foreach (Transform q in xs)
+                foreach (Transform modelTransform in chandelierTransforms)
                 {
                     // This walks the snapshot taken before cloning, so the new candle flames stay
                     // active. A source flame taken from the model itself is hidden here only after
                     // it has been cloned.
-                    if (markers.Contains(q)) continue;
-                    string qn = q.gameObject.name.ToLowerInvariant();
-                    if (qn.Contains("visual") || qn.Contains("combined") || qn.Contains("aichocandleflame")) continue;
-                    bool flame = qn.Contains("flame") || qn.Contains("fire") || qn.Contains("sparc") || qn.Contains("spark") || qn.Contains("ember") || qn == "flare";
-                    if (!flame) continue;
-                    if (            q.GetComponent<ParticleSystem>() != null
-                         || q.GetComponent<MeshRenderer>() != null) { q.gameObject.SetActive(false); }
+                    if (markers.Contains(modelTransform)) continue;
+                    string lowerName = modelTransform.gameObject.name.ToLowerInvariant();
+                    if (lowerName.Contains("visual") || lowerName.Contains("combined") || lowerName.Contains("aichocandleflame")) continue;
+                    bool looksLikeFlame = lowerName.Contains("flame") || lowerName.Contains("fire") || lowerName.Contains("sparc") || lowerName.Contains("spark") || lowerName.Contains("ember") || lowerName == "flare";
+                    if (!looksLikeFlame) continue;
+                    if (            modelTransform.GetComponent<ParticleSystem>() != null
+                         || modelTransform.GetComponent<MeshRenderer>() != null) { modelTransform.gameObject.SetActive(false); }
                 }
             }
             Logger.LogInfo(chandelier.name + ": " + spawned + " candle flames under '" + enabledParent.name + "' (src '" + candleFx.gameObject.name + "').");
@@ -482,8 +481,8 @@ namespace DalbeVel
                 GameObject target = filter.gameObject;
                 target.layer = 10;
                 // One convex collider built from the packaged timber collision mesh.
-                MeshCollider movement = target.AddComponent<MeshCollider>();
-                movement.sharedMesh = collisionMesh; movement.convex = true; movement.isTrigger = false;
+                MeshCollider timberCollider = target.AddComponent<MeshCollider>();
+                timberCollider.sharedMesh = collisionMesh; timberCollider.convex = true; timberCollider.isTrigger = false;
                 if (_logChanges.Value) Logger.LogInfo("WoodPole_WhitRope_mivorio now collides only through its exact timber mesh; rope and knot remain non-physical.");
                 return true;
             }
@@ -553,12 +552,12 @@ namespace DalbeVel
             }
             if (markers.Count == 0)
             {
-                Bounds generated = CalculateRendererBounds(visual);
+                Bounds modelBounds = CalculateRendererBounds(visual);
                 // Without markers, one box covers the whole model, so the clump blocks as a solid
                 // block.
                 BoxCollider fallback = colliderParent.AddComponent<BoxCollider>();
-                fallback.center = generated.center;
-                fallback.size = generated.size;
+                fallback.center = modelBounds.center;
+                fallback.size = modelBounds.size;
                 Logger.LogWarning(colliderParent.name + " has no baked clump markers; using one full-bounds collider instead.");
                 return;
             }

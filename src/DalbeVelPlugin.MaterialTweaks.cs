@@ -203,7 +203,7 @@ private static void NarrowVentanasGlassPane(
     float reductionMeters
 )
 {
-    Transform tr =
+    Transform paneTransform =
         glassObject.transform;
 
     int instanceId =
@@ -212,23 +212,23 @@ private static void NarrowVentanasGlassPane(
     if (
         _ventanasGlassTargetScale.TryGetValue(
             instanceId,
-            out Vector3 target
+            out Vector3 targetScale
         )
     )
     {
         // The stored scale is reapplied rather than recomputed, which also restores it if the
         // transform was reset since.
-        tr.localScale = target;
+        paneTransform.localScale = targetScale;
 
         return;
     }
 
-    MeshFilter mf =
+    MeshFilter meshFilter =
         glassObject.GetComponent<MeshFilter>();
 
     Mesh mesh =
-        mf != null
-            ? mf.sharedMesh
+        meshFilter != null
+            ? meshFilter.sharedMesh
             : null;
 
     // Nothing is stored here, so a later call can still narrow the pane once a mesh exists.
@@ -237,21 +237,21 @@ private static void NarrowVentanasGlassPane(
 
     float rightVert =
         Mathf.Abs(
-            tr.TransformDirection(
+            paneTransform.TransformDirection(
                 Vector3.right
             ).y
         );
 
     float upVert =
         Mathf.Abs(
-            tr.TransformDirection(
+            paneTransform.TransformDirection(
                 Vector3.up
             ).y
         );
 
     float forwardVert =
         Mathf.Abs(
-            tr.TransformDirection(
+            paneTransform.TransformDirection(
                 Vector3.forward
             ).y
         );
@@ -302,14 +302,14 @@ private static void NarrowVentanasGlassPane(
     // Both ends go through the transform, so the span is in world meters, includes parent scaling,
     // and matches the unit of reductionMeters.
     Vector3 end =
-        tr.TransformPoint(
+        paneTransform.TransformPoint(
             bounds.center
             + localAxis
               * localDistance
         );
 
     Vector3 start =
-        tr.TransformPoint(
+        paneTransform.TransformPoint(
             bounds.center
             - localAxis
               * localDistance
@@ -336,11 +336,11 @@ private static void NarrowVentanasGlassPane(
             )
             : 1f;
 
-    Vector3 scale = tr.localScale;
+    Vector3 scale = paneTransform.localScale;
 
     scale[axis] *= factor;
 
-    tr.localScale = scale;
+    paneTransform.localScale = scale;
 
     _ventanasGlassTargetScale[
         instanceId

@@ -157,14 +157,14 @@ namespace DalbeVel
                 return true;
             }
 
-            PieceTable direct = FindPieceTable("Mivorio_MoltenHammer");
-            if (pieceTable == direct)
+            PieceTable mivorioMolten = FindPieceTable("Mivorio_MoltenHammer");
+            if (pieceTable == mivorioMolten)
             {
                 return true;
             }
 
-            PieceTable molten = FindPieceTable("Molten");
-            if (pieceTable == molten)
+            PieceTable moltenAlias = FindPieceTable("Molten");
+            if (pieceTable == moltenAlias)
             {
                 return true;
             }
@@ -397,10 +397,10 @@ namespace DalbeVel
             }
 
             // A count of -1 in the log means the table has no piece list.
-            int count = table.m_pieces == null ? -1 : table.m_pieces.Count;
+            int pieceCount = table.m_pieces == null ? -1 : table.m_pieces.Count;
             bool inZNet = ZNetScene.instance != null && FindZNetPrefab("Mivorio_MoltenHammer") != null;
             bool inObjectDB = FindObjectDBItemPrefab("Mivorio_MoltenHammer") != null;
-            Logger.LogInfo("Mivorio_MoltenHammer ready. table pieces=" + count
+            Logger.LogInfo("Mivorio_MoltenHammer ready. table pieces=" + pieceCount
                 + " | inObjectDB=" + inObjectDB + " | inZNetScene=" + inZNet
                 + " | ZNetScene.instance=" + (ZNetScene.instance != null)
                 + " | hasZNetView=" + (_mivorioMoltenHammer.GetComponent<ZNetView>() != null));
@@ -420,10 +420,10 @@ namespace DalbeVel
             int hash = StringExtensionMethods.GetStableHashCode(alias);
             if (ObjectDB.instance != null)
             {
-                FieldInfo byHash = AccessTools.Field(typeof(ObjectDB), "m_itemByHash");
-                if (byHash != null)
+                FieldInfo itemByHashField = AccessTools.Field(typeof(ObjectDB), "m_itemByHash");
+                if (itemByHashField != null)
                 {
-                    IDictionary table = byHash.GetValue(ObjectDB.instance) as IDictionary;
+                    IDictionary table = itemByHashField.GetValue(ObjectDB.instance) as IDictionary;
                     if (table != null)
                     {
                         table[hash] = item;
@@ -432,10 +432,10 @@ namespace DalbeVel
             }
             if (ZNetScene.instance != null)
             {
-                FieldInfo named = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
-                if (named != null)
+                FieldInfo namedPrefabsField = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
+                if (namedPrefabsField != null)
                 {
-                    IDictionary table = named.GetValue(ZNetScene.instance) as IDictionary;
+                    IDictionary table = namedPrefabsField.GetValue(ZNetScene.instance) as IDictionary;
                     if (table != null)
                     {
                         table[hash] = item;

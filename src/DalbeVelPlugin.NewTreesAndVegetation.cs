@@ -117,12 +117,12 @@ namespace DalbeVel
                 // bundle model.
                 SwapTreeLogMeshChild(logHalfClone, "PineTree_log (1)", logHalfModel);
                 FixCustomTreeMaterials(logHalfClone);
-                TreeLog logClonePlant = logClone.GetComponent<TreeLog>();
-                if (logClonePlant != null)
+                TreeLog logCloneTreeLog = logClone.GetComponent<TreeLog>();
+                if (logCloneTreeLog != null)
                 {
                     // Without this link, splitting the new log would still spawn the vanilla beech
                     // half log. This is why the half log is cloned before the log is wired.
-                    logClonePlant.m_subLogPrefab = logHalfClone;
+                    logCloneTreeLog.m_subLogPrefab = logHalfClone;
                 }
                 else
                 {
@@ -210,16 +210,16 @@ namespace DalbeVel
                     float supportingScale = string.Equals(family, "dead_tree", StringComparison.OrdinalIgnoreCase)
                         ? PotRuntimeScale
                         : 0.3f;
-                    GameObject stubRenderer = FindChildByName(stubClone, "stub");
-                    if (stubRenderer != null)
+                    GameObject stubChild = FindChildByName(stubClone, "stub");
+                    if (stubChild != null)
                     {
-                        GroundOnlyRuntimeVisualUsingAnchor(stubRenderer, stubModel, supportingScale);
+                        GroundOnlyRuntimeVisualUsingAnchor(stubChild, stubModel, supportingScale);
                     }
                 }
                 else if (string.Equals(family, "willow_tree_2", StringComparison.OrdinalIgnoreCase))
                 {
-                    GameObject stubRenderer = FindChildByName(stubClone, "stub");
-                    if (stubRenderer != null) stubRenderer.transform.position += Vector3.down * 0.7f;
+                    GameObject stubChild = FindChildByName(stubClone, "stub");
+                    if (stubChild != null) stubChild.transform.position += Vector3.down * 0.7f;
                 }
                 FixCustomTreeMaterials(stubClone);
 
@@ -445,12 +445,11 @@ namespace DalbeVel
                     }
                     // The comparison is exact and case-insensitive, so only prefab 1 gets 180;
                     // "mivorio_jungle_foliage_10" falls to 40.
-                    float foliage1SwayDistance = string.Equals(prefabName, "Mivorio_Jungle_Foliage_1", StringComparison.OrdinalIgnoreCase)
+                    float swayDistance = string.Equals(prefabName, "Mivorio_Jungle_Foliage_1", StringComparison.OrdinalIgnoreCase)
                         ? 180f
                         : 40f;
-                    // The last argument, PotRuntimeScale, is passed as the ripple deadzone
-                    // maximum.
-                    ApplyVegetationRippleOnly(prefab, foliage1SwayDistance, 20f, 0.07f, 150f, 0.2f, PotRuntimeScale);
+                    // The last argument is the ripple deadzone maximum.
+                    ApplyVegetationRippleOnly(prefab, swayDistance, 20f, 0.07f, 150f, 0.2f, 0.6f);
                     fixedCount++;
                 }
             }

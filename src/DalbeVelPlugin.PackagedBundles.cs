@@ -415,9 +415,9 @@ namespace DalbeVel
                 bool hasMesh = false;
                 // Inactive children are included. A mesh counts only if it has at least one
                 // vertex.
-                foreach (MeshFilter mesh in prefab.GetComponentsInChildren<MeshFilter>(true))
+                foreach (MeshFilter meshFilter in prefab.GetComponentsInChildren<MeshFilter>(true))
                 {
-                    if (mesh != null && mesh.sharedMesh != null && mesh.sharedMesh.vertexCount > 0)
+                    if (meshFilter != null && meshFilter.sharedMesh != null && meshFilter.sharedMesh.vertexCount > 0)
                     {
                         hasMesh = true;
                         break;

@@ -299,8 +299,7 @@ namespace DalbeVel
                     return;
                 }
 
-                object table = PlayerBuildPiecesField.GetValue(player);
-                PieceTableUpdateAvailablePatch.RefreshVisibleCategories(table as PieceTable);
+                PieceTableUpdateAvailablePatch.RefreshVisibleCategories(PlayerBuildPiecesField.GetValue(player) as PieceTable);
             }
 
             private static void Postfix(Hud __instance, Player player)
@@ -310,8 +309,7 @@ namespace DalbeVel
                     return;
                 }
 
-                object table = PlayerBuildPiecesField.GetValue(player);
-                PieceTable pieceTable = table as PieceTable;
+                PieceTable pieceTable = PlayerBuildPiecesField.GetValue(player) as PieceTable;
                 if (!IsMivorioHammerPieceTable(pieceTable))
                 {
                     return;
@@ -871,12 +869,12 @@ namespace DalbeVel
                 Transform overriddenFrom = null;
                 Transform overriddenTo = null;
                 float overrideSharedDistance = EitherEndSnapRange;
-                bool anyTwoHandleMatch = false;
+                bool anyOrdinarySnapMatch = false;
 
                 foreach (Transform ourPoint in orderedOwnPoints)
                 {
-                    Transform bestTwoHandleCandidate = null;
-                    float bestTwoHandleDistance = EitherEndSnapRange;
+                    Transform bestRopeAttachPoint = null;
+                    float bestRopeAttachDistance = EitherEndSnapRange;
 
                     foreach (Transform candidate in OtherSnapPoints)
                     {
@@ -892,26 +890,26 @@ namespace DalbeVel
                         {
                             if (Vector3.Distance(ourPoint.position, candidate.position) <= SnapMatchDistance)
                             {
-                                anyTwoHandleMatch = true;
+                                anyOrdinarySnapMatch = true;
                             }
                             continue;
                         }
 
                         float ropeDist = Vector3.Distance(ourPoint.position, candidate.position);
-                        if (ropeDist < bestTwoHandleDistance)
+                        if (ropeDist < bestRopeAttachDistance)
                         {
-                            bestTwoHandleDistance = ropeDist;
-                            bestTwoHandleCandidate = candidate;
+                            bestRopeAttachDistance = ropeDist;
+                            bestRopeAttachPoint = candidate;
                         }
                     }
 
                     // The first own point, in order, that has any rope-attach candidate within 4
                     // wins, and the search stops. It is not the closest pair over all points.
-                    if (bestTwoHandleCandidate != null)
+                    if (bestRopeAttachPoint != null)
                     {
                         overriddenFrom = ourPoint;
-                        overriddenTo = bestTwoHandleCandidate;
-                        overrideSharedDistance = bestTwoHandleDistance;
+                        overriddenTo = bestRopeAttachPoint;
+                        overrideSharedDistance = bestRopeAttachDistance;
                         break;
                     }
                 }
@@ -927,7 +925,7 @@ namespace DalbeVel
                 // When no rope-attach point was taken but an ordinary snap point already matches,
                 // the leading own point is moved onto the last ray hit. The leading point is the
                 // nearest one whenever more than one exists.
-                if (anyTwoHandleMatch && PieceRayTestCapturePatch.LastRayValid && orderedOwnPoints.Count > 0)
+                if (anyOrdinarySnapMatch && PieceRayTestCapturePatch.LastRayValid && orderedOwnPoints.Count > 0)
                 {
                     ghost.transform.position += PieceRayTestCapturePatch.LastRayPoint - orderedOwnPoints[0].position;
                 }

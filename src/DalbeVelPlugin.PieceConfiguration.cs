@@ -851,7 +851,7 @@ namespace DalbeVel
                 Piece windowPiece = prefab.GetComponent<Piece>();
                 if (windowPiece != null)
                 {
-                    System.Collections.Generic.List<EffectList.EffectData> effectData = new System.Collections.Generic.List<EffectList.EffectData>();
+                    System.Collections.Generic.List<EffectList.EffectData> placeEffects = new System.Collections.Generic.List<EffectList.EffectData>();
                     if (windowPiece.m_placeEffect != null && windowPiece.m_placeEffect.m_effectPrefabs != null)
                     {
                         foreach (EffectList.EffectData existingEffect in windowPiece.m_placeEffect.m_effectPrefabs)
@@ -866,7 +866,7 @@ namespace DalbeVel
                             // sounds.
                             if (!existingEffect.m_prefab.name.StartsWith("sfx_build_hammer_", StringComparison.OrdinalIgnoreCase))
                             {
-                                effectData.Add(existingEffect);
+                                placeEffects.Add(existingEffect);
                             }
                         }
                     }
@@ -874,16 +874,16 @@ namespace DalbeVel
                     GameObject woodHit = FindAnyPrefab("sfx_build_hammer_wood");
                     if (woodHit != null)
                     {
-                        effectData.Add(new EffectList.EffectData { m_prefab = woodHit, m_enabled = true, m_variant = -1 });
+                        placeEffects.Add(new EffectList.EffectData { m_prefab = woodHit, m_enabled = true, m_variant = -1 });
                     }
 
                     GameObject crystalHit = FindAnyPrefab("sfx_build_hammer_crystal");
                     if (crystalHit != null)
                     {
-                        effectData.Add(new EffectList.EffectData { m_prefab = crystalHit, m_enabled = true, m_variant = -1 });
+                        placeEffects.Add(new EffectList.EffectData { m_prefab = crystalHit, m_enabled = true, m_variant = -1 });
                     }
 
-                    windowPiece.m_placeEffect = new EffectList { m_effectPrefabs = effectData.ToArray() };
+                    windowPiece.m_placeEffect = new EffectList { m_effectPrefabs = placeEffects.ToArray() };
                 }
             }
 

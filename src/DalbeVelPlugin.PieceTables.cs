@@ -502,7 +502,7 @@ namespace DalbeVel
                 if (piece != null)
                 {
                     // BuildingWorkbench is the category InitPieceTable labels "Vegetations".
-                    piece.m_category = Piece.PieceCategory.BuildingWorkbench; // CAT_NATURE
+                    piece.m_category = Piece.PieceCategory.BuildingWorkbench;
                 }
 
                 // Avoid re-adding duplicates from repeated refresh passes.
@@ -555,20 +555,20 @@ namespace DalbeVel
             foreach (GameObject go in pieces)
             {
                 if (go == null) continue;
-                string nm = go.name;
-                Piece p = go.GetComponent<Piece>();
+                string pieceName = go.name;
+                Piece piece = go.GetComponent<Piece>();
                 // Pieces with a category value of 100 or more, or with "repair" anywhere in the
                 // name, go first ahead of all ranked pieces. A missing Piece component counts as
                 // Misc.
-                if ((int)(p == null ? Piece.PieceCategory.Misc : p.m_category) >= 100 ||
-                    nm.IndexOf("repair", StringComparison.OrdinalIgnoreCase) >= 0)
+                if ((int)(piece == null ? Piece.PieceCategory.Misc : piece.m_category) >= 100 ||
+                    pieceName.IndexOf("repair", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     repair.Add(go);
                 }
-                else if (desiredRank.ContainsKey(nm))
+                else if (desiredRank.ContainsKey(pieceName))
                 {
                     // Only ranked names get their category rewritten. Unranked pieces keep theirs.
-                    if (p != null) p.m_category = (Piece.PieceCategory)nameToCategory[nm];
+                    if (piece != null) piece.m_category = (Piece.PieceCategory)nameToCategory[pieceName];
                     knownPending.Add(go);
                 }
                 else

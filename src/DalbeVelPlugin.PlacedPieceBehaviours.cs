@@ -126,13 +126,13 @@ namespace DalbeVel
                     plugin.IndexLoadedPrefabsByName(ZNetScene.instance);
                 }
 
-                DalbeVelPlugin p2 = FindPlugin();
-                if (p2 != null && __instance != null)
+                plugin = FindPlugin();
+                if (plugin != null && __instance != null)
                 {
                     // Both coroutines are started on the plugin, so they run on its lifetime
                     // rather than on the player's.
-                    p2.StartCoroutine(p2.RefreshPlayerPiecesSoon(__instance));
-                    p2.StartCoroutine(p2.RetryLateVanillaVisualsSoon());
+                    plugin.StartCoroutine(plugin.RefreshPlayerPiecesSoon(__instance));
+                    plugin.StartCoroutine(plugin.RetryLateVanillaVisualsSoon());
                 }
             }
         }
@@ -204,7 +204,7 @@ namespace DalbeVel
                     }
                 }
 
-                List<Material> materials = new List<Material>();
+                List<Material> swayMaterials = new List<Material>();
                 foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
                 {
                     if (renderer == null)
@@ -231,11 +231,11 @@ namespace DalbeVel
                             continue;
                         }
 
-                        materials.Add(mats[i]);
+                        swayMaterials.Add(mats[i]);
                     }
                 }
 
-                _swayMaterials = materials.ToArray();
+                _swayMaterials = swayMaterials.ToArray();
                 // Starts at full sway of 40. The first roof check may then fade it out.
                 Apply(_current);
                 // The first check runs after a random delay of 0 to 2s, which spreads the roof
@@ -689,16 +689,16 @@ namespace DalbeVel
                             (c & 1) == 0 ? -1f : 1f,
                             (c & 2) == 0 ? -1f : 1f,
                             (c & 4) == 0 ? -1f : 1f));
-                        Vector3 w = mf.transform.TransformPoint(corner);
-                        Vector3 v = visual.InverseTransformPoint(w);
+                        Vector3 worldCorner = mf.transform.TransformPoint(corner);
+                        Vector3 visualCorner = visual.InverseTransformPoint(worldCorner);
                         if (!any)
                         {
-                            local = new Bounds(v, Vector3.zero);
+                            local = new Bounds(visualCorner, Vector3.zero);
                             any = true;
                             continue;
                         }
 
-                        local.Encapsulate(v);
+                        local.Encapsulate(visualCorner);
                     }
                 }
 
@@ -743,10 +743,10 @@ namespace DalbeVel
                 how = "no wall piece within 1.0m of root";
 
                 Piece own = GetComponent<Piece>();
-                Vector3 paintingPlane = transform.position;
+                Vector3 rootPosition = transform.position;
 
                 // ~0 tests every layer. Triggers are excluded here and checked again in the loop.
-                Collider[] hits = Physics.OverlapSphere(paintingPlane, 1.0f, ~0, QueryTriggerInteraction.Ignore);
+                Collider[] hits = Physics.OverlapSphere(rootPosition, 1.0f, ~0, QueryTriggerInteraction.Ignore);
 
                 Collider bestCollider = null;
                 Vector3 bestInward = Vector3.zero;
@@ -772,20 +772,20 @@ namespace DalbeVel
                         continue;
                     }
 
-                    Vector3 closest = hc.ClosestPoint(paintingPlane);
-                    Vector3 toPlane = paintingPlane - closest;
-                    toPlane.y = 0f;
-                    float planeLen = toPlane.magnitude;
+                    Vector3 closest = hc.ClosestPoint(rootPosition);
+                    Vector3 toRoot = rootPosition - closest;
+                    toRoot.y = 0f;
+                    float toRootLength = toRoot.magnitude;
                     // When the root sits on or inside the collider, fall back to the
                     // direction from the wall piece's pivot.
-                    if (planeLen < 0.02f)
+                    if (toRootLength < 0.02f)
                     {
-                        toPlane = paintingPlane - pc.transform.position;
-                        toPlane.y = 0f;
-                        planeLen = toPlane.magnitude;
+                        toRoot = rootPosition - pc.transform.position;
+                        toRoot.y = 0f;
+                        toRootLength = toRoot.magnitude;
                     }
 
-                    if (planeLen < 0.0001f)
+                    if (toRootLength < 0.0001f)
                     {
                         continue;
                     }
@@ -793,14 +793,14 @@ namespace DalbeVel
                     // Candidates are ranked by full 3D distance to their closest point, while the
                     // direction kept is horizontal only. A root inside a collider has distance 0
                     // and wins.
-                    float dist = Vector3.Distance(paintingPlane, closest);
+                    float dist = Vector3.Distance(rootPosition, closest);
                     if (dist < bestDist)
                     {
                         bestDist = dist;
                         bestCollider = hc;
                         // Stored as pointing from the root toward the wall, which is the direction
                         // the sign parts are moved.
-                        bestInward = (-toPlane).normalized;
+                        bestInward = (-toRoot).normalized;
                     }
                 }
 
@@ -953,22 +953,22 @@ namespace DalbeVel
                     return;
                 }
 
-                EffectList list = __instance.m_destroyedEffect;
-                if (list == null || list.m_effectPrefabs == null || list.m_effectPrefabs.Length == 0)
+                EffectList destroyedEffect = __instance.m_destroyedEffect;
+                if (destroyedEffect == null || destroyedEffect.m_effectPrefabs == null || destroyedEffect.m_effectPrefabs.Length == 0)
                 {
                     return;
                 }
 
-                List<EffectList.EffectData> selected = new List<EffectList.EffectData>();
+                List<EffectList.EffectData> matchingSounds = new List<EffectList.EffectData>();
                 List<EffectList.EffectData> retained = new List<EffectList.EffectData>();
-                for (int i = 0; i < list.m_effectPrefabs.Length; i++)
+                for (int i = 0; i < destroyedEffect.m_effectPrefabs.Length; i++)
                 {
-                    EffectList.EffectData data = list.m_effectPrefabs[i];
+                    EffectList.EffectData data = destroyedEffect.m_effectPrefabs[i];
                     // Entries whose prefab name is in RandomOrDestroySfxNames compete with each
                     // other. Every other entry, null ones included, is kept.
                     if (data != null && data.m_prefab != null && RandomOrDestroySfxNames.Contains(data.m_prefab.name))
                     {
-                        selected.Add(data);
+                        matchingSounds.Add(data);
                     }
                     else
                     {
@@ -978,7 +978,7 @@ namespace DalbeVel
 
                 // With zero or one matching sound there is nothing to choose, and the original
                 // list stays.
-                if (selected.Count <= 1)
+                if (matchingSounds.Count <= 1)
                 {
                     return;
                 }
@@ -986,7 +986,7 @@ namespace DalbeVel
                 // The int Random.Range excludes its upper bound, so each matching sound is equally
                 // likely. The chosen one goes after the kept entries. For example, 3 matching
                 // sounds among 5 entries leave 2 kept plus 1 chosen, so 3 entries in total.
-                retained.Add(selected[UnityEngine.Random.Range(0, selected.Count)]);
+                retained.Add(matchingSounds[UnityEngine.Random.Range(0, matchingSounds.Count)]);
                 // The instance gets a new EffectList, and the old array is not edited.
                 __instance.m_destroyedEffect = new EffectList { m_effectPrefabs = retained.ToArray() };
             }

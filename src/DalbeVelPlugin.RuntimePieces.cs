@@ -346,20 +346,20 @@ namespace DalbeVel
                 }
                 else if (string.Equals(prefabName, "Mivorio_HangingRope_Wall_1", StringComparison.OrdinalIgnoreCase))
                 {
-                    Bounds heavyLocalBounds = CalculateLocalRendererBounds(visual);
+                    Bounds ropeWallBounds = CalculateLocalRendererBounds(visual);
                     // Rail thickness is 18% of the height, kept within 0.12–0.28 and aligned to
                     // the top. minX reaches at least 0.1 behind the origin, and the box spans from
                     // minX to +0.02. Example: min.x = -0.4 gives depth 0.42 centred at x = -0.19.
-                    float railThickness = Mathf.Min(0.28f, Mathf.Max(0.12f, heavyLocalBounds.size.y * 0.18f));
+                    float railThickness = Mathf.Min(0.28f, Mathf.Max(0.12f, ropeWallBounds.size.y * 0.18f));
                     float opening = 0.02f;
-                    float minX = Mathf.Min(-0.099999994f, heavyLocalBounds.min.x);
+                    float minX = Mathf.Min(-0.099999994f, ropeWallBounds.min.x);
                     float collisionDepth = opening - minX;
                     collider.center = new Vector3(
                         (minX + opening) * 0.5f,
-                        heavyLocalBounds.max.y - railThickness * 0.5f,
-                        heavyLocalBounds.center.z
+                        ropeWallBounds.max.y - railThickness * 0.5f,
+                        ropeWallBounds.center.z
                     );
-                    collider.size = new Vector3(collisionDepth, railThickness, Mathf.Max(0.12f, heavyLocalBounds.size.z));
+                    collider.size = new Vector3(collisionDepth, railThickness, Mathf.Max(0.12f, ropeWallBounds.size.z));
                 }
                 else if (string.Equals(prefabName, "Mivorio_WoodPole_WhitRope", StringComparison.OrdinalIgnoreCase))
                 {
@@ -372,10 +372,10 @@ namespace DalbeVel
                 else if (VentanasPrefabNameSet.Contains(prefabName))
                 {
                     collider.center = localBounds.center;
-                    Vector3 vcSize = localBounds.size;
-                    vcSize.z *= 0.5f; // Use roughly half depth
-                    vcSize.x = 0.1f;  // 10cm thick wall plane blocker
-                    collider.size = vcSize;
+                    Vector3 windowColliderSize = localBounds.size;
+                    windowColliderSize.z *= 0.5f; // Use roughly half depth
+                    windowColliderSize.x = 0.1f;  // 10cm thick wall plane blocker
+                    collider.size = windowColliderSize;
                     int nonsolidLayerVentanas = LayerMask.NameToLayer("piece_nonsolid");
                     // collider.gameObject is the prefab root, so this changes the layer of the
                     // whole piece. Layer 10 is the fallback when the named layer does not exist.
@@ -420,13 +420,13 @@ namespace DalbeVel
                 {
                     AddExactMeshColliders(runtimePrefab, visual);
                     UnityEngine.Object.DestroyImmediate(collider);
-                    int spiderWebLayer = LayerMask.NameToLayer("piece_nonsolid");
-                    runtimePrefab.layer = spiderWebLayer >= 0 ? spiderWebLayer : 10;
-                    foreach (Renderer webRenderer in visual.GetComponentsInChildren<Renderer>(true))
+                    int nonsolidMeshLayer = LayerMask.NameToLayer("piece_nonsolid");
+                    runtimePrefab.layer = nonsolidMeshLayer >= 0 ? nonsolidMeshLayer : 10;
+                    foreach (Renderer partRenderer in visual.GetComponentsInChildren<Renderer>(true))
                     {
-                        if (webRenderer != null && webRenderer.enabled)
+                        if (partRenderer != null && partRenderer.enabled)
                         {
-                            AddGridClusteredTightBoxColliders(runtimePrefab, webRenderer, 0.4f, false);
+                            AddGridClusteredTightBoxColliders(runtimePrefab, partRenderer, 0.4f, false);
                         }
                     }
                 }
@@ -465,8 +465,8 @@ namespace DalbeVel
                     bool firstObjectCollider = true;
                     foreach (Renderer r in visual.GetComponentsInChildren<Renderer>(true))
                     {
-                        string p = r.gameObject.name;
-                        if (p.StartsWith("dvergrprops_crate", StringComparison.OrdinalIgnoreCase) || p.StartsWith("fermenter", StringComparison.OrdinalIgnoreCase))
+                        string partName = r.gameObject.name;
+                        if (partName.StartsWith("dvergrprops_crate", StringComparison.OrdinalIgnoreCase) || partName.StartsWith("fermenter", StringComparison.OrdinalIgnoreCase))
                         {
                             if (firstObjectCollider)
                             {
@@ -480,10 +480,10 @@ namespace DalbeVel
                             }
                             else
                             {
-                                BoxCollider diamon = runtimePrefab.AddComponent<BoxCollider>();
-                                diamon.center = GetRendererWorldBounds(r).center;
-                                diamon.size = GetRendererWorldBounds(r).size;
-                                diamon.isTrigger = false;
+                                BoxCollider partCollider = runtimePrefab.AddComponent<BoxCollider>();
+                                partCollider.center = GetRendererWorldBounds(r).center;
+                                partCollider.size = GetRendererWorldBounds(r).size;
+                                partCollider.isTrigger = false;
                             }
                         }
                     }

@@ -157,9 +157,9 @@ namespace DalbeVel
             // center and size. That holds only while the container sits at the world origin,
             // unrotated and unscaled, as the creation above leaves it.
             Bounds visualBounds = CalculateRendererBounds(visual);
-            BoxCollider collider2 = root.AddComponent<BoxCollider>();
-            collider2.center = visualBounds.center;
-            collider2.size = visualBounds.size;
+            BoxCollider boxCollider = root.AddComponent<BoxCollider>();
+            boxCollider.center = visualBounds.center;
+            boxCollider.size = visualBounds.size;
             // This assumes the wood template carries a Piece. If it did not, the next line would
             // throw.
             Piece piece = root.GetComponent<Piece>();
@@ -295,9 +295,9 @@ namespace DalbeVel
             // 2 x 0.8 x 2.
             visual.transform.localScale = Vector3.Scale(visual.transform.localScale, new Vector3(2f, 1f, 2f));
             Bounds visualBounds = CalculateRendererBounds(visual);
-            BoxCollider collider2 = root.AddComponent<BoxCollider>();
-            collider2.center = visualBounds.center;
-            collider2.size = visualBounds.size;
+            BoxCollider boxCollider = root.AddComponent<BoxCollider>();
+            boxCollider.center = visualBounds.center;
+            boxCollider.size = visualBounds.size;
             Piece piece = root.GetComponent<Piece>();
             piece.m_name = "Medieval Feasting Table";
             piece.m_description = "A long decorated table for a medieval feast hall.";
@@ -424,9 +424,9 @@ namespace DalbeVel
             }
             visual.SetActive(true);
             Bounds visualBounds = CalculateRendererBounds(visual);
-            BoxCollider collider2 = root.AddComponent<BoxCollider>();
-            collider2.center = visualBounds.center;
-            collider2.size = visualBounds.size;
+            BoxCollider boxCollider = root.AddComponent<BoxCollider>();
+            boxCollider.center = visualBounds.center;
+            boxCollider.size = visualBounds.size;
             Piece piece = root.GetComponent<Piece>();
             piece.m_name = "Wooden Coffin Broken";
             piece.m_description = "A broken wooden coffin.";
@@ -616,8 +616,8 @@ namespace DalbeVel
                 return;
             }
             FieldInfo namedField = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
-            IDictionary dict = namedField == null ? null : namedField.GetValue(scene) as IDictionary;
-            if (dict == null)
+            IDictionary namedPrefabs = namedField == null ? null : namedField.GetValue(scene) as IDictionary;
+            if (namedPrefabs == null)
             {
                 return;
             }
@@ -633,11 +633,11 @@ namespace DalbeVel
                 int id = prefab.name.GetStableHashCode();
                 // Existing entries win. An already indexed prefab, or an earlier one with the same
                 // hash, is never overwritten.
-                if (dict.Contains(id))
+                if (namedPrefabs.Contains(id))
                 {
                     continue;
                 }
-                dict[id] = prefab;
+                namedPrefabs[id] = prefab;
                 added++;
             }
             if (_logChanges.Value && added > 0)

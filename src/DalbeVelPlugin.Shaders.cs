@@ -372,7 +372,7 @@ namespace DalbeVel
             }
 
             Color color = material.GetColor("_Color");
-            material.SetColor("_Color", new Color(0.58f, PotRuntimeScale, 0.62f, color.a));
+            material.SetColor("_Color", new Color(0.58f, 0.6f, 0.62f, color.a));
             _configuredFaceMaterials.Add(instanceId);
         }
 
@@ -758,12 +758,12 @@ namespace DalbeVel
         /// </summary>
         private static bool IsVegetationMaterial(GameObject prefab, Renderer renderer, Material material, string shaderName)
         {
-            string text =
+            string combinedNames =
                 (prefab == null ? "" : prefab.name) + " " +
                 (renderer == null ? "" : renderer.name) + " " +
                 (material == null ? "" : material.name) + " " +
                 shaderName;
-            string lower = text.ToLowerInvariant();
+            string lower = combinedNames.ToLowerInvariant();
             return lower.Contains("vegetation") ||
                 lower.Contains("willow") ||
                 lower.Contains("swamptree") ||
@@ -817,26 +817,26 @@ namespace DalbeVel
         /// </summary>
         private static string CheckShaderNaming(string name)
         {
-            string text = name;
+            string mappedName = name;
             if (name.Contains("Bumped") || name.Contains("Tess Bumped"))
             {
-                text = name.Replace("Custom", "Lux Lit Particles");
+                mappedName = name.Replace("Custom", "Lux Lit Particles");
             }
             if (name.Contains("Standard Surface"))
             {
-                text = name.Replace("Custom", "Particles");
-                text = text.Replace("Standard Surface2", "Standard Surface");
+                mappedName = name.Replace("Custom", "Particles");
+                mappedName = mappedName.Replace("Standard Surface2", "Standard Surface");
             }
             if (name.Contains("Standard Unlit"))
             {
-                text = name.Replace("Custom", "Particles");
-                text = text.Replace("Standard Unlit", "Standard Unlit2");
+                mappedName = name.Replace("Custom", "Particles");
+                mappedName = mappedName.Replace("Standard Unlit", "Standard Unlit2");
                 // "Custom/Standard Unlit2" first becomes "Particles/Standard Unlit22". This
                 // collapses it back to "Particles/Standard Unlit2".
-                text = text.Replace("Standard Unlit22", "Standard Unlit2");
+                mappedName = mappedName.Replace("Standard Unlit22", "Standard Unlit2");
             }
 
-            return text;
+            return mappedName;
         }
 
         /// <summary>

@@ -25,9 +25,9 @@ namespace DalbeVel
                 if (rr == null || rr is ParticleSystemRenderer) continue;
                 var m = rr.sharedMaterial;
                 if (m == null) continue;
-                string go = rr.gameObject.name.ToLowerInvariant(), mn = m.name.ToLowerInvariant();
-                bool skip = go.Contains("snow") || mn.Contains("snow")
-                    || go.Contains("frac") || go.Contains("ghost") || go.Contains("placeholder");
+                string objectName = rr.gameObject.name.ToLowerInvariant(), materialName = m.name.ToLowerInvariant();
+                bool skip = objectName.Contains("snow") || materialName.Contains("snow")
+                    || objectName.Contains("frac") || objectName.Contains("ghost") || objectName.Contains("placeholder");
                 // The walk stops below src's root, so only the renderer's own object and its
                 // parents inside the prefab are checked. "worn" and "broken" must match an object
                 // name exactly, while "destruct" may appear anywhere in it.
@@ -63,11 +63,11 @@ namespace DalbeVel
                     if (!reassertRenderState) continue;
                     // Already converted: refresh the render state (shader, queue, RenderType,
                     // _Mode, keywords) of every marked material from the picked one.
-                    for (int ui2 = 0; ui2 < mats.Length; ui2++)
+                    for (int i = 0; i < mats.Length; i++)
                     {
-                        var um = mats[ui2];
-                        if (um != null && um.name.StartsWith(marker, StringComparison.Ordinal))
-                            SyncMaterialRenderState(src, um);
+                        var slotMaterial = mats[i];
+                        if (slotMaterial != null && slotMaterial.name.StartsWith(marker, StringComparison.Ordinal))
+                            SyncMaterialRenderState(src, slotMaterial);
                     }
                     continue;
                 }
@@ -286,9 +286,9 @@ namespace DalbeVel
                 {
                     Color.RGBToHSV(pixel, out float hue, out float sat, out _);
                     // Red sits at both ends of the hue circle, so both the low range and the high
-                    // range count. twiceRedWeight is only ever 0 or 1.
-                    float twiceRedWeight = (hue <= 0.075f || hue >= 0.96f) ? 1f : 0f;
-                    if (twiceRedWeight > 0f && sat >= 0.20f) return BrightenColor(pixel, 1.3f);
+                    // range count. redWeight is only ever 0 or 1.
+                    float redWeight = (hue <= 0.075f || hue >= 0.96f) ? 1f : 0f;
+                    if (redWeight > 0f && sat >= 0.20f) return BrightenColor(pixel, 1.3f);
                     return pixel;
                 });
             }

@@ -340,10 +340,10 @@ namespace DalbeVel
             hitboxObject.transform.localScale = Vector3.one;
 
             float hayBaleHitboxScale = GetHayBaleHitboxScale(prefabName);
-            var collider3 = hitboxObject.AddComponent<BoxCollider>();
-            collider3.center = Vector3.zero;
-            collider3.size = bounds.size * hayBaleHitboxScale;
-            collider3.isTrigger = false;
+            var hitboxCollider = hitboxObject.AddComponent<BoxCollider>();
+            hitboxCollider.center = Vector3.zero;
+            hitboxCollider.size = bounds.size * hayBaleHitboxScale;
+            hitboxCollider.isTrigger = false;
             try { hitboxObject.tag = "leaky"; } catch (UnityException) { }
 
             if (_logChanges.Value)
@@ -357,7 +357,7 @@ namespace DalbeVel
                     " with one Mivorio_HayBaleHitbox at " +
                     Mathf.RoundToInt(hayBaleHitboxScale * 100f) +
                     "% size " +
-                    collider3.size +
+                    hitboxCollider.size +
                     ".");
             }
         }

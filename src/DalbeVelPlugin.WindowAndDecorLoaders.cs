@@ -31,8 +31,7 @@ namespace DalbeVel
 
             // Info.Location is the plugin's own file, so icons are read from the folder that holds
             // it.
-            string location = Info.Location;
-            string pluginDir = Path.GetDirectoryName(location);
+            string pluginDir = Path.GetDirectoryName(Info.Location);
             int count = 0;
             // The asset numbers run 1 to 10. A number whose model is missing from the bundle is
             // skipped with a warning, and the rest still load.
@@ -66,17 +65,17 @@ namespace DalbeVel
                 GameObject viewblock = FindChildByName(prefab, "viewblock");
                 if (viewblock != null)
                 {
-                    SphereCollider vb = viewblock.GetComponent<SphereCollider>();
-                    if (vb != null)
+                    SphereCollider viewblockCollider = viewblock.GetComponent<SphereCollider>();
+                    if (viewblockCollider != null)
                     {
-                        UnityEngine.Object.DestroyImmediate(vb);
+                        UnityEngine.Object.DestroyImmediate(viewblockCollider);
                     }
                 }
 
                 // Drop any other collider left under the prefab.
-                foreach (Collider col in prefab.GetComponentsInChildren<Collider>(true))
+                foreach (Collider collider in prefab.GetComponentsInChildren<Collider>(true))
                 {
-                    UnityEngine.Object.DestroyImmediate(col);
+                    UnityEngine.Object.DestroyImmediate(collider);
                 }
 
                 // Fit a single BoxCollider on the root from the model's renderer bounds.
@@ -85,13 +84,13 @@ namespace DalbeVel
                 // layer.
                 if (JungleFoliageNoColliderPrefabNames.Contains(prefabName))
                 {
-                    BoxCollider col = prefab.AddComponent<BoxCollider>();
-                    col.center = foliageBounds.center;
-                    col.size = foliageBounds.size;
-                    int nonsolid = LayerMask.NameToLayer("piece_nonsolid");
+                    BoxCollider boundsCollider = prefab.AddComponent<BoxCollider>();
+                    boundsCollider.center = foliageBounds.center;
+                    boundsCollider.size = foliageBounds.size;
+                    int nonsolidLayer = LayerMask.NameToLayer("piece_nonsolid");
                     // NameToLayer returns -1 when the layer name is unknown, and in that case
                     // layer 10 is used.
-                    prefab.layer = nonsolid >= 0 ? nonsolid : 10;
+                    prefab.layer = nonsolidLayer >= 0 ? nonsolidLayer : 10;
                 }
                 else if (JungleFoliageTrunkOnlyPrefabNames.Contains(prefabName))
                 {
@@ -109,9 +108,9 @@ namespace DalbeVel
                 }
                 else
                 {
-                    BoxCollider col = prefab.AddComponent<BoxCollider>();
-                    col.center = foliageBounds.center;
-                    col.size = foliageBounds.size;
+                    BoxCollider boundsCollider = prefab.AddComponent<BoxCollider>();
+                    boundsCollider.center = foliageBounds.center;
+                    boundsCollider.size = foliageBounds.size;
                 }
 
                 Piece piece = prefab.GetComponent<Piece>();
@@ -292,8 +291,8 @@ namespace DalbeVel
                 return;
             }
 
-            Sprite crateIcon = FindLoadedPieceIcon("Mivorio_Wardrobe_1") ?? FindLoadedPieceIcon("Mivorio_Wooden_ShortCrate");
-            Sprite dresserIcon = LoadRuntimeIcon(pluginDir, "WoodenDresserIcon.png", "WoodenDresserIcon", crateIcon);
+            Sprite dresserFallbackIcon = FindLoadedPieceIcon("Mivorio_Wardrobe_1") ?? FindLoadedPieceIcon("Mivorio_Wooden_ShortCrate");
+            Sprite dresserIcon = LoadRuntimeIcon(pluginDir, "WoodenDresserIcon.png", "WoodenDresserIcon", dresserFallbackIcon);
 
             CreateRuntimePieceFromBundle(
                 _woodenDresserBundle,
@@ -448,12 +447,12 @@ namespace DalbeVel
                 // written, so "Mivorio_Window_Arch" becomes "mivorio_window_Arch". This name is
                 // used for both the PNG file and the model asset. Names without the prefix are
                 // used unchanged.
-                string iconFile = prefabName.StartsWith("Mivorio_Window_", StringComparison.Ordinal)
+                string assetBase = prefabName.StartsWith("Mivorio_Window_", StringComparison.Ordinal)
                     ? "mivorio_window_" + prefabName.Substring("Mivorio_Window_".Length)
                     : prefabName;
                 Sprite templateIcon = FindLoadedPieceIcon("woodwall");
-                Sprite icon = LoadRuntimeIcon(pluginDir, iconFile + ".png", iconFile + "_Icon", templateIcon);
-                CreateRuntimePieceFromBundle(_ventanasBundle, iconFile + "_Model", prefabName, displayName,
+                Sprite icon = LoadRuntimeIcon(pluginDir, assetBase + ".png", assetBase + "_Icon", templateIcon);
+                CreateRuntimePieceFromBundle(_ventanasBundle, assetBase + "_Model", prefabName, displayName,
                     "A medieval-style window with a glass pane.", Piece.PieceCategory.Feasts, icon, "woodwall");
             }
         }
