@@ -12,7 +12,7 @@ namespace DalbeVel.Tests
     {
         private static readonly FieldInfo DebugMode = typeof(Player).GetField("m_debugMode", BindingFlags.NonPublic | BindingFlags.Static);
 
-        /// <summary>Job 7: the Molten Hammer's table shows the six tags in BuildUi's first list, each
+        /// <summary>The Molten Hammer's table shows the six tags in BuildUi's first list, each
         /// with the repair tool first and then the pieces its category holds; the Hud and table
         /// updates run their patches on the newer game's types.</summary>
         [Fact]
@@ -41,7 +41,7 @@ namespace DalbeVel.Tests
             table.UpdateAvailable(player, false, false);
         }
 
-        /// <summary>Job 7: a spawn, or a change of debug mode, refreshes the player's available pieces.</summary>
+        /// <summary>A spawn, or a change of debug mode, refreshes the player's available pieces.</summary>
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -89,7 +89,7 @@ namespace DalbeVel.Tests
             Assert.NotEmpty(Answers(plain, table));
         }
 
-        /// <summary>Job 8: a rope's ghost is lifted clear of the ground, snaps an end to a pole's rope
+        /// <summary>A rope's ghost is lifted clear of the ground, snaps an end to a pole's rope
         /// attach point, and in debug mode is placed for free; the three webs answer the Everything key.</summary>
         [Fact]
         public void RopeGhostLiftsSnapsAndPlacesFreeInDebugMode()

@@ -22,7 +22,7 @@ namespace DalbeVel.Tests
             return Object.FindObjectsByType<TimedDestruction>(FindObjectsSortMode.None).Except(before).Select(t => t.name).OrderBy(n => n).ToArray();
         }
 
-        /// <summary>Job 9: a window's glass children ("Cube…", from its model) are turned off before its fragments are made.</summary>
+        /// <summary>A window's glass children ("Cube…", from its model) are turned off before its fragments are made.</summary>
         [Fact]
         public void WindowGlassIsTurnedOffBeforeFragments()
         {
@@ -40,7 +40,7 @@ namespace DalbeVel.Tests
             Assert.DoesNotContain("Cube.001_fragment", fragments);
         }
 
-        /// <summary>Job 9: a listed metal piece is destroyed with one of its metal sounds and its other effects; the prefab's list is left whole.</summary>
+        /// <summary>A listed metal piece is destroyed with one of its metal sounds and its other effects; the prefab's list is left whole.</summary>
         [Fact]
         public void ListedMetalPieceIsDestroyedWithOneMetalSound()
         {
@@ -53,7 +53,7 @@ namespace DalbeVel.Tests
             Assert.Equal(3, Host.Prefab("Mivorio_Iron_Bell").GetComponent<WearNTear>().m_destroyedEffect.m_effectPrefabs.Length);
         }
 
-        /// <summary>Job 9: placed pieces are destroyed with the effects the configure pass gave them: scaled, borrowed or mixed.</summary>
+        /// <summary>Placed pieces are destroyed with the effects the configure pass gave them: scaled, borrowed or mixed.</summary>
         [Theory]
         [InlineData("Mivorio_MedievalBottle", "sfx_rock_destroyed_MivorioScaled23(Clone)", "vfx_RockDestroyed_MivorioScaled23(Clone)")]
         [InlineData("Mivorio_Vase", "sfx_wood_destroyed(Clone)", "vfx_SawDust(Clone)")]
@@ -64,7 +64,7 @@ namespace DalbeVel.Tests
             Assert.Equal(new[] { sound, visual }, DestroyedEffects(Place(prefab, Spot, Quaternion.identity)));
         }
 
-        /// <summary>Job 10: a placed pot sways in the open, not under a roof, and drops its material copies when destroyed.</summary>
+        /// <summary>A placed pot sways in the open, not under a roof, and drops its material copies when destroyed.</summary>
         [Theory]
         [InlineData(false, 40f)]
         [InlineData(true, 0f)]
@@ -86,7 +86,7 @@ namespace DalbeVel.Tests
             Assert.All(materials, m => Assert.True(m == null));
         }
 
-        /// <summary>Job 10: placed wall art is held off the wall (painting) or set into it (sign), and stays put with no wall within reach.</summary>
+        /// <summary>Placed wall art is held off the wall (painting) or set into it (sign), and stays put with no wall within reach.</summary>
         [Theory]
         [InlineData("Mivorio_Painting_Meadows", true, -0.13f)]
         [InlineData("Mivorio_Catel_1", true, 0.08f)]
@@ -110,7 +110,7 @@ namespace DalbeVel.Tests
             Assert.Equal(0f, visual.localPosition.x, 3);
         }
 
-        /// <summary>Job 11: an exception inside ItemStand.DropItem is logged and does not leave the game's call.</summary>
+        /// <summary>An exception inside ItemStand.DropItem is logged and does not leave the game's call.</summary>
         [Fact]
         public void ItemStandDropItemExceptionIsLoggedAndSwallowed()
         {

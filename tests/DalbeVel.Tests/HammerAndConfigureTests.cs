@@ -24,7 +24,7 @@ namespace DalbeVel.Tests
             new[] { "_customOrderMisc", "_customOrderBuilding", "_customOrderHeavy", "_customOrderFurniture", "_customOrderNature" }
                 .SelectMany(field => (string[])Host.Field(plugin.GetType(), field)).ToArray();
 
-        /// <summary>Job 3: the Molten Hammer item, its own table (repair first), its recipe and the "Molten Hammer" alias; the Hammer's table is left alone.</summary>
+        /// <summary>The Molten Hammer item, its own table (repair first), its recipe and the "Molten Hammer" alias; the Hammer's table is left alone.</summary>
         [Fact]
         public void MoltenHammerHasItsTableRecipeAndAliasAndLeavesTheHammerAlone()
         {
@@ -51,7 +51,7 @@ namespace DalbeVel.Tests
             Assert.All(vanilla.m_pieces, piece => Assert.Contains(piece, StandInContent.NetPrefabs));
         }
 
-        /// <summary>Job 3: a Molten Hammer item whose data drifted from the prefab's is mended when equipped and when its visuals are set up.</summary>
+        /// <summary>A Molten Hammer item whose data drifted from the prefab's is mended when equipped and when its visuals are set up.</summary>
         [Fact]
         public void DriftedMoltenHammerItemIsMendedAtEquipItemAndSetupVisEquipment()
         {
@@ -82,7 +82,7 @@ namespace DalbeVel.Tests
             }
         }
 
-        /// <summary>Job 4: after the world starts, the pieces have their costs, stations, tables, order, effects, fittings, materials and icons.</summary>
+        /// <summary>After the world starts, the pieces have their costs, stations, tables, order, effects, fittings, materials and icons.</summary>
         [Fact]
         public void ConfigurePassGivesCostsStationsTablesEffectsAndFittings()
         {
@@ -122,7 +122,7 @@ namespace DalbeVel.Tests
             Assert.Same(((IDictionary<string, Sprite>)Host.Field(plugin, "_pieceIconOverrides"))["Mivorio_Catel_1"], Piece("Mivorio_Catel_1").GetComponent<Piece>().m_icon);
         }
 
-        /// <summary>Job 4: the pass run again after ObjectDB.CopyOtherDB gives the same world (nothing twice, strays taken out of other tables).</summary>
+        /// <summary>The pass run again after ObjectDB.CopyOtherDB gives the same world (nothing twice, strays taken out of other tables).</summary>
         [Fact]
         public void PassRunAgainAfterCopyOtherDBChangesNothingTwice()
         {

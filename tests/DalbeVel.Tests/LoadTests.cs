@@ -10,7 +10,7 @@ namespace DalbeVel.Tests
 {
     public class LoadTests
     {
-        /// <summary>Job 1: Awake applies every patch and logs; destroying the component unpatches and unloads the bundles.</summary>
+        /// <summary>Awake applies every patch and logs; destroying the component unpatches and unloads the bundles.</summary>
         [Fact]
         public void LoadsPatchesThenUnpatchesAndUnloadsOnDestroy()
         {
@@ -39,7 +39,7 @@ namespace DalbeVel.Tests
             "Mivorio_ShipCannon", "Mivorio_Iron_Bell", "Mivorio_Books_1", "Mivorio_Catel_1", "Mivorio_Window_3x1"
         };
 
-        /// <summary>Job 2: at ZNetScene.Awake every loader's group becomes registered, complete build pieces.</summary>
+        /// <summary>At ZNetScene.Awake every loader's group becomes registered, complete build pieces.</summary>
         [Fact]
         public void PackagedGroupsBecomeRegisteredBuildPieces()
         {

@@ -23,7 +23,7 @@ namespace DalbeVel.Tests
             ("Mivorio_Willow_Tree_1_Sappling", "Mivorio_Willow_Tree_Seed")
         };
 
-        /// <summary>Job 5: each sapling is in the Molten Hammer's table, costs its seed and grows into its own tree,
+        /// <summary>Each sapling is in the Molten Hammer's table, costs its seed and grows into its own tree,
         /// whose stump, log and half log are its own and which drops that seed; the seeds are ObjectDB items;
         /// the second willow grows at its fixed scale; the jungle foliage is in the table.</summary>
         [Fact]
@@ -95,7 +95,7 @@ namespace DalbeVel.Tests
             Assert.Equal(10f, trunk.transform.TransformPoint(trunkCapsule.center).y, 3);
         }
 
-        /// <summary>Job 6: the Hildir sofas (sittable) and table, and the Dvergr crate made from dvergrprops_crate,
+        /// <summary>The Hildir sofas (sittable) and table, and the Dvergr crate made from dvergrprops_crate,
         /// are in the Molten Hammer's table.</summary>
         [Fact]
         public void HildirFurnitureAndDvergrCrateAreInTheMoltenHammersTable()
